@@ -1,0 +1,10 @@
+namespace BravaRex.HardwareAccess
+{
+	/// <summary>
+	/// Compute BCLK reporter and harvester
+	/// </summary>
+	public interface IComputeBclkProvider
+	{
+		decimal GetComputeRealtimeBclkValue();
+	}
+}
