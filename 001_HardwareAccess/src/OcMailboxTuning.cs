@@ -319,7 +319,7 @@ namespace BravaRex.HardwareAccess
                     }
                     break;
 
-                case MailboxDomain.Igpu:
+                case MailboxDomain.GT:
                     if (platformDetect.IsiGfxPresent)
                     {
                         //Icc Max
@@ -360,7 +360,7 @@ namespace BravaRex.HardwareAccess
                     }
                     break;
 
-                case MailboxDomain.AnalogIO:
+                case MailboxDomain.IOAnalog:
                     if (voltageOffsetSupported)
                     {
                         mailboxMap.Add(112u, 81u);

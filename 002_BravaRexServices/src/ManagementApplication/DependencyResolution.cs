@@ -257,10 +257,10 @@ namespace BravaRex.XtuApplication
             {
                 if (this.platformInformation.ProcessorFamily == ProcessorFamily.Skylake || this.platformInformation.ProcessorFamily == ProcessorFamily.CoffeeLake || this.platformInformation.ProcessorFamily == ProcessorFamily.IceLake)
                 {
-                    turboCoreRatios = turboCoreRatios.Take((int)this.platformInformation.NumPhysicalCpuCores).ToArray();
-                    perCoreRatios = perCoreRatios.Take((int)this.platformInformation.NumPhysicalCpuCores).ToArray();
-                    perCoreVoltageOffsetRatios = perCoreVoltageOffsetRatios.Take((int)this.platformInformation.NumPhysicalCpuCores).ToArray();
-                    perCoreVoltageTargetRatios = perCoreVoltageTargetRatios.Take((int)this.platformInformation.NumPhysicalCpuCores).ToArray();
+                    turboCoreRatios = turboCoreRatios.Take((int)this.platformInformation.NumPhysicalCores).ToArray();
+                    perCoreRatios = perCoreRatios.Take((int)this.platformInformation.NumPhysicalCores).ToArray();
+                    perCoreVoltageOffsetRatios = perCoreVoltageOffsetRatios.Take((int)this.platformInformation.NumPhysicalCores).ToArray();
+                    perCoreVoltageTargetRatios = perCoreVoltageTargetRatios.Take((int)this.platformInformation.NumPhysicalCores).ToArray();
                 }
             }
             catch (Exception exception)
@@ -538,7 +538,7 @@ namespace BravaRex.XtuApplication
                             ratioArray.Add(activeRatio.Proposed);
                         }
 
-                        var totalCores = (int)platformInformation.NumPhysicalCpuCores;
+                        var totalCores = (int)platformInformation.NumPhysicalCores;
                         var coreIndexes = new int[] { 1, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
 
                         // This loop calculates the staring index of core for which a ratio changes
@@ -576,7 +576,7 @@ namespace BravaRex.XtuApplication
                         var corridx = 1;
                         for (int i = 1; i <= 8; i++)
                         {
-                            if (corridx > platformInformation.NumPhysicalCpuCores)
+                            if (corridx > platformInformation.NumPhysicalCores)
                             {
                                 break;
                             }

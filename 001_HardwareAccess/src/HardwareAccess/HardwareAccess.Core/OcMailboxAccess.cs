@@ -66,7 +66,7 @@ namespace BravaRex.HardwareAccess
             {
                 switch (domain)
                 {
-                    case Common.MailboxDomain.Cpu:
+                    case Common.MailboxDomain.Core:
                         isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorMaxRatio) > 0;
                         break;
 
@@ -106,7 +106,7 @@ namespace BravaRex.HardwareAccess
             {
                 switch (domain)
                 {
-                    case Common.MailboxDomain.Cpu:
+                    case Common.MailboxDomain.Core:
                         isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorPerCoreVoltageLimit) > 0;
                         break;
 
@@ -158,7 +158,7 @@ namespace BravaRex.HardwareAccess
             {
                 switch (domain)
                 {
-                    case Common.MailboxDomain.Cpu:
+                    case Common.MailboxDomain.Core:
                         isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorIccMaxControl) == 0;
                         break;
 
@@ -203,7 +203,7 @@ namespace BravaRex.HardwareAccess
             {
                 switch (domain)
                 {
-                    case Common.MailboxDomain.Cpu:
+                    case Common.MailboxDomain.Core:
                         isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorPerCoreThermalLimitTCMax) > 0;
                         break;
 

@@ -29,7 +29,7 @@ namespace BravaRex.HardwareAccess.Translators
 		{
 			this._ipfService = ipfService;
 
-			if (this._ipfService.IpfStatus == IpfConnectionStatus.OK)
+			if (this._ipfService.IpfStatus == IpfConnectionStatus.CONNECTED)
 			{
 				uint signature = GetSignature();
 				this._processorFamily = ProcessorFamilyResolver.DetermineFamily(signature);

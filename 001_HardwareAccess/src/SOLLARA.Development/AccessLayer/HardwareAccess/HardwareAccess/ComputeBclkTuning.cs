@@ -3,7 +3,7 @@ namespace BravaRex.HardwareAccess
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using IntelOverclockingSDK.Common.Constants;
+    using IntelOverclockingSDK.Common;
     using BravaRex.Common;
     using BravaRex.HardwareAccessInterfaces;
     using BravaRex.HardwareServices;

@@ -319,13 +319,13 @@ namespace BravaRex.HardwareAccess
         /// <param name="controlId">The control to write</param>
         /// <param name="value">The value to write</param>
         /// <returns>A write result indicating success</returns>
-        public WriteResult Write(uint controlId, decimal value)
+        public TuningResult Write(uint controlId, decimal value)
         {
             // don't cache controls that don't exist
             TuningControlData tuningControl = this.tuningControls.FirstOrDefault(v => v.ControlId == controlId);
             if (tuningControl == null)
             {
-                return WriteResult.ControlNotFound;
+                return new TuningResult(controlId, TuningErrorCode.NotSupported);
             }
 
             // get the control meta data for the incoming valu
@@ -334,12 +334,12 @@ namespace BravaRex.HardwareAccess
             if (valueData == null)
             {
                 Log.LogError("- Write cache failure for {0}: no supported value found for associated value of {1}", ControlIdHelper.ControlIdToString(controlId), value);
-                return WriteResult.ControlNotFound;
+                return new TuningResult(controlId, TuningErrorCode.NotSupported);
             }
 
             Log.LogImportant("SMI Write Cached {0} -> 0x{1:X8}", ControlIdHelper.ControlIdToString(controlId), valueData.HardwareValue);
             this.writeCache[controlId] = valueData.HardwareValue;
-            return WriteResult.Ok;
+            return new TuningResult(controlId, TuningErrorCode.Success);
         }
 
         /// <summary>

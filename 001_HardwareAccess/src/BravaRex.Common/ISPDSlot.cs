@@ -1,0 +1,10 @@
+namespace BravaRex.Common
+{
+    /// <summary>
+    /// A memory module slot.
+    /// </summary>
+    public interface ISPDSlot
+    {
+        int Index { get; }
+    }
+}
