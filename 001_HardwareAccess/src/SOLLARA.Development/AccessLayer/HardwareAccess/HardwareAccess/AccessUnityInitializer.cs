@@ -39,6 +39,7 @@ namespace BravaRex.HardwareAccess
             IoC.RegisterSingleton<IHardwareAccessDevice, ComputeAndSoCBclkTuning>(nameof(ComputeAndSoCBclkTuning));
             IoC.RegisterSingleton<IHardwareAccessDevice, CoreParkingControls>(nameof(CoreParkingControls));
             IoC.RegisterSingleton<IHardwareAccessDevice, ThrottleTemperatureControl>(nameof(ThrottleTemperatureControl));
+            IoC.RegisterSingleton<IHardwareAccessDevice, SmiTuning>(nameof(SmiTuning));
 
             //Register Misc Services
             IoC.RegisterSingleton<ICpuidInfoAccess, CpuidInfoAccess>();
@@ -46,6 +47,9 @@ namespace BravaRex.HardwareAccess
             IoC.RegisterSingleton<ISPDAccess, SPDAccess>();
             IoC.RegisterSingleton<IPlatformInformation, PlatformInformation>();
             IoC.RegisterSingleton<IComputeBclkProvider, ComputeAndSoCBclkTuning>();
+            IoC.RegisterSingleton<IMsrAccess, MsrAccess>();
+            IoC.RegisterSingleton<IXmpDataAccess, XmpDataAccess>();
+            IoC.RegisterSingleton<IAcpiHwInit, AcpiHwInit>();
 
             //Register Monitors Services
             IoC.RegisterSingleton<IHardwareMonitorAccess, MsrMonitorAccess>("Msr");
