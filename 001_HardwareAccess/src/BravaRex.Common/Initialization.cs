@@ -2,6 +2,7 @@ namespace BravaRex.Common
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Reflection;
 
@@ -21,7 +22,9 @@ namespace BravaRex.Common
     public static class Initialization
     {
         /// <summary>
-        /// Builds a new container and runs every initializer of the BravaRex assemblies that the given one loads.
+        /// Builds a new container and runs every initializer of the BravaRex assemblies that the given one loads,
+        /// and of those beside the program (a project reference whose types the code never names is not in the
+        /// assembly's references).
         /// </summary>
         public static void Run(Assembly root)
         {
@@ -42,7 +45,8 @@ namespace BravaRex.Common
         private static IEnumerable<Assembly> LoadAll(Assembly root)
         {
             var seen = new Dictionary<string, Assembly>();
-            var pending = new Stack<Assembly>();
+            var pending = new Stack<Assembly>(Directory.GetFiles(AppContext.BaseDirectory, "BravaRex*.dll")
+                .Select(file => Assembly.Load(AssemblyName.GetAssemblyName(file))));
             pending.Push(root);
             while (pending.Count > 0)
             {

@@ -94,8 +94,6 @@ namespace BravaRex.HardwareAccess
                         Settable = settable,
                         SupportedValues = GenerateSupportedValueList(RatioBitFieldWidth, highestValue, lowestValue)
                     });
-
-                    EfficientCoreRatioInitialize();
                 }
                 else
                 {
@@ -105,6 +103,9 @@ namespace BravaRex.HardwareAccess
                     _activeValues[EfficientCoreTurboRatioControlId] = processorRatioActive;
                 }
             }
+
+            if (isInit)
+                EfficientCoreRatioInitialize();
         }
 
         public void EfficientCoreRatioInitialize()

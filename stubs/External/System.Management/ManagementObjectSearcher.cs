@@ -107,7 +107,7 @@ namespace System.Management
             switch (value.ValueKind)
             {
                 case JsonValueKind.Number:
-                    return value.TryGetUInt32(out uint number) ? number : value.GetDouble();
+                    return value.TryGetUInt32(out uint number) ? (object)number : value.GetDouble();
                 case JsonValueKind.True:
                 case JsonValueKind.False:
                     return value.GetBoolean();
