@@ -119,13 +119,14 @@ namespace BravaRex.Platform
         {
             lock (platform)
             {
-                List<int> cores = affinities.SelectMany(Cores).OrderBy(core => core).ToList();
+                platform.AdvanceCounters();
+                List<int> cores = affinities.SelectMany(Cores).ToList();
                 if (!IsReachable(feature, cores, out ulong[] values))
                 {
                     return new IpfPerCoreResult { IsSuccessful = false, Data = new ulong[0] };
                 }
 
-                return new IpfPerCoreResult { IsSuccessful = true, Data = cores.Select(core => values[core]).ToList() };
+                return new IpfPerCoreResult { IsSuccessful = true, Data = Enumerable.Range(0, platform.CoreCount).Select(core => cores.Contains(core) ? values[core] : 0UL).ToList() };
             }
         }
 

@@ -2,6 +2,7 @@ namespace BravaRex.Platform
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using System.Globalization;
     using System.IO;
     using System.Linq;
@@ -22,6 +23,21 @@ namespace BravaRex.Platform
         /// <summary>The IPF path of the per-core CPUID node, built from the file's "Cpu" section.</summary>
         public const string CorePath = "Platform.SOC.Info.Core";
 
+        private const string MaxNonTurboRatioPath = "Platform.SOC.Info.MaxNonTurboRatio";
+
+        private const string CpuReferenceClockPath = "Platform.SOC.Overclocking.ReferenceClock.CpuReferenceClockFrequency";
+
+        private const decimal NominalReferenceClockHz = 100000000m;
+
+        /// <summary>
+        /// The perf limit reasons MSRs (core, graphics, ring): while a status bit (15:0) is set, the processor sets its
+        /// log bit (31:16) again, so a cleared log only stays clear once the limit has ended.
+        /// </summary>
+        private static readonly HashSet<ulong> LimitReasonsMsrs = new HashSet<ulong> { 0x64F, 0x6B0, 0x6B1 };
+
+        /// <summary>The timestamp up to which the per-core counters have counted.</summary>
+        private long countersAt = Stopwatch.GetTimestamp();
+
         /// <summary>Gets the platform the initializer registered last.</summary>
         public static SimulatedPlatform Current { get; internal set; }
 
@@ -34,7 +50,8 @@ namespace BravaRex.Platform
         public string ProviderVersion { get; set; }
 
         /// <summary>
-        /// Gets the IPF values by path. A value {"Msr": address, "Offset": bit, "Length": bits} is a field of an MSR.
+        /// Gets the IPF values by path. A value {"Msr": address, "Offset": bit, "Length": bits} is a field of an MSR,
+        /// a value {"Mailbox": "command,param1,param2"} the data word of an OC mailbox read command.
         /// Temperatures are in tenths of a kelvin.
         /// </summary>
         public Dictionary<string, JToken> Ipf { get; } = new Dictionary<string, JToken>(StringComparer.Ordinal);
@@ -132,7 +149,8 @@ namespace BravaRex.Platform
                 throw new DriverAccessException("MSR 0x{0:X} does not exist on core {1}", address, core);
             }
 
-            return values.Length == 1 ? values[0] : values[core];
+            ulong value = values.Length == 1 ? values[0] : values[core];
+            return LimitReasonsMsrs.Contains(address) ? value | ((value & 0xFFFF) << 16) : value;
         }
 
         /// <summary>Writes an MSR on a logical core; a package MSR has one value for every core.</summary>
@@ -153,6 +171,32 @@ namespace BravaRex.Platform
             return words.Length == 1 ? words[0] : core < words.Length ? words[core] : 0;
         }
 
+        /// <summary>
+        /// Advances the free-running per-core counters to now. MPERF counts at the maximum non-turbo ratio times the CPU
+        /// reference clock (kHz), APERF at the core's current ratio (IA32_PERF_STATUS [15:8], the "Pstate" value) times it.
+        /// The time-stamp counter comes from the crystal: it counts at the maximum non-turbo ratio times the nominal
+        /// reference clock, whatever the BCLK.
+        /// </summary>
+        public void AdvanceCounters()
+        {
+            long now = Stopwatch.GetTimestamp();
+            decimal seconds = (decimal)(now - countersAt) / Stopwatch.Frequency;
+            countersAt = now;
+            if (IpfStatus != IpfConnectionStatus.CONNECTED || !Ipf.ContainsKey(CpuReferenceClockPath) || !Ipf.ContainsKey(MaxNonTurboRatioPath))
+            {
+                return;
+            }
+
+            decimal bclkCycles = seconds * Number(ReadIpf(CpuReferenceClockPath)) * 1000m;
+            ulong maxNonTurboRatio = Number(ReadIpf(MaxNonTurboRatioPath));
+            Advance(CommonDefinitions.PerCoreFeature.TimestampCounter, core => (ulong)(seconds * NominalReferenceClockHz * maxNonTurboRatio));
+            Advance(CommonDefinitions.PerCoreFeature.Mperf, core => (ulong)(bclkCycles * maxNonTurboRatio));
+            if (PerCore.TryGetValue(CommonDefinitions.PerCoreFeature.Pstate, out ulong[] pstates))
+            {
+                Advance(CommonDefinitions.PerCoreFeature.Aperf, core => (ulong)(bclkCycles * ((pstates[core] >> 8) & 0xFF)));
+            }
+        }
+
         /// <summary>Gets EAX, EBX, ECX and EDX of a CPUID leaf on a logical core; zeros for a leaf the processor lacks.</summary>
         public uint[] Cpuid(int core, uint leaf, uint subleaf)
         {
@@ -161,7 +205,7 @@ namespace BravaRex.Platform
             return new[] { "eax", "ebx", "ecx", "edx" }.Select(r => registers == null ? 0u : (uint)Number(registers[r])).ToArray();
         }
 
-        /// <summary>Reads an IPF value; a value that is an MSR field reads the MSR.</summary>
+        /// <summary>Reads an IPF value; a value that is an MSR field reads the MSR, one that is a mailbox word reads the word.</summary>
         public JToken ReadIpf(string path)
         {
             if (IpfStatus != IpfConnectionStatus.CONNECTED)
@@ -178,6 +222,12 @@ namespace BravaRex.Platform
             {
                 FieldOf(field, out ulong address, out int offset, out ulong mask);
                 return new JValue((ReadMsr(address) >> offset) & mask);
+            }
+
+            if (value is JObject word && word["Mailbox"] != null)
+            {
+                (byte command, byte param1, byte param2) = Key((string)word["Mailbox"]);
+                return new JValue(ReadMailbox(command, param1, param2));
             }
 
             return value;
@@ -212,6 +262,17 @@ namespace BravaRex.Platform
                 default:
                     decimal number = token.ToObject<decimal>();
                     return number < 0 ? unchecked((ulong)(long)number) : (ulong)number;
+            }
+        }
+
+        private void Advance(CommonDefinitions.PerCoreFeature feature, Func<int, ulong> cycles)
+        {
+            if (PerCore.TryGetValue(feature, out ulong[] counters))
+            {
+                for (int core = 0; core < counters.Length; core++)
+                {
+                    counters[core] += cycles(core);
+                }
             }
         }
 

@@ -37,6 +37,9 @@ namespace BravaRex.Common
     ///             offset, [15:8] temperature, [23:16] ratio offset 2, [31:24] temperature 2.
     /// 0x24 / 0x25 TDC, param1 = VR address: [10:0] in 1/4 A.
     /// 0x26 / 0x27 PSys: [7:0] critical limit, [15:8] offset.
+    /// 0x28 / 0x29 BCLK setting, param1 = clock (0: CPU core, 1: SoC): [19:0] in kHz.
+    /// 0x2A / -    running reference clock, param1 = clock, param2 = source (0: internal, 1: external):
+    ///             [19:0] in kHz, 0 while that source does not drive the clock.
     /// 0x2C / -    undervolt protection floors, same parameters as 0x10: [19:8] voltage target floor,
     ///             [31:21] offset floor.
     /// 0x2D / -    voltage target maximum + 1, param1 = domain: [12:0] in 1/1024 V (0: 2.0 V).
@@ -71,6 +74,9 @@ namespace BravaRex.Common
         private const uint WriteTdc = 0x25;
         private const uint ReadPsys = 0x26;
         private const uint WritePsys = 0x27;
+        private const uint ReadBclk = 0x28;
+        private const uint WriteBclk = 0x29;
+        private const uint ReadReferenceClock = 0x2A;
         private const uint ReadVoltageFloors = 0x2C;
         private const uint ReadVoltageMaximum = 0x2D;
 
@@ -91,6 +97,11 @@ namespace BravaRex.Common
         private const uint SaVr = 3;
         private const uint PlatformVr = 4;
 
+        private const uint CpuClock = 0;
+        private const uint SocClock = 1;
+        private const uint InternalSource = 0;
+        private const uint ExternalSource = 1;
+
         private static readonly ProcessorFamily[] ArrowLake = { ProcessorFamily.Nova };
 
         private static readonly DataFormat Integer4 = new UnsignedFormat(4, 1m);
@@ -107,6 +118,7 @@ namespace BravaRex.Common
         private static readonly DataFormat TargetMaximum = new UnsignedFormat(13, 1m / 1024m);
         private static readonly DataFormat VoltageOffset = new SignedFormat(11, 1000m / 1024m);
         private static readonly DataFormat Current = new UnsignedFormat(11, 0.25m);
+        private static readonly DataFormat Bclk = new UnsignedFormat(20, 0.001m);
 
         private readonly List<MailboxFieldInfo> fields = new List<MailboxFieldInfo>();
 
@@ -231,6 +243,14 @@ namespace BravaRex.Common
 
             Add(FefiMailbox.SetPcriticalLimit, ReadPsys, WritePsys, 0, 0, 0, 8, Integer8);
             Add(FefiMailbox.SetPsysOffset, ReadPsys, WritePsys, 0, 0, 8, 8, Integer8);
+
+            // BCLK: CPU 442, SoC 450; running reference clocks CPU 448/449, SoC 77/96 (internal/external).
+            Add(442, ReadBclk, WriteBclk, CpuClock, 0, 0, 20, Bclk);
+            Add(450, ReadBclk, WriteBclk, SocClock, 0, 0, 20, Bclk);
+            Add(448, ReadReferenceClock, 0, CpuClock, InternalSource, 0, 20, Bclk);
+            Add(449, ReadReferenceClock, 0, CpuClock, ExternalSource, 0, 20, Bclk);
+            Add(77, ReadReferenceClock, 0, SocClock, InternalSource, 0, 20, Bclk);
+            Add(96, ReadReferenceClock, 0, SocClock, ExternalSource, 0, 20, Bclk);
 
             // Undervolt protection floors (target, offset) and voltage target maxima.
             AddVoltageLimits(187, 188, SystemAgent);

@@ -58,7 +58,7 @@ namespace BravaRex.HardwareServices
         IEnumerable<GroupAffinity> ConvertCoresListToGroupAffinitiesWithData(IEnumerable<int> cores, ulong data);
 
         /// <summary>
-        /// Reads a per-core register on every core of the affinities; Data holds one value per core, in ascending core order.
+        /// Reads a per-core register on every core of the affinities; Data is indexed by logical core, 0 for a core outside them.
         /// </summary>
         IpfPerCoreResult GetPerCoreValues(CommonDefinitions.PerCoreFeature feature, IEnumerable<GroupAffinity> affinities, bool doRetries);
 

@@ -22,10 +22,16 @@ namespace System.Diagnostics
             {
                 throw new InvalidOperationException($"Counter {categoryName}\\{counterName} does not exist");
             }
+
+            if (categoryName != "Memory")
+            {
+                NextValue();
+            }
         }
 
         /// <summary>
-        /// Samples the counter; a rate counter returns 0 on its first sample, as on Windows.
+        /// Samples the counter. A rate counter counts from its creation (on Windows its first sample returns 0),
+        /// so that a monitor read once tells the load since the monitor started.
         /// </summary>
         public float NextValue()
         {
@@ -87,9 +93,12 @@ namespace System.Diagnostics
             return File.ReadLines("/proc/stat").FirstOrDefault(l => l.StartsWith(key + " ", StringComparison.Ordinal));
         }
 
+        /// <summary>
+        /// The /proc/stat times of "_Total" or of a processor; a processor that this machine lacks never runs, so it is idle.
+        /// </summary>
         internal static ulong[] CpuTimes(string instanceName)
         {
-            string line = CpuLine(instanceName) ?? throw new InvalidOperationException($"Instance {instanceName} does not exist");
+            string line = CpuLine(instanceName) ?? (instanceName.Contains(',') ? "cpu 0 0 0 0" : throw new InvalidOperationException($"Instance {instanceName} does not exist"));
             return line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(ulong.Parse).ToArray();
         }
 

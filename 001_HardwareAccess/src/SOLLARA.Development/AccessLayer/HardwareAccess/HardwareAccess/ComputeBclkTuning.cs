@@ -67,7 +67,7 @@ namespace BravaRex.HardwareAccess
             _mailboxAccess = ocmb;
             _platformInfo = plat;
             _ipf = ipf;
-            _supported = _platformInfo.ProcessorFamily == ProcessorFamily.RaptorLake;
+            _supported = _platformInfo.ProcessorFamily >= ProcessorFamily.RaptorLake;
             if (_supported)
             {
                 SetUpBclkDomains();
