@@ -31,7 +31,6 @@ namespace BravaRex.Tests
         {
             JObject file = rest == null ? new JObject() : JObject.FromObject(rest);
             file["Base"] = DefaultPlatform;
-            file["Wmi"] = JObject.Parse(File.ReadAllText(DefaultPlatform))["Wmi"];
             file["Ipf"] = new JObject { ["Values"] = JObject.FromObject(ipfValues) };
             string path = Path.Combine(Path.GetTempPath(), $"bravarex-{Guid.NewGuid():N}.json");
             File.WriteAllText(path, file.ToString());

@@ -78,6 +78,9 @@ namespace BravaRex.Platform
 
         public WatchdogState Watchdog { get; set; } = new WatchdogState();
 
+        /// <summary>Gets the WMI classes: the instances of each class by its name, each a set of named properties.</summary>
+        public Dictionary<string, List<Dictionary<string, object>>> Wmi { get; } = new Dictionary<string, List<Dictionary<string, object>>>();
+
         public BiosState Bios { get; set; } = new BiosState();
 
         public List<DimmState> Dimms { get; set; } = new List<DimmState>();
@@ -138,6 +141,12 @@ namespace BravaRex.Platform
             platform.Dimms = root["Memory"]["Dimms"].ToObject<List<DimmState>>();
             platform.IntegratedGraphics = (bool)root["IntegratedGraphics"];
             platform.Registry = root["Registry"]?.ToObject<RegistrySettings>() ?? new RegistrySettings();
+            foreach (JProperty wmiClass in ((JObject)root["Wmi"]).Properties())
+            {
+                platform.Wmi[wmiClass.Name] = wmiClass.Value.Select(instance => ((JObject)instance).Properties()
+                    .ToDictionary(p => p.Name, p => p.Value.Type == JTokenType.Integer ? (object)(uint)p.Value : ((JValue)p.Value).Value)).ToList();
+            }
+
             return platform;
         }
 

@@ -1,12 +1,10 @@
-// Stand-in for Windows WMI (System.Management). Queries are answered from the "Wmi" section of the simulated
-// platform file: the file that BRAVAREX_PLATFORM names, or arrowlake-s.json beside the program.
+// Stand-in for Windows WMI (System.Management). Queries are answered from the WMI classes that the simulated
+// platform hands in (the "Wmi" section of its platform file).
 namespace System.Management
 {
     using System.Collections;
     using System.Collections.Generic;
-    using System.IO;
     using System.Linq;
-    using System.Text.Json;
     using System.Text.RegularExpressions;
 
     public class ManagementScope
@@ -63,13 +61,19 @@ namespace System.Management
 
         private readonly ObjectQuery query;
 
+        /// <summary>
+        /// Gets or sets the machine's WMI classes: the instances of a class by its name (null for an unknown class),
+        /// each a set of named properties.
+        /// </summary>
+        public static Func<string, IEnumerable<Dictionary<string, object>>> Classes { get; set; }
+
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
         {
             this.query = query;
         }
 
         /// <summary>
-        /// Runs the query over the platform file's WMI classes.
+        /// Runs the query over the machine's WMI classes.
         /// </summary>
         public ManagementObjectCollection Get()
         {
@@ -79,43 +83,17 @@ namespace System.Management
                 throw new ManagementException("Invalid query: " + query.QueryString);
             }
 
-            using JsonDocument platform = JsonDocument.Parse(File.ReadAllText(PlatformFile.Path));
-            if (!platform.RootElement.TryGetProperty("Wmi", out JsonElement wmi) || !wmi.TryGetProperty(match.Groups[1].Value, out JsonElement instances))
-            {
-                throw new ManagementException("Invalid class: " + match.Groups[1].Value);
-            }
-
-            var objects = new List<ManagementObject>();
-            foreach (JsonElement instance in instances.EnumerateArray())
-            {
-                var properties = instance.EnumerateObject().ToDictionary(p => p.Name, p => ToValue(p.Value), StringComparer.OrdinalIgnoreCase);
-                if (!match.Groups[2].Success || string.Equals(properties.GetValueOrDefault(match.Groups[2].Value)?.ToString(), match.Groups[3].Value, StringComparison.OrdinalIgnoreCase))
-                {
-                    objects.Add(new ManagementObject(properties));
-                }
-            }
-
-            return new ManagementObjectCollection(objects);
+            IEnumerable<Dictionary<string, object>> instances = Classes?.Invoke(match.Groups[1].Value)
+                ?? throw new ManagementException("Invalid class: " + match.Groups[1].Value);
+            return new ManagementObjectCollection(instances
+                .Select(properties => new Dictionary<string, object>(properties, StringComparer.OrdinalIgnoreCase))
+                .Where(properties => !match.Groups[2].Success || string.Equals(properties.GetValueOrDefault(match.Groups[2].Value)?.ToString(), match.Groups[3].Value, StringComparison.OrdinalIgnoreCase))
+                .Select(properties => new ManagementObject(properties))
+                .ToList());
         }
 
         public void Dispose()
         {
-        }
-
-        private static object ToValue(JsonElement value)
-        {
-            switch (value.ValueKind)
-            {
-                case JsonValueKind.Number:
-                    return value.TryGetUInt32(out uint number) ? (object)number : value.GetDouble();
-                case JsonValueKind.True:
-                case JsonValueKind.False:
-                    return value.GetBoolean();
-                case JsonValueKind.Null:
-                    return null;
-                default:
-                    return value.GetString();
-            }
         }
     }
 
@@ -125,15 +103,5 @@ namespace System.Management
             : base(message)
         {
         }
-    }
-
-    /// <summary>
-    /// Where the simulated platform file is.
-    /// </summary>
-    public static class PlatformFile
-    {
-        public static string Path => Environment.GetEnvironmentVariable("BRAVAREX_PLATFORM") is string path && path.Length > 0
-            ? path
-            : System.IO.Path.Combine(AppContext.BaseDirectory, "arrowlake-s.json");
     }
 }
