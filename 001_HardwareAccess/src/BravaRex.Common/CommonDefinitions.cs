@@ -3,26 +3,26 @@ namespace BravaRex.Common
     public static class CommonDefinitions
     {
         /// <summary>
-        /// Ids of the package-wide monitors; the same values as <see cref="BravaRex.MonitorId"/>.
+        /// Ids of the package-wide monitors, as in <see cref="BravaRex.MonitorId"/>.
         /// </summary>
         public enum MonitorId : uint
         {
-            PackageTemperature = 1,
-            PackagePower = 2,
-            IaPower = 3,
-            GraphicsPower = 4,
-            ThrottlePercent = 5,
-            PowerThrottlePercent = 6,
-            CurrentThrottlePercent = 7,
-            GraphicsCurrentThrottle = 8,
-            ExternalVRThrottlePercent = 9,
-            PMAXThrottlePercent = 10,
-            RingFrequency = 11,
-            MaxPcoreFrequency = 12,
-            MaxEcoreFrequency = 13,
-            ActiveCoreCount = 14,
-            ActivePerformanceCoreCount = 16,
-            ActiveEfficientCoreCount = 17,
+            PackageTemperature = BravaRex.MonitorId.PackageTemperature,
+            PackagePower = BravaRex.MonitorId.PackagePower,
+            IaPower = BravaRex.MonitorId.IaPower,
+            GraphicsPower = BravaRex.MonitorId.GraphicsPower,
+            ThrottlePercent = BravaRex.MonitorId.ThrottlePercent,
+            PowerThrottlePercent = BravaRex.MonitorId.PowerThrottlePercent,
+            CurrentThrottlePercent = BravaRex.MonitorId.CurrentThrottlePercent,
+            GraphicsCurrentThrottle = BravaRex.MonitorId.GraphicsCurrentThrottle,
+            ExternalVRThrottlePercent = BravaRex.MonitorId.ExternalVRThrottlePercent,
+            PMAXThrottlePercent = BravaRex.MonitorId.PMAXThrottlePercent,
+            RingFrequency = BravaRex.MonitorId.RingFrequency,
+            MaxPcoreFrequency = BravaRex.MonitorId.MaxPcoreFrequency,
+            MaxEcoreFrequency = BravaRex.MonitorId.MaxEcoreFrequency,
+            ActiveCoreCount = BravaRex.MonitorId.ActiveCoreCount,
+            ActivePerformanceCoreCount = BravaRex.MonitorId.ActivePerformanceCoreCount,
+            ActiveEfficientCoreCount = BravaRex.MonitorId.ActiveEfficientCoreCount,
         }
 
         /// <summary>
