@@ -22,14 +22,19 @@ namespace BravaRex.Common
     public static class Initialization
     {
         /// <summary>
-        /// Builds a new container and runs every initializer of the BravaRex assemblies that the given one loads,
-        /// and of those beside the program (a project reference whose types the code never names is not in the
-        /// assembly's references).
+        /// Builds a new container and runs every initializer of the given assembly and of the BravaRex assemblies
+        /// beside the program (a project reference whose types the code never names is not among an assembly's
+        /// references, so the folder is where they are found).
         /// </summary>
         public static void Run(Assembly root)
         {
             IoC.Reset();
-            foreach (Assembly assembly in LoadAll(root))
+            IEnumerable<Assembly> assemblies = Directory.GetFiles(AppContext.BaseDirectory, "BravaRex*.dll")
+                .Select(file => Assembly.Load(AssemblyName.GetAssemblyName(file)))
+                .Append(root)
+                .Distinct()
+                .OrderBy(a => a.GetName().Name, StringComparer.Ordinal);
+            foreach (Assembly assembly in assemblies)
             {
                 foreach (Type fixture in assembly.GetTypes().Where(t => t.GetCustomAttribute<InitializationFixtureAttribute>() != null))
                 {
@@ -40,30 +45,6 @@ namespace BravaRex.Common
                     }
                 }
             }
-        }
-
-        private static IEnumerable<Assembly> LoadAll(Assembly root)
-        {
-            var seen = new Dictionary<string, Assembly>();
-            var pending = new Stack<Assembly>(Directory.GetFiles(AppContext.BaseDirectory, "BravaRex*.dll")
-                .Select(file => Assembly.Load(AssemblyName.GetAssemblyName(file))));
-            pending.Push(root);
-            while (pending.Count > 0)
-            {
-                Assembly assembly = pending.Pop();
-                if (!seen.TryAdd(assembly.GetName().Name, assembly))
-                {
-                    continue;
-                }
-
-                foreach (AssemblyName reference in assembly.GetReferencedAssemblies()
-                    .Where(r => r.Name.StartsWith("BravaRex", StringComparison.Ordinal) || r.Name == "XtuService"))
-                {
-                    pending.Push(Assembly.Load(reference));
-                }
-            }
-
-            return seen.Values.OrderBy(a => a.GetName().Name, StringComparer.Ordinal);
         }
     }
 }
