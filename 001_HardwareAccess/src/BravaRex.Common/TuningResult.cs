@@ -1,16 +1,14 @@
 namespace BravaRex.Common
 {
     using System.Collections.Generic;
+    using System.Linq;
     using BravaRex.HardwareAccessInterfaces;
 
     /// <summary>
-    /// The outcome of a write to a hardware access device: a code per written control and a general code,
-    /// the most specific of them.
+    /// The outcome of a write to a hardware access device: the most specific code of the controls it wrote.
     /// </summary>
     public class TuningResult
     {
-        private readonly Dictionary<uint, TuningErrorCode> codes = new Dictionary<uint, TuningErrorCode>();
-
         public TuningResult()
             : this(TuningErrorCode.Success)
         {
@@ -27,40 +25,23 @@ namespace BravaRex.Common
         }
 
         public TuningResult(uint controlId, TuningErrorCode code)
+            : this(code)
         {
-            this.codes[controlId] = code;
-            this.GeneralCode = code;
         }
 
         public TuningResult(IDictionary<uint, TuningErrorCode> errors)
+            : this(errors.Values.Aggregate(TuningErrorCode.Success, (general, code) => general.SelectMostSpecific(code)))
         {
-            this.GeneralCode = TuningErrorCode.Success;
-            foreach (KeyValuePair<uint, TuningErrorCode> error in errors)
-            {
-                this.codes[error.Key] = error.Value;
-                this.GeneralCode = this.GeneralCode.SelectMostSpecific(error.Value);
-            }
         }
 
-        public TuningErrorCode GeneralCode { get; private set; }
+        public TuningErrorCode GeneralCode { get; }
 
         /// <summary>
-        /// Combines two results; a control in both keeps the more specific code.
+        /// Combines two results into the more specific one.
         /// </summary>
         public static TuningResult Merge(TuningResult control1, TuningResult control2)
         {
-            var merged = new TuningResult(control1.GeneralCode.SelectMostSpecific(control2.GeneralCode));
-            foreach (TuningResult result in new[] { control1, control2 })
-            {
-                foreach (KeyValuePair<uint, TuningErrorCode> code in result.codes)
-                {
-                    merged.codes[code.Key] = merged.codes.TryGetValue(code.Key, out TuningErrorCode existing)
-                        ? existing.SelectMostSpecific(code.Value)
-                        : code.Value;
-                }
-            }
-
-            return merged;
+            return new TuningResult(control1.GeneralCode.SelectMostSpecific(control2.GeneralCode));
         }
 
         public static implicit operator WriteResult(TuningResult result)
