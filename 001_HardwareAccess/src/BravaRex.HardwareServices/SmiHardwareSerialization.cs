@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 
 namespace BravaRex.HardwareServices
 {
@@ -11,39 +10,20 @@ namespace BravaRex.HardwareServices
     {
         public static IEnumerable<SmiSettingEntry> FromReadValues(byte[] data)
         {
-            var entries = new List<SmiSettingEntry>();
-            using (var reader = new BinaryReader(new MemoryStream(data)))
+            return RecordBuffer.Read(data, reader => new SmiSettingEntry
             {
-                uint count = reader.ReadUInt32();
-                for (uint i = 0; i < count; i++)
-                {
-                    entries.Add(new SmiSettingEntry
-                    {
-                        ControlId = reader.ReadUInt32(),
-                        SettingValue = reader.ReadUInt32(),
-                    });
-                }
-            }
-
-            return entries;
+                ControlId = reader.ReadUInt32(),
+                SettingValue = reader.ReadUInt32(),
+            });
         }
 
         public static byte[] ToReadValues(IEnumerable<SmiSettingEntry> entries)
         {
-            var list = new List<SmiSettingEntry>(entries);
-            using (var stream = new MemoryStream())
-            using (var writer = new BinaryWriter(stream))
+            return RecordBuffer.Write(entries, (writer, entry) =>
             {
-                writer.Write((uint)list.Count);
-                foreach (SmiSettingEntry entry in list)
-                {
-                    writer.Write(entry.ControlId);
-                    writer.Write(entry.SettingValue);
-                }
-
-                writer.Flush();
-                return stream.ToArray();
-            }
+                writer.Write(entry.ControlId);
+                writer.Write(entry.SettingValue);
+            });
         }
     }
 }
