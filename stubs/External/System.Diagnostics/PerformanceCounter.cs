@@ -8,7 +8,6 @@ namespace System.Diagnostics
     public class PerformanceCounter
     {
         private readonly string categoryName;
-        private readonly string counterName;
         private readonly string instanceName;
         private ulong lastBusy;
         private ulong lastTotal;
@@ -16,7 +15,6 @@ namespace System.Diagnostics
         public PerformanceCounter(string categoryName, string counterName, string instanceName)
         {
             this.categoryName = categoryName;
-            this.counterName = counterName;
             this.instanceName = instanceName ?? string.Empty;
             if (!PerformanceCounterCategory.Exists(categoryName, counterName))
             {
