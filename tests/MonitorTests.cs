@@ -63,7 +63,11 @@ namespace BravaRex.Tests
 
         private static Dictionary<uint, decimal> Read(string name)
         {
-            IHardwareMonitorAccess monitor = IoC.Resolve<IHardwareMonitorAccess>(name);
+            return Read(IoC.Resolve<IHardwareMonitorAccess>(name));
+        }
+
+        internal static Dictionary<uint, decimal> Read(IHardwareMonitorAccess monitor)
+        {
             monitor.StartMonitors();
             Stopwatch waited = Stopwatch.StartNew();
             while (!monitor.MonitorsReady && waited.ElapsedMilliseconds < 5000)

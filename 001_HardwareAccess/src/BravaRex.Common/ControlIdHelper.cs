@@ -326,6 +326,7 @@ namespace BravaRex.Common
                 { 32001, "NguVoltageOverride" },
                 { 32002, "NguVoltageMode" },
                 { 32003, "NguVoltageOffset" },
+                { 32004, "NguRatioMode" },
                 { 32005, "SocBclkFrequency" },
                 { 32006, "ThrottleTemperature" },
                 { ENABLE_TDP_CONTROLID, "TurboEnable" },

@@ -30,7 +30,8 @@ namespace BravaRex.XtuApplication
 
             if (args.Length > 0)
             {
-                succeeded &= Apply(tuning, args.Select(ParseProposal).ToList());
+                List<TuningProposal> proposal = args.Select(ParseProposal).ToList();
+                succeeded &= !proposal.Contains(null) && Apply(tuning, proposal);
             }
 
             IoC.Resolve<ServiceStateNotification>().ShutDown();
@@ -117,15 +118,23 @@ namespace BravaRex.XtuApplication
                 : string.Format(CultureInfo.InvariantCulture, "{0} is not a supported value [{1} .. {2}]", entry.ProposedValue, control.SupportedValues.Min(), control.SupportedValues.Max());
         }
 
+        /// <summary>
+        /// Reads an ID=VALUE argument; prints it and returns null when it can't be read.
+        /// </summary>
         private static TuningProposal ParseProposal(string argument)
         {
             string[] parts = argument.Split('=');
             string id = parts[0].Trim();
-            return new TuningProposal()
+            bool hex = id.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
+            if (parts.Length == 2
+                && uint.TryParse(hex ? id.Substring(2) : id, hex ? NumberStyles.HexNumber : NumberStyles.Integer, CultureInfo.InvariantCulture, out uint controlId)
+                && decimal.TryParse(parts[1], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value))
             {
-                ControlId = id.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? Convert.ToUInt32(id, 16) : uint.Parse(id, CultureInfo.InvariantCulture),
-                ProposedValue = decimal.Parse(parts[1], CultureInfo.InvariantCulture),
-            };
+                return new TuningProposal() { ControlId = controlId, ProposedValue = value };
+            }
+
+            Console.WriteLine("Cannot read argument \"{0}\": expected ID=VALUE", argument);
+            return null;
         }
     }
 }

@@ -407,7 +407,7 @@ namespace BravaRex.HardwareAccess
                     try
                     {
                         uint ringRatio = _ipfService.GetUintValue("Platform.SOC.Overclocking.Performance.UncoreCurrentRatio");
-                        monitorValue = ringRatio * _cpuBclk.GetComputeRealtimeBclkValue() * 0.001M;
+                        monitorValue = ringRatio * 0.001M;
                     }
                     catch (DriverAccessException)
                     {
