@@ -4,6 +4,7 @@ namespace BravaRex.Tests
     using System.Linq;
     using BravaRex.Common;
     using BravaRex.HardwareAccess;
+    using BravaRex.HardwareAccessInterfaces;
     using BravaRex.Platform;
     using BravaRex.XtuApplication;
     using BravaRex.XtuApplicationInterfaces;
@@ -15,7 +16,10 @@ namespace BravaRex.Tests
     public class JobTests
     {
         private const uint PowerLimit1 = 48;
+        private const uint CoreVoltageOverride = 2;
+        private const uint CoreVoltageOffset = 34;
         private const uint CoreVoltageMode = 35;
+        private const uint EfficientCoreRatio = 0xD0000006;
         private const uint RingRatio = 76;
         private static readonly uint OneCoreTurboRatio = ControlIdHelper.CoreMaxTurboRatio[0];
 
@@ -64,15 +68,26 @@ namespace BravaRex.Tests
         {
             SimulatedPlatform machine = Service.Start();
             ITuning tuning = Service.Resolve<ITuning>();
-            tuning.ProposeChange(Proposal(PowerLimit1, 100, OneCoreTurboRatio, 60, RingRatio, 42), out _, out _);
+            tuning.ProposeChange(Proposal(PowerLimit1, 100, OneCoreTurboRatio, 60, RingRatio, 42, EfficientCoreRatio, 48, CoreVoltageOverride, 1.25m, CoreVoltageMode, 1), out _, out _);
 
             Assert.True(tuning.ActivateChanges(false, 0));
 
             Assert.Equal(100000, (int)machine.ReadIpf("Platform.SOC.Power.PL1.Limit"));
             Assert.Equal(60ul, machine.ReadMsr(0x1AD) & 0xFF);
             Assert.Equal(42ul, machine.ReadMsr(0x620) & 0x7F);
+            Assert.Equal(0x3030303030303030ul, machine.ReadMsr(0x650));
+            Assert.Equal(48m, ((EfficientCorePackageTurboRatioAccess)IoC.Resolve<IHardwareAccessDevice>(nameof(EfficientCorePackageTurboRatioAccess))).GetActiveValuesMap()[EfficientCoreRatio]);
+            Assert.All(PerformanceCoreVfWords(machine), word => Assert.Equal((1u << 12) | 1280, (word >> 8) & 0x1FFF));
+            Assert.Equal(1.25m, tuning.GetTuningControlByID(CoreVoltageOverride));
+            Assert.Equal(1m, tuning.GetTuningControlByID(CoreVoltageMode));
             Assert.True(machine.Watchdog.Running);
             Assert.Equal(100m, Control(tuning, PowerLimit1).Active);
+
+            tuning.ProposeChange(Proposal(ControlIdHelper.EfficientCoreMaxTurboRatio[0], 50, ControlIdHelper.ProcessorCoreVoltageOverride[3], 1.5m), out _, out _);
+            Assert.True(tuning.ActivateChanges(false, 0));
+
+            Assert.Equal(0x3030303030303032ul, machine.ReadMsr(0x650));
+            Assert.Equal(new uint[] { 5376, 5376, 5376, 5632, 5376, 5376, 5376, 5376 }, PerformanceCoreVfWords(machine).Select(word => (word >> 8) & 0x1FFF));
         }
 
         [Fact]
@@ -105,6 +120,9 @@ namespace BravaRex.Tests
         {
             SimulatedPlatform machine = Service.Start();
             ITuning tuning = Service.Resolve<ITuning>();
+            tuning.ProposeChange(Proposal(CoreVoltageOffset, -48.828125m), out _, out _);
+            Assert.True(tuning.ActivateChanges(false, 0));
+            Assert.All(PerformanceCoreVfWords(machine), word => Assert.Equal(0x7CEu, word >> 21));
             foreach (uint[] word in machine.MailboxWords.Where(w => w.Key == (0x10, 0, 0)).Select(w => w.Value))
             {
                 for (int core = 0; core < word.Length; core++)
@@ -115,6 +133,7 @@ namespace BravaRex.Tests
 
             Assert.Equal(1m, tuning.GetTuningControlByID(CoreVoltageMode));
             Assert.Equal(1m, Control(tuning, CoreVoltageMode).Active);
+            Assert.Equal(-48.828125m, tuning.GetTuningControlByID(CoreVoltageOffset));
         }
 
         [Fact]
@@ -143,6 +162,15 @@ namespace BravaRex.Tests
         {
             return Enumerable.Range(0, idsAndValues.Length / 2)
                 .Select(i => new TuningProposal() { ControlId = (uint)idsAndValues[2 * i], ProposedValue = idsAndValues[(2 * i) + 1] })
+                .ToList();
+        }
+
+        /// <summary>The V/F override words (command 0x10) of the P-cores.</summary>
+        private static List<uint> PerformanceCoreVfWords(SimulatedPlatform machine)
+        {
+            return Service.Resolve<IPlatformInformation>().Cores.PhysicalCores
+                .Where(core => core.Arch == CoreArchitecture.PerformanceCore)
+                .Select(core => machine.MailboxWords[(0x10, 0, 0)][core.LogicalCoreIndex])
                 .ToList();
         }
 

@@ -457,8 +457,7 @@ namespace BravaRex.HardwareAccess
                         fieldIds = ControlIdHelper.ProcessorCoreVoltageOverride;
                         break;
                     case TuningIds.ProcessorCoreVoltageMode:
-                        fieldIds = ControlIdHelper.ProcessorCoreVoltageMode;
-                        break;
+                        return new TuningResult(controlId, ((MailboxCompletionCode)mailboxAccess.WriteMailboxValue(MailboxFieldId.ProcessorCoreVoltageMode, (uint)value)).ToTuningErrorCode(platformInfo.ProcessorConstants.IsClient));
                 }
 
                 if (fieldIds.Any())

@@ -200,7 +200,9 @@ namespace BravaRex.HardwareAccess
             if (!msrTurboRatioLock)
             {
                 bool oneCorePerCluster = _platformInfo.ProcessorConstants.ECoreBucketingStyle == BucketingStyle.OneCorePerCluster;
-                WriteBucketedTurboRatioMsrs(controlId, value, _oneCorePerBucket, true, oneCorePerCluster);
+                // The package ratio is written to each bucket.
+                foreach (var bucketId in controlId == EfficientCoreTurboRatioControlId ? _controls.Select(c => c.ControlId).Where(id => id != EfficientCoreTurboRatioControlId) : new[] { controlId })
+                    WriteBucketedTurboRatioMsrs(bucketId, value, _oneCorePerBucket, true, oneCorePerCluster);
             }
         }
 

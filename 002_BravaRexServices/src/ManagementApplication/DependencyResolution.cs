@@ -1193,6 +1193,8 @@ namespace BravaRex.XtuApplication
             Justification = "Added to avoid excessive cyclomatic complexity")]
         internal static void PerCoreVoltageOffset(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation, IOcMailboxAccess mailboxAccess)
         {
+            // The all-core offset is in mV, the per-core offsets in V.
+            ProposePerCoreValues(tuningState, tuningProposal, TuningControlDataContainers.CoreVoltageOffset.ControlId, perCoreVoltageOffsetRatios, 1000);
         }
 
         [SuppressMessage("Microsoft.Maintainability", 
@@ -1200,6 +1202,34 @@ namespace BravaRex.XtuApplication
             Justification = "Added to avoid excessive cyclomatic complexity")]
         internal static void PerCoreVoltageTarget(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation, IOcMailboxAccess mailboxAccess)
         {
+            ProposePerCoreValues(tuningState, tuningProposal, TuningControlDataContainers.CoreVoltageOverride.ControlId, perCoreVoltageTargetRatios, 1);
+            ProposePerCoreValues(tuningState, tuningProposal, TuningControlDataContainers.CoreVoltageMode.ControlId, ControlIdHelper.ProcessorCoreVoltageMode, 1);
+        }
+
+        /// <summary>
+        /// When an all-core control is proposed, proposes its value, divided into the per-core unit, to each per-core control
+        /// </summary>
+        /// <param name="tuningState">Collection of controls</param>
+        /// <param name="tuningProposal">Collection of proposed controls</param>
+        /// <param name="controlId">The all-core control</param>
+        /// <param name="perCoreControls">The per-core controls it stands for</param>
+        /// <param name="divisor">The all-core unit in per-core units</param>
+        private static void ProposePerCoreValues(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, uint controlId, IEnumerable<uint> perCoreControls, decimal divisor)
+        {
+            var allCoreControl = tuningState.FirstOrDefault(v => v.ControlId == controlId);
+            if (null == allCoreControl || !tuningProposal.Contains(p => p.ControlId == controlId))
+            {
+                return;
+            }
+
+            foreach (uint control in perCoreControls)
+            {
+                var item = tuningState.FirstOrDefault(v => v.ControlId == control);
+                if (null != item)
+                {
+                    item.Proposed = allCoreControl.Proposed / divisor;
+                }
+            }
         }
 
         internal static void AVXRatio(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation, IOcMailboxAccess mailboxAccess)

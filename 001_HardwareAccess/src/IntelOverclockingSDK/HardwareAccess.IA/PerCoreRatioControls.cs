@@ -260,6 +260,7 @@ namespace BravaRex.HardwareAccess
             {
                 var args = _controlIdToWriteActionMapping[tuningControl.ControlId];
                 var retVal = args.WriteAction.Invoke(tuningControl, value, args.Core, _writeList);
+                tuningControl.ActiveValue = value;
 
                 AddLinkedControlsToTentativeWriteList(controlId);
                 return new TuningResult(controlId, ((MailboxCompletionCode)(int)retVal).ToTuningErrorCode(platformInfo.ProcessorConstants.IsClient));
@@ -287,9 +288,9 @@ namespace BravaRex.HardwareAccess
             switch(controlId)
             {
                 case ProcessorVoltageOffsetControlId:
-                    return mailboxAccess.ReadMailboxValue(CoreVoltageOffsetFieldId, true);
+                    return mailboxAccess.ReadFormattedMailboxValue(CoreVoltageOffsetFieldId, true);
                 case ProcessorVoltageOverrideControlId:
-                    return mailboxAccess.ReadMailboxValue(CoreVoltageOverrideFieldId, true);
+                    return mailboxAccess.ReadFormattedMailboxValue(CoreVoltageOverrideFieldId, true);
             }
 
             return Decimal.Zero;

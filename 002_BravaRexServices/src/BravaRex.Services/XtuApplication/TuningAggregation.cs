@@ -102,6 +102,10 @@ namespace BravaRex.XtuApplication
             var Items = this.hardwareAccessDevices.ToList();
 
             var mailboxtuning = Items.Where(items => items.ToString() == "BravaRex.HardwareAccess.OcMailboxTuning").FirstOrDefault();
+            if (!mailboxtuning.TuningControls.Contains(t => t.ControlId == controlID))
+            {
+                mailboxtuning = Items.FirstOrDefault(items => items.TuningControls.Contains(t => t.ControlId == controlID)) ?? mailboxtuning;
+            }
 
             return mailboxtuning.GetTuningControlByID(controlID);
         }
