@@ -17,6 +17,7 @@ namespace BravaRex.Tests
         private const uint CoreVoltageOverride = 2;
         private const uint CoreVoltageOffset = 34;
         private const uint CoreVoltageMode = 35;
+        private const uint GraphicsVoltageOverride = 81;
         private const uint ProcessorCoreRatio = 0xD0000005;
         private static readonly uint[] TurboRatios = ControlIdHelper.CoreMaxTurboRatio.Take(8).ToArray();
 
@@ -74,6 +75,16 @@ namespace BravaRex.Tests
 
             Propose(CoreVoltageOverride, 0.75m);
             Assert.True(Control(CoreVoltageOffset).Enabled);
+        }
+
+        [Fact]
+        public void VoltageOverrideOnAVrSharedByAllDomainsIsProposedToTheOthersAfterAnyOtherControl()
+        {
+            Service.StartWith(new Dictionary<string, object>(), new { OcMailbox = new { Words = new Dictionary<string, string> { { "0x04,0x00,0x00", "0x0" } } } });
+
+            Assert.True(Service.Resolve<ITuning>().ProposeChange(new[] { new TuningProposal { ControlId = PowerLimit1, ProposedValue = 100 }, new TuningProposal { ControlId = GraphicsVoltageOverride, ProposedValue = 1.0m } }, out _, out _));
+
+            Assert.Equal(1.0m, Control(CoreVoltageOverride).Proposed);
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace BravaRex.Tests
             Assert.True(platform.SystemCompatibilityFlags.HasFlag(SystemCompatibility.PLATFORM_OC_LOCKED));
             Assert.DoesNotContain(tuning.AvailableControls, c => c.ControlId == OneCoreTurboRatio || c.ControlId == 2 || c.ControlId == 34);
             Assert.False(Propose(tuning, OneCoreTurboRatio, 50));
+            Assert.Null(Record.Exception(() => tuning.GetTuningControlByID(PowerLimit1)));
             Assert.Contains(IoC.TryResolveAll<IHardwareMonitorAccess>().SelectMany(MonitorTests.Read), m => m.Key == (uint)MonitorId.RingFrequency && m.Value == 3.8m);
         }
 

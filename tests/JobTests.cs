@@ -21,6 +21,7 @@ namespace BravaRex.Tests
         private const uint CoreVoltageMode = 35;
         private const uint EfficientCoreRatio = 0xD0000006;
         private const uint RingRatio = 76;
+        private const uint Undefined = IntelOverclockingSDK.Common.Constants.TuningControlUndefinedValue;
         private static readonly uint OneCoreTurboRatio = ControlIdHelper.CoreMaxTurboRatio[0];
 
         [Fact]
@@ -88,6 +89,26 @@ namespace BravaRex.Tests
 
             Assert.Equal(0x3030303030303032ul, machine.ReadMsr(0x650));
             Assert.Equal(new uint[] { 5376, 5376, 5376, 5632, 5376, 5376, 5376, 5376 }, PerformanceCoreVfWords(machine).Select(word => (word >> 8) & 0x1FFF));
+
+            IHardwareAccessDevice ring = IoC.TryResolveAll<IHardwareAccessDevice>().Single(d => d.TuningControls.Any(c => c.ControlId == RingRatio));
+            ring.Write(0xE0000002, 0);
+            ring.Write(RingRatio, 43);
+            Assert.True(ring.Write(RingRatio, 44).GeneralCode.IsSuccess());
+            ring.Write(0xE0000004, 0);
+            Assert.Equal(44ul, machine.ReadMsr(0x620) & 0x7F);
+        }
+
+        [Fact]
+        public void TurboRatioIsRequestedInThePerformanceControlWhenHwpIsOff()
+        {
+            SimulatedPlatform machine = Service.StartWith(new Dictionary<string, object> { { "Platform.SOC.Info.HWPEnable", 0 } });
+            ITuning tuning = Service.Resolve<ITuning>();
+            tuning.ProposeChange(Proposal(OneCoreTurboRatio, 60), out _, out _);
+
+            Assert.True(tuning.ActivateChanges(false, 0));
+
+            Assert.All(machine.PerCore[CommonDefinitions.PerCoreFeature.IA32_PERF_CTL], value => Assert.Equal(0x7F00ul, value));
+            Assert.All(machine.PerCore[CommonDefinitions.PerCoreFeature.IA32_ENERGY_PERF_BIAS], value => Assert.Equal(6ul, value));
         }
 
         [Fact]
@@ -134,6 +155,11 @@ namespace BravaRex.Tests
             Assert.Equal(1m, tuning.GetTuningControlByID(CoreVoltageMode));
             Assert.Equal(1m, Control(tuning, CoreVoltageMode).Active);
             Assert.Equal(-48.828125m, tuning.GetTuningControlByID(CoreVoltageOffset));
+            Assert.Equal(Undefined, IoC.Resolve<IHardwareAccessDevice>("OcMailbox").GetTuningControlByID(CoreVoltageOffset));
+
+            tuning.ProposeChange(Proposal(ControlIdHelper.ProcessorCoreVoltageOffset[3], -0.09765625m), out _, out _);
+            Assert.True(tuning.ActivateChanges(false, 0));
+            Assert.Equal(Undefined, ((PerCoreRatioControls)IoC.Resolve<IHardwareAccessDevice>(nameof(PerCoreRatioControls))).GetActiveValuesMap()[CoreVoltageOffset]);
         }
 
         [Fact]

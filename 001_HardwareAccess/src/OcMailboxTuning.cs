@@ -504,7 +504,7 @@ namespace BravaRex.HardwareAccess
                             return new TuningResult(controlId, TuningErrorCode.NotUpdated);
                         }
 
-                        writeValueCache.Add(309u, 1);
+                        writeValueCache[309u] = 1;
                         reverseMailboxMap[309u] = 10007u;
                     }
                     return CacheWriteValue(controlId, value);
@@ -924,7 +924,12 @@ namespace BravaRex.HardwareAccess
         private decimal GetDisplayValue(uint controlID, uint activeValue)
         {
             var control = tuningControls.Where(item => item.ControlId == controlID).FirstOrDefault();
-            MailboxValueMapping mapping = control.ValueMapping.FirstOrDefault(m => m.MappedValues.Contains(activeValue));
+            MailboxValueMapping mapping = control?.ValueMapping.FirstOrDefault(m => m.MappedValues.Contains(activeValue));
+            if (mapping == null)
+            {
+                return Constants.TuningControlUndefinedValue;
+            }
+
             Log.LogInformation("Control Id - {0}, Hardware Value - {1}, Display Value - {2}", controlID.ToString(), activeValue.ToString(), mapping.DisplayValue.ToString());
             return mapping.DisplayValue;
         }

@@ -37,6 +37,7 @@ namespace BravaRex.Common
             VidStatus,
             CoreTemperature,
             IA32_ENERGY_PERF_BIAS,
+            IA32_PERF_CTL,
             IA32_HWP_REQUEST,
             IA32_HWP_REQUEST_PKG,
         }

@@ -62,7 +62,14 @@ namespace BravaRex.HardwareAccess
             try
             {
                 acpiHwService.GetSmiPhysicalAddress(out status, out uint physAddr);
-                SmiPhysicalAddress = physAddr;
+                if (status != 0)
+                {
+                    Log.LogError("GetSmiPhysicalAddress returned ACPI bios error code = {0}", status);
+                }
+                else
+                {
+                    SmiPhysicalAddress = physAddr;
+                }
             }
             catch (Exception e)
             {
@@ -333,7 +340,7 @@ namespace BravaRex.HardwareAccess
                 {
                     ControlValidationManager.Add(controlInfo.Id, ValidationErrorType.AcpiDiscreteUniqueness, "Supported values for discrete control are not unique");
                     validList.Clear();
-                    break;
+                    return false;
                 }
 
                 validList.Add(new AcpiHardwareControlSetting

@@ -150,7 +150,7 @@ namespace BravaRex.HardwareAccess
                 lastSampleTime = current;
             }
 
-            return monitorDetails.Single(v => v.Id == monitorId).Value;
+            return monitorDetails.Where(v => v.Id == monitorId).Select(v => v.Value).SingleOrDefault();
         }
 
         /// <summary>

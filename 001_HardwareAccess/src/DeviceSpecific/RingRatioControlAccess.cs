@@ -215,6 +215,11 @@ namespace BravaRex.HardwareAccess
                         if (TuningErrorCode.Success == result)
                         {
                             result = result.SelectMostSpecific(WriteMsrValue(value));
+                            if (TuningErrorCode.Success != result)
+                            {
+                                // Mailbox was successfully written but the MSR failed so attempt to back out the change
+                                WriteMailboxValue(priorValue);
+                            }
                         }
                     }
                     else

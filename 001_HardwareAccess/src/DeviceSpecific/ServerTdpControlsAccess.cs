@@ -175,7 +175,7 @@ namespace BravaRex.HardwareAccess
                             if (null == bitValue)
                             {
                                 // this value is out of range - stop what we're doing
-                                return new TuningResult(controlId, TuningErrorCode.Success);
+                                return new TuningResult(controlId, TuningErrorCode.ValueOutOfRange);
                             }
 
                             writePowerLimitValue = bitValue.WriteValue;
@@ -333,7 +333,7 @@ namespace BravaRex.HardwareAccess
                 // we only locked down based on what's get from the pci
                 highestShortTdpLimit = pciPkgShortLimit;    // starting point is the pci value
                 highestValue = pciPkgLimit;                 // starting point is the pci value
-                partialLock = true;
+                partialLock = pciPkgLimit != 0x0 || pciPkgShortLimit != 0x0;
             }
             else if (msrLock & pciLock)
             {

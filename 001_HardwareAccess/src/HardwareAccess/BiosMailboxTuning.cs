@@ -82,7 +82,7 @@ namespace BravaRex.HardwareAccess
                 {
                     ControlId = v.ControlId,
                     Settable = (!v.ReadOnly),
-                    RebootRequired = v.ReadOnly,
+                    RebootRequired = v.RebootRequired,
                     Active = v.ActiveValue,
                     Default = v.ActiveValue,
                     SupportedValues = v.ValueMapping.Select(vm => vm.DisplayValue),
@@ -112,7 +112,7 @@ namespace BravaRex.HardwareAccess
             {
                 try
                 {
-                    var control = InitializeBiosMailboxControl(kvp.Key, kvp.Value, false);
+                    var control = InitializeBiosMailboxControl(kvp.Key, kvp.Value, false, isInit);
                     if (control != null)
                     {
                         if (isInit)
@@ -124,7 +124,7 @@ namespace BravaRex.HardwareAccess
                         }
                         else
                         {
-                            activeValues.Add(kvp.Key, control.ActiveValue);
+                            activeValues.Add(control.ControlId, control.ActiveValue);
                         }
                     }
                     else
@@ -149,7 +149,7 @@ namespace BravaRex.HardwareAccess
             BiosMailboxTuningControl control = tuningControls.FirstOrDefault(v => v.ControlId == controlID);
             if (control != null)
             {
-                value = _biosMailboxAccess.Read(control.BiosMailboxFieldId);
+                value = UpdateFrequencyPointActiveValue(_biosMailboxAccess.Read(control.BiosMailboxFieldId));
             }
 
             return value;
@@ -162,7 +162,10 @@ namespace BravaRex.HardwareAccess
             switch (controlId)
             {
                 case 306:
-                    _biosMailboxAccess.SetActiveFrequencyPoint((uint)value);
+                    if (_biosMailboxAccess.SetActiveFrequencyPoint((uint)value))
+                    {
+                        result = new TuningResult(TuningErrorCode.Success);
+                    }
                     break;
             }
             return result;
@@ -200,7 +203,7 @@ namespace BravaRex.HardwareAccess
             return ret;
         }
 
-        private BiosMailboxTuningControl InitializeBiosMailboxControl(uint controlId, BiosMailboxId biosMailboxId, bool readOnly)
+        private BiosMailboxTuningControl InitializeBiosMailboxControl(uint controlId, BiosMailboxId biosMailboxId, bool readOnly, bool isInit)
         {
             BiosMailboxTuningControl control = null;
 
@@ -217,14 +220,14 @@ namespace BravaRex.HardwareAccess
                     case 306:
                         activeValue = UpdateFrequencyPointActiveValue(activeValue);
                         // Check to see if there is also no SAGV configuration set by BIOS in CFL
-                        if (activeValue == 0 && _platformInfo.ProcessorFamily == ProcessorFamily.CFL)
+                        if (isInit && activeValue == 0 && _platformInfo.ProcessorFamily == ProcessorFamily.CFL)
                         {
                             bool isWDIforSAGV1 = _biosMailboxAccess.SetActiveFrequencyPoint(1);
                             activeValue = _biosMailboxAccess.Read(biosMailboxId);
                             activeValue = UpdateFrequencyPointActiveValue(activeValue);
                             Log.LogImportant("InitializeBiosMailboxControl: Write Frequency Point to SAGV 1 result - {0}", isWDIforSAGV1);
                         }
-                        else if ((activeValue == 0 || activeValue == 4) && _platformInfo.ProcessorFamily == ProcessorFamily.ADL_N)
+                        else if (isInit && (activeValue == 0 || activeValue == 4) && _platformInfo.ProcessorFamily == ProcessorFamily.ADL_N)
                         {
                             bool isWDIforGear8 = _biosMailboxAccess.SetActiveFrequencyPoint(3);
                             activeValue = _biosMailboxAccess.Read(biosMailboxId);

@@ -114,14 +114,14 @@ namespace BravaRex.HardwareAccess
                         tdp = 0;
                         break;
                     case TdpMonitorIds.CurrentConfigTdp:
-                        tdp = this.msrAccess.ReadMsr(MsrFieldId.PkgPL1);
+                        tdp = this.msrAccess.ReadMsr(MsrFieldId.PkgPL1) * this.powerUnits;
                         break;
                     case TdpMonitorIds.SustainedPowerLimit:
                         // Use MMIO PL1 clamped by MSR level
                         uint readData = this.mmioService.ReadMchBarOffset(MchBarOffset.TdpLimitPl1Value, 2);
 
                         // MSR Read
-                        ulong msrValue = this.msrAccess.ReadMsr(MsrFieldId.PkgTDP);
+                        ulong msrValue = this.msrAccess.ReadMsr(MsrFieldId.PkgPL1);
 
                         // MMIO enable flag
                         bool mailboxLockFlag = (readData & MmioTdpEnableMask) != 0;

@@ -19,6 +19,7 @@ namespace BravaRex.HardwareAccess
         private bool settable;
         private IEnumerable<MsrSupportedValue> supportedValueList;
         private decimal currentValue;
+        private decimal bootValue;
 
         public IvbEAdditionalTurboVoltageControl(IPlatformInformation platInfo, IMsrAccess msrAccess, IMsrService msrService)
         {
@@ -58,8 +59,8 @@ namespace BravaRex.HardwareAccess
                                    new TuningControlData
                                        {
                                            Active = currentValue,
-                                           Default = currentValue,
-                                           AtBoot = currentValue,
+                                           Default = bootValue,
+                                           AtBoot = bootValue,
                                            ControlId = TurboVoltageControlIds.AdditionalTurboVoltageControlId,
                                            RebootRequired = false,
                                            Settable = settable,
@@ -100,6 +101,7 @@ namespace BravaRex.HardwareAccess
 
             // Setting current value
             currentValue = msrAccess.ReadMsr(MsrFieldId.Fiadac_VidRatio) * displayMultiplier;
+            bootValue = currentValue;
 
             Log.LogImportant("IVB-E Additional Turbo Voltage control Initialized");
         }
@@ -161,6 +163,8 @@ namespace BravaRex.HardwareAccess
                 msrService.WriteRawMsr(fieldInfo.Address, modifiedRawData);
 
                 msrAccess.WriteMsr(MsrFieldId.PlatformId, 1);
+
+                currentValue = value;
             }
             catch (Exception e)
             {

@@ -258,6 +258,10 @@ namespace BravaRex.HardwareAccess
 						// write the MSR
 						msrAccess.WriteMsr(msrFieldId, (ulong)value);
 					}
+					else if (controlId != ControlId.C1M1Ratio)
+					{
+						return WriteResult.Error;
+					}
 
 					if (controlId == ControlId.C1M1Ratio) // if C1M1, update the flex ratio MSR on all cores too
 					{

@@ -372,6 +372,12 @@ namespace BravaRex.HardwareAccess
                 if (xmpprofile != null)
                 {
                     var result = xmpprofile.SetValue(control, xmpValue.Value);
+                    if (!result)
+                    {
+                        errors.Add(xmpValue.Key, TuningErrorCode.Failure);
+                        continue;
+                    }
+
                     if (profileMap.ContainsKey(xmpprofile))
                     {
                         profileMap[xmpprofile].Add(xmpValue.Key);
@@ -393,6 +399,10 @@ namespace BravaRex.HardwareAccess
                     if (control != null && result)
                     {
                         control.Active = _proposals.FirstOrDefault(x => x.Key == controlid).Value;
+                        if (control.Active == int.MaxValue)
+                        {
+                            control.Active = (decimal)Constants.TuningControlUndefinedValue;
+                        }
                     }
                 }
             }

@@ -132,7 +132,7 @@ namespace BravaRex.HardwareAccess
             ulong val2 = 0UL;
             if (numBits < 63)
             {
-                val2 = val & (ulong)(Math.Pow(2, numBits) - 1);
+                val2 = val & ((1UL << numBits) - 1);
             }
             else if (numBits == 63)
             {
@@ -166,7 +166,7 @@ namespace BravaRex.HardwareAccess
                     // Partial-width write
                     ulong dataAtAddress = msrService.ReadRawMsr(fieldInfo.Address, out bool _);
 
-                    ulong mask = Convert.ToUInt64(Math.Pow(2, fieldInfo.Length) - 1) << fieldInfo.Offset;
+                    ulong mask = ((1UL << fieldInfo.Length) - 1) << fieldInfo.Offset;
                     ulong data = value << fieldInfo.Offset;
 
                     ulong addressValue = dataAtAddress & ~mask;

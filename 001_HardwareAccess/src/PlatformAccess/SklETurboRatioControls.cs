@@ -187,7 +187,7 @@ namespace BravaRex.HardwareAccess
             Dictionary<uint, uint> returns = this.mailboxAccess.WriteMultiMailboxValues(mailboxWriteValues);
             if (returns.Select(x => x.Value).Where(x => x != 0).Any())
             {
-                Log.LogError("Received non-zero ({0:X}h) write result from OC mailbox write request", returns);
+                Log.LogError("Received non-zero ({0:X}h) write result from OC mailbox write request", returns.First(x => x.Value != 0).Value);
             }
         }
         public TuningResult Write(uint controlId, decimal value)

@@ -1116,8 +1116,9 @@ namespace BravaRex.XtuApplication
                     }
                 }
             }
-            catch
+            catch (Exception exception)
             {
+                Log.LogInformation("Error while max ratio dependency" + exception.Message.ToString());
             }
         }
 
@@ -1136,9 +1137,9 @@ namespace BravaRex.XtuApplication
             }
 
             var currentDictionary = new Dictionary<MailboxDomain, uint>();
-            currentDictionary.Add(MailboxDomain.Core, mailboxAccess.ReadMailboxValue(MailboxFieldId.PchCurrentMax));
-            currentDictionary.Add(MailboxDomain.Pch, mailboxAccess.ReadMailboxValue(MailboxFieldId.AtomCurrentMax));
-            currentDictionary.Add(MailboxDomain.Atom, mailboxAccess.ReadMailboxValue(MailboxFieldId.CoreCurrentMax));
+            currentDictionary.Add(MailboxDomain.Core, mailboxAccess.ReadMailboxValue(MailboxFieldId.CoreCurrentMax));
+            currentDictionary.Add(MailboxDomain.Pch, mailboxAccess.ReadMailboxValue(MailboxFieldId.PchCurrentMax));
+            currentDictionary.Add(MailboxDomain.Atom, mailboxAccess.ReadMailboxValue(MailboxFieldId.AtomCurrentMax));
             currentDictionary.Add(MailboxDomain.Ring, mailboxAccess.ReadMailboxValue(MailboxFieldId.RingCurrentMax));
 
             foreach (var proposal in tuningProposal)
@@ -1157,8 +1158,8 @@ namespace BravaRex.XtuApplication
                 }
                 else
                 {
-                    // This is not one of these controls, so exit the critical path
-                    return;
+                    // This is not one of these controls, so go on with the next proposal
+                    continue;
                 }
             }
         }

@@ -70,8 +70,9 @@ namespace BravaRex.XtuApplication
                 }
             }
 
+            bool ready = monitors.All(m => m.MonitorsReady);
             monitors.ForEach(m => m.StopMonitors());
-            return monitors.All(m => m.MonitorsReady);
+            return ready;
         }
 
         private static bool Apply(ITuning tuning, IList<TuningProposal> proposal)

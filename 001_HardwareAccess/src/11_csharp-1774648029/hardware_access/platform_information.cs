@@ -452,6 +452,7 @@ namespace BravaRex.HardwareAccess
             uint coreTopologyMask = 0xFFFF0000;
 
             List<CpuidInfo> coreTypeList = this.cpuidInfoAccess.ReadAllPerCoreCpuInfo(CpuIdLeaf.HybridInformation, 1).Values.ToList();
+            List<CpuidInfo> threadList = this.cpuidInfoAccess.ReadAllPerCoreCpuInfo(CpuIdLeaf.HybridInformation, 0).Values.ToList();
             List<CpuidInfo> apicList = this.cpuidInfoAccess.ReadAllPerCoreCpuInfo(CpuIdLeaf.ThermalPowerManagement, 0).Values.ToList();
             var archList = this.cpuidInfoAccess.ReadAllPerCoreArchitecture();
 
@@ -467,12 +468,16 @@ namespace BravaRex.HardwareAccess
                 uint rawTopology = apicList[i].edx;
                 uint hgsIndex = (rawTopology & coreTopologyMask) >> 16;
 
+                // Logical processors whose APIC IDs differ only in the thread bits share one physical core.
+                int threadShift = (int)(threadList[i].eax & 0x1F);
+                CoreInformation sibling = coreList.FirstOrDefault(c => (c.ApicId >> threadShift) == (rawCoreID >> threadShift));
+
                 BravaRex.Common.Log.LogInformation($"{currentArch} {i} APIC: {rawCoreID} HGS: {hgsIndex} Module: {tile} ({numShift})");
 
                 CoreInformation coreInformation = new CoreInformation
                 {
                     LogicalCoreIndex = i,
-                    PhysicalCoreIndex = i,
+                    PhysicalCoreIndex = sibling?.PhysicalCoreIndex ?? coreList.Select(c => c.PhysicalCoreIndex).Distinct().Count(),
                     ArchPhysicalCoreIndex = 0,
                     ApicId = Convert.ToInt32(rawCoreID),
                     HgsIndex = Convert.ToInt32(hgsIndex),
@@ -890,7 +895,7 @@ namespace BravaRex.HardwareAccess
 
             try
             {
-                var ntCurrentVersion_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+                using var ntCurrentVersion_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 
                 if (ntCurrentVersion_key != null)
                 {

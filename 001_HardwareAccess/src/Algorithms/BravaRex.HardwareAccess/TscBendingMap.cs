@@ -126,7 +126,7 @@ namespace BravaRex.HardwareAccess
                     }
                     else
                     {
-                        Log.LogError("Unable to create mapping for TSC bending server: {0}", resultCreateFileMap);
+                        Log.LogError("Unable to create mapping for TSC bending server: {0}", Marshal.GetLastWin32Error());
                         NativeMethodsWrapper.CloseHandle(hMapFile);
                         hMapFile = IntPtr.Zero;
                     }

@@ -281,7 +281,7 @@ namespace BravaRex.HardwareAccess
                 // If the target value is already 0, just use that.  Don't even check anything else.
                 bestValue = valueMapping.First();
             }
-            else if ((decimal)valueMaskLast.WriteValue < targetValue)
+            else if ((decimal)valueMaskLast.WriteValue <= targetValue)
             {
                 // if it's bigger than the biggest value, use the biggest value
                 bestValue = valueMaskLast;

@@ -136,7 +136,6 @@ namespace BravaRex.HardwareAccess
         // call all of the services and populate basic drive information
         private void PopulateDrives()
         {
-            driveList = new List<IAtaDrive>();
             List<DriveData> driveDataList = new List<DriveData>();
 
             // populate all drives from each ata service
@@ -152,6 +151,7 @@ namespace BravaRex.HardwareAccess
             // Filter Non OC Drives
             driveDataList = FilterNonOCDrives(driveDataList);
 
+            driveList = new List<IAtaDrive>();
             uint driveId = 0;
             foreach (DriveData driveData in driveDataList)
             {

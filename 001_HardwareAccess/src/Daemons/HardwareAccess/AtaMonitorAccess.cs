@@ -71,6 +71,10 @@ namespace BravaRex.HardwareAccess
 
             // find the intended drive
             IAtaDrive monitorDrive = this.ataAccess.Drives.FirstOrDefault(d => d.ControlCode == (monitorId & ~deviceMask));
+            if (monitorDrive == null)
+            {
+                return 0;
+            }
 
             switch (deviceClass)
             {

@@ -182,8 +182,8 @@ namespace BravaRex.HardwareAccess
                     {
                         regValue = (frequencyPoint << frequencyPointOffset) | frequencyPoint;
                     }
-                    WriteToDataRegister(regValue);
-                    if (WriteResult.Successful == WriteCommandToInterfaceRegister(biosMailbox, false))
+                    if (WriteResult.Successful == WriteToDataRegister(regValue) &&
+                        WriteResult.Successful == WriteCommandToInterfaceRegister(biosMailbox, false))
                     {
                         SaveActiveDynamicMemoryPolicy(frequencyPoint);
                         result = true;

@@ -151,7 +151,7 @@ namespace BravaRex.HardwareAccess
             int corekeytracker = 0;
             if (oneCorePerBucket)
             {
-                for (uint i = 1; i <= lastId - 1; i++)
+                for (uint i = 1; i <= lastId - 1 && corekeytracker < maxTurboBuckets - 1; i++)
                 {
                    newRange[corekeytracker] = i;
                    corekeytracker++;
@@ -364,7 +364,7 @@ namespace BravaRex.HardwareAccess
             else
             {
                 var mapPerfEnergyPrefToHWPRValue = _ipfService.ConvertCoresListToGroupAffinitiesWithData(_platformInfo.Cores.AllCoreAffinity, ((oneACMaxTurbo & 0x7F) << 8));
-                _ipfService.SetPerCoreValues(CommonDefinitions.PerCoreFeature.IA32_ENERGY_PERF_BIAS, mapPerfEnergyPrefToHWPRValue, true);
+                _ipfService.SetPerCoreValues(CommonDefinitions.PerCoreFeature.IA32_PERF_CTL, mapPerfEnergyPrefToHWPRValue, true);
             }
         }
 

@@ -185,7 +185,7 @@ namespace BravaRex.HardwareAccess
                         {
                             ControlId = v.ControlId,
                             Settable = this.settable,
-                            RebootRequired = v.ReadOnly,
+                            RebootRequired = v.RebootRequired,
                             Active = v.ActiveValue,
                             Default = v.ActiveValue,
                             SupportedValues = from vm in v.ValueMapping select vm.DisplayValue,
@@ -768,7 +768,7 @@ namespace BravaRex.HardwareAccess
                     _mailboxIdToControlId[MailboxFieldId.ProcessorCoreGranularRatioBins[fieldIndex]] = controlId;
                 }
 
-                Log.LogInformation("Do granular bin subtraction first: ", highRatio);
+                Log.LogInformation("Do granular bin subtraction first: {0}", highRatio);
                 if (highRatio)
                 {
                     AddRatioGranularityBinsToWriteList(granularBins, core, writeValues, controlId);
@@ -1070,6 +1070,10 @@ namespace BravaRex.HardwareAccess
                         ratio = (decimal)favoredCoreRatio;
                     }
                 }
+                else
+                {
+                    ratio = (decimal)favoredCoreRatio;
+                }
             }
             else
             {
@@ -1318,7 +1322,7 @@ namespace BravaRex.HardwareAccess
                 }
             }
 
-            activeValue = activeValue * 1000.0m;
+            activeValue = activeValue.Equals(new Decimal(-1, -1, -1, true, 0)) || activeValue == Constants.TuningControlUndefinedValue ? Constants.TuningControlUndefinedValue : activeValue * 1000.0m;
 
             if (isInit)
             {

@@ -207,6 +207,7 @@ namespace BravaRex.HardwareAccess
 			catch (Exception e)
 			{
 				Log.LogError(e + "Exception thrown while communicating with Watchdog Timer Driver.");
+				this.DisarmWatchdogControlThread();
 
 				this.WatchdogPresent = false;
 				Log.LogImportant("Watchdog Present = {0}", this.WatchdogPresent);
@@ -254,6 +255,7 @@ namespace BravaRex.HardwareAccess
 			if (this.Running)
 			{
 				this.DisarmWatchdogControlThread();
+				this.Running = false;
 			}
 		}
 
@@ -290,6 +292,9 @@ namespace BravaRex.HardwareAccess
 				{
 					// Only Dispose of Child Member Instances if we are disposing
 					this.DisarmWatchdogControlThread();
+					this.serviceStateNotifier.OnSystemEnteringSuspend -= this.OnSystemEnteringSuspend;
+					this.serviceStateNotifier.OnSystemResumingFromSuspend -= this.OnSystemResumingFromSuspend;
+					this.serviceStateNotifier.OnServiceShutDown -= this.OnServiceShutdown;
 
 					IDisposable triggerStorage = this.watchdogTrigger;
 					IDisposable haltEventStorage = this.watchdogHaltEvent;

@@ -502,10 +502,11 @@ namespace BravaRex.HardwareAccess
         private void UpdateEcoreMntrAverage(decimal latestValue)
         {
             // can only average upto MONITOR COUNT NEEDED
-            if (_ecoreMntrMonitorCount > 0)
+            // the first iteration is thrown away, so the count is one ahead of the samples
+            if (_ecoreMntrMonitorCount > 1)
             {
-                _ecoreMntrAverage = (_ecoreMntrAverage * (_ecoreMntrMonitorCount - 1) + latestValue) /
-                    _ecoreMntrMonitorCount;
+                _ecoreMntrAverage = (_ecoreMntrAverage * (_ecoreMntrMonitorCount - 2) + latestValue) /
+                    (_ecoreMntrMonitorCount - 1);
             }
         }
 

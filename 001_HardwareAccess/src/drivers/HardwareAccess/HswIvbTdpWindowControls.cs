@@ -103,7 +103,7 @@ namespace BravaRex.HardwareAccess
                 msrTdpControlsLocked = ((msrAccess.ReadMsr(MsrFieldId.PACKAGE_POWER_SKU) == 0) || 
                                         (msrAccess.ReadMsr(MsrFieldId.FLEX_CONFIG_TDP_LOCK) != 0 ));
 
-                uint mmioValue = mmioService.ReadMchBarOffset(MchBarOffset.DdrFreqLimit, 4);
+                uint mmioValue = mmioService.ReadMchBarOffset(MchBarOffset.ShortTermPowerLimit, 4);
 
                 mmioTdpControlsLocked = ((mmioValue & LockDataMask) != 0);
 

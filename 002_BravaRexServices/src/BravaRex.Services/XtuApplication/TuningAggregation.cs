@@ -102,7 +102,7 @@ namespace BravaRex.XtuApplication
             var Items = this.hardwareAccessDevices.ToList();
 
             var mailboxtuning = Items.Where(items => items.ToString() == "BravaRex.HardwareAccess.OcMailboxTuning").FirstOrDefault();
-            if (!mailboxtuning.TuningControls.Contains(t => t.ControlId == controlID))
+            if (mailboxtuning?.TuningControls.Contains(t => t.ControlId == controlID) != true)
             {
                 mailboxtuning = Items.FirstOrDefault(items => items.TuningControls.Contains(t => t.ControlId == controlID)) ?? mailboxtuning;
             }
@@ -164,8 +164,8 @@ namespace BravaRex.XtuApplication
                     {
                         //// Read Msr controls from the msrtuning and smitunings xmls from the msrTuning and SmiTuning controls collection.
                         Log.LogInformation("Filtering MSRTuning and SMITuning file");
-                        var msrTuning = hardwareDevices.ToList().Where(items => items.ToString() == "BravaRex.HardwareAccess.MsrTuning").FirstOrDefault().TuningControls;
-                        var smiTuning = hardwareDevices.ToList().Where(items => items.ToString() == "BravaRex.HardwareAccess.SmiTuning").FirstOrDefault().TuningControls;
+                        var msrTuning = hardwareDevices.ToList().Where(items => items.ToString() == "BravaRex.HardwareAccess.MsrTuning").FirstOrDefault()?.TuningControls;
+                        var smiTuning = hardwareDevices.ToList().Where(items => items.ToString() == "BravaRex.HardwareAccess.SmiTuning").FirstOrDefault()?.TuningControls;
                         if (msrTuning != null)
                         {
                             Log.LogInformation("Filtering TurboPackageTdpShortEnable control.");

@@ -371,7 +371,7 @@ namespace BravaRex.HardwareAccess
 
             foreach (var value in x)
             {
-                if (!y.Contains(value))
+                if (!y.Contains(value) || x.Count(v => v == value) != y.Count(v => v == value))
                 {
                     return false;
                 }

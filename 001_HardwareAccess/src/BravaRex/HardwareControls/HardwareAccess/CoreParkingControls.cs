@@ -66,7 +66,7 @@ namespace BravaRex.HardwareAccess
                 }
                 else continue;
 
-                decimal activeStatus = activeValuesMap[curControlId];
+                decimal activeStatus = activeValuesMap.TryGetValue(curControlId, out decimal status) ? status : (decimal)CoreParkingStatus.UnParked;
 
                 if (isInit) 
                 {
@@ -169,6 +169,7 @@ namespace BravaRex.HardwareAccess
             {
                 Log.LogError("Failed to write core parking status - " + parkedCoreResult.GeneralCode.ToErrorName());
                 Log.LogError(exception.StackTrace);
+                parkedCoreResult = new TuningResult(TuningErrorCode.Failure);
             }
 
             return TuningResult.Merge(parkedCoreResult, unParkedCoreResult);

@@ -99,7 +99,7 @@ namespace BravaRex.HardwareAccess
         [InjectionMethod]
         public void Initialize()
         {
-            this.supported = this.platformInfo.ProcessorFamily == ProcessorFamily.HaswellE;
+            this.supported = this.platformInfo.ProcessorFamily == ProcessorFamily.BroadwellE;
 
             if (this.supported)
             {
@@ -248,7 +248,7 @@ namespace BravaRex.HardwareAccess
                             resultantRatio,
                             resultantRatio < 42
                                 ? graphicsFusedMax
-                                : resultantRatio < 42 ? graphicsCurMailVal : ringPerformanceLimit);
+                                : resultantRatio < 107 ? graphicsCurMailVal : ringPerformanceLimit);
 
                         fusedMax = localRatioLimit - (ulong)archSpecificFusedRatioLimit;
                     }
@@ -417,6 +417,11 @@ namespace BravaRex.HardwareAccess
 
                             return WriteResult.Failure;
                         }
+                    }
+
+                    if (this.msrTurboRatioLock && controlId != 29)
+                    {
+                        return WriteResult.Failure;
                     }
 
                     if (control.Active > value)

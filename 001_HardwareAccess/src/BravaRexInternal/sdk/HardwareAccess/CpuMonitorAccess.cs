@@ -309,7 +309,7 @@ namespace BravaRex.HardwareAccess
                     _lastGfxPerfReadValue =
                         _ipfService.GetUintValue(
                             "Platform.SOC.Performance.TurboGraphicsPerfStatus", false);
-                    _lastGfxFrequency =
+                    _lastGfxMediaFrequency =
                         ((_lastGfxPerfReadValue & (511U << GfxBit_in_1MHzDigits)) >> GfxBit_in_1MHzDigits) / 6.0M;
                 }
                 catch (Exception ex)
@@ -318,7 +318,7 @@ namespace BravaRex.HardwareAccess
                     Log.LogWarning(ex);
                 }
             }
-            return _lastGfxFrequency;
+            return _lastGfxMediaFrequency;
         }
 
         private decimal CalculateGfxVoltage()
@@ -381,6 +381,7 @@ namespace BravaRex.HardwareAccess
         private static decimal _temperatureSensorBase = 0;
         private static uint _lastGfxPerfReadValue = 0;
         private static decimal _lastGfxFrequency = 0;
+        private static decimal _lastGfxMediaFrequency = 0;
         private static decimal _lastGfxVoltage = 0;
         private static decimal _lastMemoryFrequency = 0;
         private static decimal _lastSAVoltage = 0;

@@ -254,7 +254,7 @@ namespace BravaRex.HardwareAccess
                 }
                 else
                 {
-                    processorRatioActive = active;
+                    processorRatioActive = core == 1 ? active : Math.Min(processorRatioActive, active);
                     activeValues.Add(controlId, active);
                 }
             }

@@ -182,7 +182,7 @@ namespace BravaRex.HardwareAccess
             double packageTimeUnit = 1 / Math.Pow(2, timeUnit);
             var maxRoundupValue = msrAccess.ReadMsr(MsrFieldId.PowerInfo);
 
-            for (int i = 0; i < maxValue; i++)
+            for (int i = 0; i <= maxValue; i++)
             {
                 long ff = (i & PowerLimitFractionMask) >> 5;
                 long yyyyy = i & ~PowerLimitFractionMask;

@@ -241,7 +241,11 @@ namespace BravaRex.HardwareAccess
 
             supported = supported.Where(item => item >= 1.0M && item <= 1000.0M).ToList();
 
-            supported.Add(maxItem);
+            if (maxItem > 1000.0M)
+            {
+                supported.Add(maxItem);
+            }
+
             return supported;
         }
 

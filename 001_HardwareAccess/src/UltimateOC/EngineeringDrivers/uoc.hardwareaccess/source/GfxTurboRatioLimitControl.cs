@@ -309,6 +309,7 @@ namespace BravaRex.HardwareAccess
                         Log.LogError("Received non-zero return code from MchBar "
                             + "write ({0}) - assuming failure", mchbarWriteResult);
                         result = new TuningResult(controlId, TuningErrorCode.MchBarWriteFailure);
+                        this.mailboxAccess.WriteMailboxValue(4u, Convert.ToUInt32(oldValue));
                     }
                     else if (!platformDetection.IsGt4Enable && (platformInfo.ProcessorConstants.IsClient)
                          && (platformInfo.ProcessorFamily == ProcessorFamily.MohawkHillWithVoltageScaling ||
@@ -331,6 +332,7 @@ namespace BravaRex.HardwareAccess
                         if (!isWriteSuccess)
                         {
                             UInt32 rollbackResult = this.mchBarService.WriteMchBarOffset(MchBarOffset.GtFrequencyActive, Convert.ToUInt32(oldValue), 1);
+                            this.mailboxAccess.WriteMailboxValue(4u, Convert.ToUInt32(oldValue));
 
                         }                   
 

@@ -160,8 +160,10 @@ namespace BravaRex.HardwareAccess
                 {
                     bclkCapableIccClocks = icchwService.GetClockId(IccClockUsage.Bclk);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Log.LogWarning("Failed to enumerate ICC BCLK clock IDs: exception encountered.");
+                    Log.LogWarning(ex.Message);
                     return;
                 }
                 //No ICC BLCK

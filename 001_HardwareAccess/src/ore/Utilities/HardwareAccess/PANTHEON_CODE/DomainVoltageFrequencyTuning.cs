@@ -328,7 +328,7 @@ namespace BravaRex.HardwareAccess {
                 MailboxFieldInfo mailboxInfo = _ocmb.GetFieldInfo(targetFieldId: mailboxId);
                 uint byteValue = mailboxInfo.DataFormat.ValueToBytes(value: value);
 
-                _writeCache.Add(key: mailboxId, value: byteValue);
+                _writeCache[mailboxId] = byteValue;
 
                 return new TuningResult(
                     controlId: controlId,
