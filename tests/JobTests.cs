@@ -96,6 +96,13 @@ namespace BravaRex.Tests
             Assert.True(ring.Write(RingRatio, 44).GeneralCode.IsSuccess());
             ring.Write(0xE0000004, 0);
             Assert.Equal(44ul, machine.ReadMsr(0x620) & 0x7F);
+
+            IHardwareAccessDevice turbo = IoC.Resolve<IHardwareAccessDevice>(nameof(CflTurboRatioControls));
+            uint temperatureWord = machine.MailboxWords[(0x22, 0, 0)][0];
+            turbo.Write(0xE0000002, 0);
+            Assert.False(turbo.Write(ControlIdHelper.TVBTemperature[0], 101).GeneralCode.IsSuccess());
+            turbo.Write(0xE0000004, 0);
+            Assert.Equal(temperatureWord, machine.MailboxWords[(0x22, 0, 0)][0]);
         }
 
         [Fact]

@@ -385,6 +385,15 @@ namespace BravaRex.HardwareAccess
 
         public TuningResult CacheTVBWrite(uint controlId, decimal value)
         {
+            TuningControlData tvbControl = tuningControls.FirstOrDefault(v => v.ControlId == controlId);
+            if (tvbControl == null || !tvbControl.Settable || !tvbControl.SupportedValues.Contains(value))
+            {
+                Log.LogWarning(
+                    "CflTurboRatioControls -> TVB write failed: control {0} does not exist, is not settable or does not contain the value {1}",
+                    ControlIdHelper.ControlIdToString(controlId), value);
+                return new TuningResult(controlId, TuningErrorCode.InvalidValueError);
+            }
+
             var mailboxId = controlIdsToMailboxIds[controlId];
             tvbControlsWriteList.Add(new MailboxWriteValue {
                 FieldId = mailboxId,
