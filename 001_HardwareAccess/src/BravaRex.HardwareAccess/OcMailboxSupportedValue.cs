@@ -3,7 +3,6 @@ using Microsoft.Practices.Unity;
 using OcMailboxIds = System.Collections.Generic.Dictionary<System.UInt32, System.Collections.Generic.IEnumerable<System.UInt32>>;
 using System;
 using System.Collections.Generic;
-using XTU;
 
 namespace BravaRex.HardwareAccess {
     public class OcMailboxSupportedValue {

@@ -1,5 +1,3 @@
-using IntelOverclockingSDK.Common.Extensions;
-using IntelOverclockingSDK.HardwareAccessInterals.Platform;
 using BravaRex.Common;
 using BravaRex.HardwareAccess;
 using BravaRex.HardwareAccessInterfaces;
