@@ -45,12 +45,12 @@ namespace BravaRex.Common.DataFormats
         /// <summary>
         /// Lists every raw value from one bound to the other, in ascending order of value, with its value.
         /// </summary>
-        /// <param name="bitMask">The raw lower bound.</param>
-        /// <param name="maskValue">The raw upper bound.</param>
-        public Dictionary<uint, decimal> GetValueList(uint bitMask, uint maskValue)
+        /// <param name="minBytes">The raw lower bound.</param>
+        /// <param name="maxBytes">The raw upper bound.</param>
+        public Dictionary<uint, decimal> GetValueList(uint minBytes, uint maxBytes)
         {
             var values = new Dictionary<uint, decimal>();
-            for (long steps = ToSteps(bitMask); steps <= ToSteps(maskValue); steps++)
+            for (long steps = ToSteps(minBytes); steps <= ToSteps(maxBytes); steps++)
             {
                 uint bytes = FromSteps(steps);
                 values[bytes] = BytesToValue(bytes);

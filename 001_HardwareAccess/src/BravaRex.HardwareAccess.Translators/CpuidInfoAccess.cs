@@ -46,8 +46,7 @@ namespace BravaRex.HardwareAccess.Translators
 		/// <returns>The formatted 32-bit hex string</returns>
 		private string LeafToString(CpuIdLeaf leaf)
 		{
-			string output = "0x" + leaf.ToString("x").PadLeft(8, '0').ToLower();
-			return output;
+			return "0x" + leaf.ToString("x").PadLeft(8, '0').ToLower();
 		}
 
 		/// <summary>
@@ -57,8 +56,7 @@ namespace BravaRex.HardwareAccess.Translators
 		/// <returns>The formatted 32-bit hex string</returns>
 		private string SubleafToString(int subleaf)
 		{
-			string output = "0x" + subleaf.ToString("x").PadLeft(8, '0').ToLower();
-			return output;
+			return "0x" + subleaf.ToString("x").PadLeft(8, '0').ToLower();
 		}
 
 		private CpuidInfo GetCpuidInfo(JToken coreInfo)

@@ -160,9 +160,9 @@ namespace BravaRex.HardwareAccess
                         else
                         {
                             // Here we add the transitional value as a special value on the front of the supported value list for any control that supports dynamic control mode.
-                            var t = new List<AcpiHardwareControlSetting>(ctrlData.SupportedValues.Where(v => v.HardwareValue != (uint)SpecialValues.Transitional));
-                            t.Insert(0, new AcpiHardwareControlSetting { DisplayValue = decimal.MaxValue, HardwareValue = (uint)SpecialValues.Transitional });
-                            ctrlData.SupportedValues = t;
+                            var supportedValues = new List<AcpiHardwareControlSetting>(ctrlData.SupportedValues.Where(v => v.HardwareValue != (uint)SpecialValues.Transitional));
+                            supportedValues.Insert(0, new AcpiHardwareControlSetting { DisplayValue = decimal.MaxValue, HardwareValue = (uint)SpecialValues.Transitional });
+                            ctrlData.SupportedValues = supportedValues;
                         }
                     }
 

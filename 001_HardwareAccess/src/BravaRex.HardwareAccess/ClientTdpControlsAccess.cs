@@ -22,7 +22,7 @@ namespace BravaRex.HardwareAccess
         {
             public const uint PL2Settings = 47;
             public const uint Pl1PowerLimit = 48;
-            public const uint PL2PowerLimitAbled = 49;
+            public const uint PL2PowerLimitEnabled = 49;
             public const uint Pl1PowerLimitTimeWindow = 66;
         }
 
@@ -105,7 +105,7 @@ namespace BravaRex.HardwareAccess
             var packagePowerUnits = _ipfService.GetUintValue(Pl1.PlatformPowerUnit, true);
             packagePowerUnit = 1 / Math.Pow(2, (double)packagePowerUnits);
 
-            var packagePowerLimitIsDLocked = !_ipfService.GetBoolValue(Pl1.PkgPowerLimitsEnable, true) ? true : _ipfService.GetUintValue(Pl1.PkgLimitLock, true) > 0;
+            var packagePowerLimitIsLocked = !_ipfService.GetBoolValue(Pl1.PkgPowerLimitsEnable, true) ? true : _ipfService.GetUintValue(Pl1.PkgLimitLock, true) > 0;
 
             // PL1
             var pl1IsEnabled = _ipfService.GetStringValue(Pl1.Pl1EnableIpf, true) == Enabled;
@@ -114,11 +114,11 @@ namespace BravaRex.HardwareAccess
             // PL2
             var pl2IsEnabled = _ipfService.GetStringValue(Pl2.Pl2EnableIpf, true) == Enabled;
             var pL2PowerLimit = pl2IsEnabled ? (_ipfService.GetUintValue(Pl2.Pl2Limit, true) / MilliwattsInWatt) : 0;
-            var pL2PowerLimitAbled = pl2IsEnabled ? 1 : 0;
+            var pL2PowerLimitEnabled = pl2IsEnabled ? 1 : 0;
 
             if (isInit)
             {
-                bool limitMaximumValue = packagePowerLimitIsDLocked ? true : false;
+                bool limitMaximumValue = packagePowerLimitIsLocked ? true : false;
 
                 this.tuningControls.Add(new TuningControlData()
                 {
@@ -126,7 +126,7 @@ namespace BravaRex.HardwareAccess
                     Active = pL1PowerLimit,
                     Default = pL1PowerLimit,
                     AtBoot = pL1PowerLimit,
-                    Settable = !packagePowerLimitIsDLocked,
+                    Settable = !packagePowerLimitIsLocked,
                     SupportedValues = GenerateSupportedValueList(
                             multiplier: (decimal)this.packagePowerUnit, limitMaxValue: limitMaximumValue, currentValue: pL1PowerLimit)
                 });
@@ -137,18 +137,18 @@ namespace BravaRex.HardwareAccess
                     Active = pL2PowerLimit,
                     Default = pL2PowerLimit,
                     AtBoot = pL2PowerLimit,
-                    Settable = !packagePowerLimitIsDLocked,
+                    Settable = !packagePowerLimitIsLocked,
                     SupportedValues = GenerateSupportedValueList(
                             multiplier: (decimal)this.packagePowerUnit, limitMaxValue: limitMaximumValue, currentValue: pL2PowerLimit),
                 });
 
                 this.tuningControls.Add(new TuningControlData()
                 {
-                    ControlId = TuningControlIds.PL2PowerLimitAbled,
-                    Active = pL2PowerLimitAbled,
-                    Default = pL2PowerLimitAbled,
-                    AtBoot = pL2PowerLimitAbled,
-                    Settable = !packagePowerLimitIsDLocked,
+                    ControlId = TuningControlIds.PL2PowerLimitEnabled,
+                    Active = pL2PowerLimitEnabled,
+                    Default = pL2PowerLimitEnabled,
+                    AtBoot = pL2PowerLimitEnabled,
+                    Settable = !packagePowerLimitIsLocked,
                     SupportedValues = new[] { DisabledValue, EnabledValue }
                 });
             }
@@ -156,7 +156,7 @@ namespace BravaRex.HardwareAccess
             {
                 this.activeValues.Add(TuningControlIds.Pl1PowerLimit, pL1PowerLimit);
                 this.activeValues.Add(TuningControlIds.PL2Settings, pL2PowerLimit);
-                this.activeValues.Add(TuningControlIds.PL2PowerLimitAbled, pL2PowerLimitAbled);
+                this.activeValues.Add(TuningControlIds.PL2PowerLimitEnabled, pL2PowerLimitEnabled);
             }
         }
 
@@ -190,13 +190,13 @@ namespace BravaRex.HardwareAccess
 
             try
             {
-                if (controlId == TuningControlIds.PL2PowerLimitAbled)
+                if (controlId == TuningControlIds.PL2PowerLimitEnabled)
                 {
                     // value is either 1 for true or 0 for false for this control
-                    bool value01 = value.Equals(EnabledValue);
-                    var setting = value01 ? Enabled : Disabled;
+                    bool isEnabled = value.Equals(EnabledValue);
+                    var setting = isEnabled ? Enabled : Disabled;
                     _ipfService.SetValue(Pl2.Pl2EnableIpf, setting);
-                    control.Active = value01 ? EnabledValue : DisabledValue;
+                    control.Active = isEnabled ? EnabledValue : DisabledValue;
                     return new TuningResult(controlId, TuningErrorCode.Success);
                 }
                 else if (controlId == TuningControlIds.PL2Settings)
@@ -263,7 +263,7 @@ namespace BravaRex.HardwareAccess
             // checks if we have to limit the UI Knob value
             if (limitMaxValue)
             {
-                currentValue = currentValue / (decimal)multiplier;
+                currentValue = currentValue / multiplier;
 
                 if (currentValue < upperPowerLimit)
                 {

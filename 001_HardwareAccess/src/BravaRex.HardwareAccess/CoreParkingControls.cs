@@ -139,9 +139,10 @@ namespace BravaRex.HardwareAccess
                         continue;
                     }
 
-                    if (item.Value == 0)
+                    if (item.Value == (uint)CoreParkingStatus.Parked)
                         coreIndicesToPark.Add(hgsIndex);
-                    else if (item.Value == 1)
+                    else if (item.Value == (uint)CoreParkingStatus.UnParked)
+
                         coreIndicesToUnpark.Add(hgsIndex);
                 }
 

@@ -80,8 +80,8 @@ namespace BravaRex.HardwareAccess {
                         Default = valMap[_info.RatioControlId],
                         Settable = _settable,
                         SupportedValues = mailboxInfoRatio.DataFormat.GetValueList(
-                            bitMask: mailboxInfoRatio.DataFormat.ValueToBytes(_info.MinRatio.Invoke()),
-                            maskValue: mailboxInfoRatio.DataFormat.ValueToBytes(_info.MaxRatio.Invoke())).Values
+                            minBytes: mailboxInfoRatio.DataFormat.ValueToBytes(_info.MinRatio.Invoke()),
+                            maxBytes: mailboxInfoRatio.DataFormat.ValueToBytes(_info.MaxRatio.Invoke())).Values
                                                                            .ToArray()
                     };
                     _controls.Add(key: controlInfoRatio.ControlId, value: controlInfoRatio);
@@ -172,9 +172,9 @@ namespace BravaRex.HardwareAccess {
                                                     decimal minValue, decimal maxValue) {
             MailboxFieldInfo mailboxInfoVoltage = _ocmb.GetFieldInfo(targetFieldId: voltageMailboxId);
             uint actualFloor =
-                (uint)(_useUvpFloors
+                _useUvpFloors
                            ? _ocmb.ReadMailboxValue(targetFieldId: voltageFloorMailboxId)
-                           : 0);
+                           : 0;
             decimal actualMinV = mailboxInfoVoltage.DataFormat.BytesToValue(bytes: actualFloor);
 
             uint minValueBytes = actualFloor;
@@ -188,7 +188,7 @@ namespace BravaRex.HardwareAccess {
             uint maxValueBytes = mailboxInfoVoltage.DataFormat.ValueToBytes(value: maxValue);
 
             decimal[] supportedValues =
-                mailboxInfoVoltage.DataFormat.GetValueList(bitMask: minValueBytes, maskValue: maxValueBytes)
+                mailboxInfoVoltage.DataFormat.GetValueList(minBytes: minValueBytes, maxBytes: maxValueBytes)
                                   .Select(selector: x => Math.Round(d: x.Value, decimals: 3))
                                   .ToArray();
 
@@ -199,9 +199,9 @@ namespace BravaRex.HardwareAccess {
                                                     decimal maxValue) {
             MailboxFieldInfo mailboxInfoVoltage = _ocmb.GetFieldInfo(targetFieldId: voltageMailboxId);
             uint actualFloor =
-                (uint)(_useUvpFloors
+                _useUvpFloors
                            ? _ocmb.ReadMailboxValue(targetFieldId: voltageFloorMailboxId)
-                           : 0);
+                           : 0;
             decimal actualMinV = mailboxInfoVoltage.DataFormat.BytesToValue(bytes: actualFloor);
 
             uint minValueBytes = actualFloor;
@@ -211,7 +211,7 @@ namespace BravaRex.HardwareAccess {
             }
 
             uint maxValueBytes = mailboxInfoVoltage.DataFormat.ValueToBytes(value: maxValue);
-            decimal[] supportedValues = mailboxInfoVoltage.DataFormat.GetValueList(bitMask: minValueBytes, maskValue: maxValueBytes)
+            decimal[] supportedValues = mailboxInfoVoltage.DataFormat.GetValueList(minBytes: minValueBytes, maxBytes: maxValueBytes)
                                                           .Select(selector: x => Math.Round(d: x.Value, decimals: 3))
                                                           .ToArray();
 
@@ -296,12 +296,12 @@ namespace BravaRex.HardwareAccess {
                             x => x.FieldId == _info.RatioMailboxId);
 
                         if (request != null) {
-                            TuningErrorCode xResult = AlternativeRatioWriteMethod((decimal)request.WriteValue);
+                            TuningErrorCode alternativeWriteResult = AlternativeRatioWriteMethod((decimal)request.WriteValue);
                             result = TuningResult.Merge(
                                 control1: result,
                                 control2: new TuningResult(
                                     controlId: ctrlId,
-                                    code: xResult));
+                                    code: alternativeWriteResult));
                         }
                     }
 

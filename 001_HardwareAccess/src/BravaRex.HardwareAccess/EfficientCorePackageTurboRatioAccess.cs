@@ -44,20 +44,20 @@ namespace BravaRex.HardwareAccess
         private void RefreshControls(bool isInit)
         {
             bool turboActive = _platformInfo.TurboIsEnabled;
-            bool ocmsUnlocked = _ipfService.GetUintValue("Platform.SOC.Overclocking.Info.OverclockingLockEnabled", true) != 0;
-            msrTurboRatioLock = ocmsUnlocked || !_ipfService.GetBoolValue("Platform.SOC.Info.ProgrammableRatioLimit", true);
+            bool overclockingLocked = _ipfService.GetUintValue("Platform.SOC.Overclocking.Info.OverclockingLockEnabled", true) != 0;
+            msrTurboRatioLock = overclockingLocked || !_ipfService.GetBoolValue("Platform.SOC.Info.ProgrammableRatioLimit", true);
 
             bool settable = _platformInfo.IsUnlockedPart &&
                                 turboActive &&
                                 !msrTurboRatioLock &&
-                                !ocmsUnlocked;
+                                !overclockingLocked;
 
             _oneCorePerBucket = _platformInfo.ProcessorConstants.ECoreBucketingStyle == BucketingStyle.OneCorePerBucket;
             var tempTurboList = ReadTurboRatioValues(_oneCorePerBucket, true);
 
             uint msrMaxNonTurbo = _ipfService.GetUintValue("Platform.SOC.Info.MaxNonTurboRatio", true);
             uint msrMaxEff = _ipfService.GetUintValue("Platform.SOC.Info.MaxEfficiencyRatio", true);
-            uint oirExplictlyMax = _mailboxAccess.ReadMailboxValue(0x12, true);
+            uint processorMaxRatio = _mailboxAccess.ReadMailboxValue(MailboxFieldId.ProcessorMaxRatio, true);
 
             processorRatioActive = decimal.MaxValue;
             for (var bucket = 1U; bucket <= tempTurboList.Count; ++bucket)
@@ -68,7 +68,7 @@ namespace BravaRex.HardwareAccess
                 if (isInit)
                 {
                     var defaultValue = activeValue;
-                    uint highestValue = oirExplictlyMax;
+                    uint highestValue = processorMaxRatio;
                     uint lowestValue = msrMaxNonTurbo;
                     if (msrTurboRatioLock)
                     {

@@ -10,7 +10,7 @@ namespace BravaRex.HardwareAccess
     {
         private const uint MemoryUtilizationMonitorId = 1009;
 
-        private decimal _availableMemory;
+        private decimal _totalMemoryMb;
         private IPerformanceCounter _pc;
 
         public MemoryUtilizationMonitor(IPerformanceCounterFactory performanceCounterFactory)
@@ -18,14 +18,14 @@ namespace BravaRex.HardwareAccess
             _pc = performanceCounterFactory.CreatePerformanceCounter("Memory", "Available MBytes", null);
 
             var computer = new ComputerInfo();
-            _availableMemory = computer.TotalPhysicalMemory / 1024 / 1024;
+            _totalMemoryMb = computer.TotalPhysicalMemory / 1024 / 1024;
 
             AvailableMonitors = new List<HardwareMonitorData>()
             {
                 new HardwareMonitorData
                 {
                     MonitorId = MemoryUtilizationMonitorId,
-                    Max = _availableMemory,
+                    Max = _totalMemoryMb,
                     Min = 0
                 }
             };
@@ -57,7 +57,7 @@ namespace BravaRex.HardwareAccess
                 return (decimal)Constants.MonitorUndefinedValue;
             }
 
-            return _availableMemory - value;
+            return _totalMemoryMb - value;
 
         }
 

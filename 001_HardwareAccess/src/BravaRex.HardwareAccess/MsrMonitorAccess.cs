@@ -126,67 +126,61 @@ namespace BravaRex.HardwareAccess
             _areMonitorsReady = false;
             _pollingPeriod = DEFAULT_POLLING_PERIOD;
 
-            HardwareMonitorData data0 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.PackagePower,
                 Min = 0,
                 Max = 500,
-            };
-            _monitorList.Add(data0);
+            });
 
             if (_platformDetect.IsiGfxPresent)
             {
-                HardwareMonitorData data2 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = (uint)T.GraphicsPower,
                     Min = 0,
                     Max = 200,
-                };
-                _monitorList.Add(data2);
+                });
             }
 
             // The client monitors minimum and maximum
             if (_platformInfo.ProcessorConstants.IsClient)
             {
-                HardwareMonitorData data1 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = (uint)T.IaPower,
                     Min = 0,
                     Max = 300.0m  // NOTE: This is not an accurate number but in the absence of dynamic results
                                         // or product defs, this is the best guess we can come up with.
-                };
-                _monitorList.Add(data1);
+                });
             }
 
             if (_platformInfo.NumPhysicalPCores != 0)
             {
-                HardwareMonitorData data2 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = (uint)T.MaxPcoreFrequency,
                     Min = 0,
                     Max = MaxTurboFrequency / (decimal)Math.Pow(10, 9),
-                };
-                _monitorList.Add(data2);
+                });
             }
 
-            HardwareMonitorData data3 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.ActiveCoreCount,
                 Min = 0,
                 Max = _platformInfo.NumPhysicalCores,
-            };
-            _monitorList.Add(data3);
+            });
 
             // if it is hybrid CPU then add the E-core monitors and the active core counts
             if (_platformInfo.NumPhysicalECores != 0)
             {
-                HardwareMonitorData data4 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = (uint)T.MaxEcoreFrequency,
                     Min = 0,
                     Max = MaxTurboFrequency / (decimal)Math.Pow(10, 9),
-                };
-                _monitorList.Add(data4);
+                });
                 _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = (uint)T.ActivePerformanceCoreCount,
@@ -202,13 +196,12 @@ namespace BravaRex.HardwareAccess
             }
 
 
-            HardwareMonitorData data5 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.ThrottlePercent,
                 Min = 0,
                 Max = 1,
-            };
-            _monitorList.Add(data5);
+            });
 
             BravaRex.Common.ProcessorFamily family = _platformInfo.ProcessorFamily;
             switch (family)
@@ -239,109 +232,98 @@ namespace BravaRex.HardwareAccess
                 .Concat(MonitorIdHelper.ECoreTemperature.Take((int)_platformInfo.NumPhysicalECores))
                 .ToArray())
             {
-                data0 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = coreMonitor,
                     Min = 0,
                     // From Lynnfield settings we start from the base temperature, i.e. the top of the temp scale.  We then
                     // subtract the processor's TCC offset turbo threshold to compare to this scale.
                     Max = _temperatureSensorBase - tccOffset
-                };
-                _monitorList.Add(data0);
+                });
             }
 
             foreach (uint coreMonitor in MonitorIdHelper.CoreFrequency.Take((int)_platformInfo.NumPhysicalPCores)
                 .Concat(MonitorIdHelper.ECoreFrequency.Take((int)_platformInfo.NumPhysicalECores)))
             {
-                HardwareMonitorData data1 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = coreMonitor,
                     Min = 0,
                     Max = MaxTurboFrequency / (decimal)Math.Pow(10, 9)   // NOTE: This is not an accurate number but in the absence of dynamic results
-                };
-                _monitorList.Add(data1);
+                });
             }
 
             foreach (uint coreMonitor in MonitorIdHelper.CoreVoltage.Take((int)_platformInfo.NumPhysicalPCores)
                 .Concat(MonitorIdHelper.ECoreVoltage.Take((int)_platformInfo.NumPhysicalECores)))
             {
-                HardwareMonitorData data13 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = coreMonitor,
                     Min = 0,
                     Max = 3.0m
-                };
-                _monitorList.Add(data13);
+                });
             }
 
             foreach (uint coreMonitor in MonitorIdHelper.CoreUtilization.Take((int)_platformInfo.NumPhysicalPCores)
                 .Concat(MonitorIdHelper.ECoreUtilization.Take((int)_platformInfo.NumPhysicalECores)))
             {
-                HardwareMonitorData data15 = new HardwareMonitorData
+                _monitorList.Add(new HardwareMonitorData
                 {
                     MonitorId = coreMonitor,
                     Min = 0,
                     Max = 100
-                };
-                _monitorList.Add(data15);
+                });
             }
-            HardwareMonitorData data7 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.PackageTemperature,
                 Min = 0,
                 // From Lynnfield settings we start from the base temperature, i.e. the top of the temp scale.  We then
                 // subtract the processor's TCC offset turbo threshold to compare to this scale.
                 Max = _temperatureSensorBase - tccOffset
-            };
-            _monitorList.Add(data7);
+            });
 
-            HardwareMonitorData data8 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.RingFrequency,
                 Min = 0,
                 Max = MaxTurboFrequency / (decimal)Math.Pow(10, 9)
-            };
-            _monitorList.Add(data8);
+            });
 
-            HardwareMonitorData data9 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.PowerThrottlePercent,
                 Min = 0,
                 Max = 1
-            };
-            _monitorList.Add(data9);
+            });
 
-            HardwareMonitorData data10 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.CurrentThrottlePercent,
                 Min = 0,
                 Max = 1
-            };
-            _monitorList.Add(data10);
+            });
 
-            HardwareMonitorData data11 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.GraphicsCurrentThrottle,
                 Min = 0,
                 Max = 1
-            };
-            _monitorList.Add(data11);
+            });
 
-            HardwareMonitorData data17 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.ExternalVRThrottlePercent,
                 Min = 0,
                 Max = 1
-            };
-            _monitorList.Add(data17);
+            });
 
-            HardwareMonitorData data12 = new HardwareMonitorData
+            _monitorList.Add(new HardwareMonitorData
             {
                 MonitorId = (uint)T.PMAXThrottlePercent,
                 Min = 0,
                 Max = 1
-            };
-            _monitorList.Add(data12);
+            });
 
             Log.LogImportant("MSR Monitoring system Initialized");
         }
@@ -415,7 +397,7 @@ namespace BravaRex.HardwareAccess
                     }
                     break;
                 default:
-                    Dictionary<IReadOnlyList<uint>, decimal[]> frequencyLists =
+                    Dictionary<IReadOnlyList<uint>, decimal[]> perCoreMonitorValues =
                         new Dictionary<IReadOnlyList<uint>, decimal[]>
                     {
                         // Core Monitors
@@ -430,7 +412,7 @@ namespace BravaRex.HardwareAccess
                     };
 
                     monitorValue = 0;
-                    foreach (KeyValuePair<IReadOnlyList<uint>, decimal[]> monitorSet in frequencyLists)
+                    foreach (KeyValuePair<IReadOnlyList<uint>, decimal[]> monitorSet in perCoreMonitorValues)
                     {
                         int monitorNumber = monitorSet.Key.ToList().IndexOf(monitorId);
                         if (monitorNumber >= 0)
@@ -525,9 +507,9 @@ namespace BravaRex.HardwareAccess
             decimal counterBasedFrequency;
             if (core.Arch == CoreArchitecture.Performance)
             {
-                decimal maxNonTurboRatioDecimal = (decimal)(factor * maxNonTurboRatio);
-                counterBasedFrequency = (maxNonTurboRatioDecimal > (0.001m))
-                    ? (maxNonTurboRatioDecimal - 0.001m) * (MONITOR_COUNT_NEEDED_FOR_ECORE_MNTR_AVERAGE) / 1000m
+                decimal effectiveRatio = (decimal)(factor * maxNonTurboRatio);
+                counterBasedFrequency = (effectiveRatio > (0.001m))
+                    ? (effectiveRatio - 0.001m) * (MONITOR_COUNT_NEEDED_FOR_ECORE_MNTR_AVERAGE) / 1000m
                     : 0;
             }
             else
@@ -868,12 +850,12 @@ namespace BravaRex.HardwareAccess
                                                previousMperfRead, secondMperfRead, previousTimestampCtrRead, currentTimestampCtrRead,
                                                timestampCtrTimeDeltaSeconds, maxNonTurboRatio, perCorePstateRatios,
                                                ref _lastCoreFrequency, ref _lastECoreFrequency);
-                                    _lastMaxPcoreFrequency = !results.MaxPcoreFrequency.Equals((decimal)InvalidCoreRatio) ? 
+                                    _lastMaxPcoreFrequency = !results.MaxPcoreFrequency.Equals(InvalidCoreRatio) ? 
                                         results.MaxPcoreFrequency : _lastMaxPcoreFrequency;
-                                    _lastMaxEcoreFrequency = !results.MaxEcoreFrequency.Equals((decimal)InvalidCoreRatio) ?
+                                    _lastMaxEcoreFrequency = !results.MaxEcoreFrequency.Equals(InvalidCoreRatio) ?
                                         results.MaxEcoreFrequency : _lastMaxEcoreFrequency;
-                                    if (!results.MaxPcoreFrequency.Equals((decimal)InvalidCoreRatio) &&
-                                        (_platformInfo.NumPhysicalECores == 0 || !results.MaxEcoreFrequency.Equals((decimal)InvalidCoreRatio)))
+                                    if (!results.MaxPcoreFrequency.Equals(InvalidCoreRatio) &&
+                                        (_platformInfo.NumPhysicalECores == 0 || !results.MaxEcoreFrequency.Equals(InvalidCoreRatio)))
                                     {
                                         _areMonitorsReady = true;
                                     }
@@ -990,7 +972,7 @@ namespace BravaRex.HardwareAccess
             // MNTR throttle - bits 16, 17, 21 defined in StatusUtils::msr_therm_status()
             if (((perfLimitStatus & MaskBit21) > 0) || ((perfLimitStatus & MaskBit16) > 0) || ((perfLimitStatus & MaskBit17) > 0))
             {
-                ResetMsrLogBits("Platform.SOC.Diagnostics.ClipReasons", perfLimitStatus, 2293760);
+                ResetMsrLogBits("Platform.SOC.Diagnostics.ClipReasons", perfLimitStatus, MaskBit16 | MaskBit17 | MaskBit21);
                 retVal = true;
             }
             if (_ipfService.GetUintValue("Platform.SOC.Thermal.Status.Diagnostics.ThermalMonitorLog") != 0)

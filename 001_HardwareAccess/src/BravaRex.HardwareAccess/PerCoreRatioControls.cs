@@ -424,11 +424,11 @@ namespace BravaRex.HardwareAccess
         {
             Contract.Assert(mailboxValues != null, "mailboxValues must not be null");
 
-            List<MailboxValueMapping> lista = new List<MailboxValueMapping>();
+            List<MailboxValueMapping> valueMappings = new List<MailboxValueMapping>();
 
             foreach (OcMailboxSupportedValue item in mailboxValues)
             {
-                lista.Add(new MailboxValueMapping
+                valueMappings.Add(new MailboxValueMapping
                 {
                     DisplayValue = multiplier.Equals(Decimal.Zero) ? item.DisplayValue : item.DisplayValue * multiplier,
                     WriteValue = item.WriteValue,
@@ -439,7 +439,7 @@ namespace BravaRex.HardwareAccess
                 });
             }
 
-            return lista;
+            return valueMappings;
         }
 
         private List<UInt32> GetActiveIntegerRatioValues(IList<MailboxReadOutput> mailboxReadValues)
@@ -576,7 +576,7 @@ namespace BravaRex.HardwareAccess
                     {
                         if (currentCore.PhysicalCoreIndex < currentFieldIdList.Count)
                         {
-                            fieldId = currentFieldIdList.ElementAt((Int32)currentCore.PhysicalCoreIndex);
+                            fieldId = currentFieldIdList.ElementAt(currentCore.PhysicalCoreIndex);
                             _readRequests.Add(new MailboxReadRequest { FieldId = fieldId, Cores = new List<Int32>() { currentCore.LogicalCoreIndex } });
                         }
                     }
@@ -696,8 +696,7 @@ namespace BravaRex.HardwareAccess
         }
         private UInt32 GetRatioIntegerPartFromWriteValue(UInt32 writeValue, UInt32 granularityIndex)
         {
-            uint integerVal = (uint)Math.Ceiling((Decimal)writeValue/(Decimal)granularityIndex);
-            return integerVal;
+            return (uint)Math.Ceiling((Decimal)writeValue/(Decimal)granularityIndex);
         }
 
         private UInt32 GetRatioGranularityBinsFromWriteValue(UInt32 writeValue, UInt32 granularityIndex)
@@ -933,10 +932,10 @@ namespace BravaRex.HardwareAccess
         private void PopulatePerEfficientCoreRatioControls(IList<MailboxReadOutput> mailboxReadValues, bool isInit)
         {
             uint maxNonTurboRatio = _ipfService.GetUintValue("Platform.SOC.Info.MaxNonTurboRatio", true);
-            uint maxEfficiencyRatio = mailboxAccess.ReadMailboxValue(CoreRatioLimitFieldId, true);
+            uint maxTurboRatio = mailboxAccess.ReadMailboxValue(CoreRatioLimitFieldId, true);
 
             uint lowerBound = maxNonTurboRatio;
-            uint upperBound = maxEfficiencyRatio;
+            uint upperBound = maxTurboRatio;
 
             // Assuming that Efficiency Cores do not support FusedRatios
             // have not to do any reading specifically for the fused values, since they are read previously for other cores arch
@@ -1103,9 +1102,7 @@ namespace BravaRex.HardwareAccess
         private IList<UInt32> GetMaximimumVoltageTarget(IEnumerable<MailboxReadOutput> mailboxReadValues)
         {
 
-            IList<UInt32> maxVoltageOverride = mailboxReadValues.Where(v => MailboxFieldId.ProcessorVoltageOverrideMaximum.Contains(v.FieldId)).Select(v => v.Value).ToList();            
-
-            return maxVoltageOverride;
+            return mailboxReadValues.Where(v => MailboxFieldId.ProcessorVoltageOverrideMaximum.Contains(v.FieldId)).Select(v => v.Value).ToList();
         }
 
         private void PopulatePerCoreVoltageControls(IList<MailboxReadOutput> mailboxReadValues, bool isInit, IList<UInt32> maxVoltageOverride)
@@ -1563,7 +1560,8 @@ namespace BravaRex.HardwareAccess
                             if (control != null)
                             {
                                 var c = _controlIdToWriteActionMapping[otherId];
-                                var result = c.WriteAction(control, control.ActiveValue, c.Core, _tentativeWriteList);
+                                c.WriteAction(control, control.ActiveValue, c.Core, _tentativeWriteList);
+
                             }
                         }
                     }

@@ -65,7 +65,7 @@ namespace BravaRex.HardwareAccess
                 _cachedFrequencyPoints.Add(new MemoryFrequencyPoint(0, 0, 0));
 
                 // Mailboxes are 1 offset from the index in the cached frequency point list
-                for (int i=0; i<4; ++i)
+                for (int i=0; i<MailboxFieldId.SagvPoints; ++i)
                 {
                     _cachedFrequencyPoints.Add(new MemoryFrequencyPoint(
                         ocmb.ReadMailboxValue(MailboxFieldId.SagvPointRatio[i], true),

@@ -134,8 +134,7 @@ namespace BravaRex.HardwareAccess
             try
             {
                 TuningErrorCode ret;
-                uint writecontrolId = controlId;
-                switch (writecontrolId)
+                switch (controlId)
                 {
                     case TdpPl1TimeWindowControlId:
                         ret = WriteExtendedTdpTimeWindow(value);
@@ -172,10 +171,10 @@ namespace BravaRex.HardwareAccess
             if (_areTdpControlsLocked == false)
             {
                 _ipfService.SetValue("Platform.SOC.Power.PL1.TimeWindow", (int)(value * MillisecondsInSecond));
-                ClientTdpControlsAccess clientTDPCtrolObj = IoC.Resolve<IHardwareAccessDevice>("TdpControls") as ClientTdpControlsAccess;
-                if (null != clientTDPCtrolObj)
+                ClientTdpControlsAccess clientTdpControls = IoC.Resolve<IHardwareAccessDevice>("TdpControls") as ClientTdpControlsAccess;
+                if (null != clientTdpControls)
                 {
-                    _ipfService.SetValue("Platform.SOC.Power.PL1.Limit", (int)(clientTDPCtrolObj.GetTuningControlByID(TdpPl1LimitControlId) * MilliwattsInWatt));
+                    _ipfService.SetValue("Platform.SOC.Power.PL1.Limit", (int)(clientTdpControls.GetTuningControlByID(TdpPl1LimitControlId) * MilliwattsInWatt));
                 }
                 _ipfService.SetValue("Platform.SOC.Power.PL1.Enable", "Enabled");
             }
@@ -231,7 +230,7 @@ namespace BravaRex.HardwareAccess
             var packageTimeLimitWindow = _ipfService.GetUintValue("Platform.SOC.Power.PackageTimeLimitMax", true);
             if (packageTimeLimitWindow != 0)
             {
-                _maxTimeValue = packageTimeLimitWindow / (decimal)MillisecondsInSecond;
+                _maxTimeValue = packageTimeLimitWindow / MillisecondsInSecond;
             }
 
             uint packageTimeLimitTimeUnit = _ipfService.GetUintValue("Platform.SOC.Power.TimeUnit", true);
@@ -268,8 +267,9 @@ namespace BravaRex.HardwareAccess
             double seconds = ((1.0 + ((double)fractionValue) / 4.0) * (Math.Pow(2d, windowValue)));
             try
             {
-                var max = (decimal)(seconds * timeMultiplier);
-                return max <= _maxTimeValue ? max : _maxTimeValue;
+                var timeWindow = (decimal)(seconds * timeMultiplier);
+                return timeWindow <= _maxTimeValue ? timeWindow : _maxTimeValue;
+
             }
             catch (Exception)
             {

@@ -80,8 +80,7 @@ namespace BravaRex.HardwareAccess
         {
             decimal tjMax = _ipf.GetTemperatureValue(IPF_TJMAX_PATH);
             decimal offset = _ipf.GetTemperatureValue(IPF_TCCOFFSET_PATH);
-            decimal activeValue = tjMax - offset;
-            return activeValue;
+            return tjMax - offset;
         }
 
         /// <summary>

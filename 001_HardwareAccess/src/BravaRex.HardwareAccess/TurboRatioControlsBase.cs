@@ -47,7 +47,7 @@ namespace BravaRex.HardwareAccess
             Log.LogInformation("Writing MSR for turbo ratio control {0} with value: {1}", controlId, value);
 
             // Shift the new value over for the bits that are relevant for the given core
-            ulong shiftedValue = (ulong)(value << 8 * coreNumber);
+            ulong shiftedValue = value << 8 * coreNumber;
             ulong mask = ~((ulong)0xFF << 8 * coreNumber );
 
             Log.LogInformation("Shifting the value for the correct core becomes 0x{0:X}", shiftedValue);
@@ -203,7 +203,7 @@ namespace BravaRex.HardwareAccess
             }
             lastPCore *= maxPerCoreBucketGroup; 
             var fusedLimits = new List<uint>();
-            for (int i = 0; i < lastPCore; i += 4)
+            for (int i = 0; i < lastPCore; i += maxPerCoreBucketGroup)
             {
                 // grab the fused max ratio for up to 4 p-cores
                 fusedLimits.Add(_mailboxAccess.ReadWholeMailboxValue(MailboxFieldId.FusedMaxCoreLimit[i]));
@@ -226,14 +226,13 @@ namespace BravaRex.HardwareAccess
                 return maxValue;
             }
 
-            var  fieldInfo= new MailboxFieldInfo();
             var coreNumber = ControlIdHelper.CoreMaxTurboRatio.ToList().IndexOf(controlId);
 
             if (coreNumber == -1 || coreNumber > _platformInfo.ProcessorConstants.MaxPhysicalPCores)
             {
                 return maxValue;
             }
-            fieldInfo = _mailboxAccess.GetFieldInfo(MailboxFieldId.FusedMaxCoreLimit[coreNumber]); 
+            var fieldInfo = _mailboxAccess.GetFieldInfo(MailboxFieldId.FusedMaxCoreLimit[coreNumber]); 
 
 
             // grab the field we want, as well as handle scenario's where data[x] + length > 32
@@ -279,7 +278,7 @@ namespace BravaRex.HardwareAccess
 
             foreach (KeyValuePair<uint, ulong> trlItem in trlMap)
             {
-                ulong ratio = (ulong)(basicMSRValue >> (int)((bucketNumber) * 8)) & 0xff;//this gives max turbo bucket value.
+                ulong ratio = (basicMSRValue >> (int)((bucketNumber) * 8)) & 0xff;//this gives max turbo bucket value.
                 bucketNumber += 1;
                 for (int i = Convert.ToInt32(coreStart); i <= Convert.ToInt32(trlItem.Value); i++)
                 {
@@ -314,7 +313,8 @@ namespace BravaRex.HardwareAccess
                     resultMap.Add(i, i);
                 }
 
-                resultMap.Add((uint)lastId, RuntimeTurboInactive);
+                resultMap.Add(lastId, RuntimeTurboInactive);
+
             }
             else
             {
