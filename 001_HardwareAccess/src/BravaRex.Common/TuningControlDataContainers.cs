@@ -25,7 +25,7 @@ namespace BravaRex.Common
         public static class Core15Ratio { public const uint ControlId = 0x8000010F; }
         public static class Core16Ratio { public const uint ControlId = 0x80000110; }
         public static class Core17Ratio { public const uint ControlId = 0x80000111; }
-        public static class ClockRatiolimit3489660933 { public const uint ControlId = 0xD0000005; }
+        public static class ProcessorCoreRatio { public const uint ControlId = 0xD0000005; }
         public static class MaximumNonTurboRatio { public const uint ControlId = ControlIdHelper.EIST_BOUNDARY_RATIO_CONTROLID; }
         public static class TurboEnable { public const uint ControlId = ControlIdHelper.ENABLE_TDP_CONTROLID; }
         public static class EistEnable { public const uint ControlId = ControlIdHelper.ENABLE_EIST_CONTROLID; }

@@ -171,14 +171,13 @@ namespace BravaRex.HardwareAccess
             {
                 oneCorePerBucket = _platformInfo.ProcessorConstants.PCoreBucketingStyle == BucketingStyle.Linear;
             }
-            Dictionary<uint, ulong> msrValues = MsrReadValues();
+            Dictionary<uint, ulong> msrPerCoreRatios = MsrReadValues();
             uint mailboxValue = 0;
             uint maxNonTurboRatio = _ipfService.GetUintValue("Platform.SOC.Info.MaxNonTurboRatio", true);
             uint maxEfficiencyRatio = _ipfService.GetUintValue("Platform.SOC.Info.MaxEfficiencyRatio", true);
             bool ocmbSupported = ReadMailboxValues(out mailboxValue);
             List<uint> fusedMaxMbValues = GetFusedMailboxLimits();
             bool controlIsSettable = _platformInfo.IsUnlockedPart && turboIsEnabled && !msrTurboRatioLock && !OcLockStatus;
-            Dictionary<uint, ulong> msrPerCoreRatios = msrValues;
             for (uint core = 1; core <= msrPerCoreRatios.Count; ++core)
             {
                 ulong value = mailboxValue;
@@ -195,7 +194,7 @@ namespace BravaRex.HardwareAccess
                 {
                     case 0:
                         controlIsSettable = false;
-                        maxMbValue = _mailboxAccess.ReadMailboxValue(18u, true);
+                        maxMbValue = _mailboxAccess.ReadMailboxValue(MailboxFieldId.ProcessorMaxRatio, true);
                         break;
                     case 1:
                     case 2:
@@ -206,10 +205,10 @@ namespace BravaRex.HardwareAccess
                         maxMbValue = (GetFusedMaxMailboxValue(controlId, fusedMaxMbValues[id / 4]) + (uint) overclockingBinsSupported);
                         break;
                     case 7:
-                        maxMbValue = _mailboxAccess.ReadMailboxValue(18u, true);
+                        maxMbValue = _mailboxAccess.ReadMailboxValue(MailboxFieldId.ProcessorMaxRatio, true);
                         break;
                     default:
-                        maxMbValue = _mailboxAccess.ReadMailboxValue(18u, true);
+                        maxMbValue = _mailboxAccess.ReadMailboxValue(MailboxFieldId.ProcessorMaxRatio, true);
                         break;
                 }
 
@@ -265,7 +264,7 @@ namespace BravaRex.HardwareAccess
             }
             else
             {
-                activeValues.Add(3489660933u, processorRatioActive);
+                activeValues.Add(TuningControlDataContainers.ProcessorCoreRatio.ControlId, processorRatioActive);
             }
 
             TVBInitialize(isInit, controlIsSettable);
@@ -409,7 +408,7 @@ namespace BravaRex.HardwareAccess
             tuningControls.Add(
                 new TuningControlData()
                 {
-                    ControlId = 3489660933u,
+                    ControlId = TuningControlDataContainers.ProcessorCoreRatio.ControlId,
                     Active = processorRatioActive,
                     Default = processorRatioDefault,
                     AtBoot = processorRatioAtBoot,
@@ -435,14 +434,13 @@ namespace BravaRex.HardwareAccess
 
                 if (controlId == 3758096388u)
                 {
-                    result = CommitTvbWrite();
-                    return result;
+                    return CommitTvbWrite();
                 }
 
                 if (ControlIdHelper.IsTvbControl(controlId))
                 {
-                    result = CacheTVBWrite(controlId, value);
-                    return result;
+                    return CacheTVBWrite(controlId, value);
+
                 }
             }
 
@@ -580,7 +578,7 @@ namespace BravaRex.HardwareAccess
 
         private uint GetFusedMaxMailboxValue(uint controlId, uint mailboxData)
         {
-            uint ocMailboxValue = _mailboxAccess.ReadMailboxValue(18u, true);
+            uint ocMailboxValue = _mailboxAccess.ReadMailboxValue(MailboxFieldId.ProcessorMaxRatio, true);
             return GetFusedMaxMailboxValueOrDefault(controlId, mailboxData, ocMailboxValue);
         }
 

@@ -80,9 +80,9 @@ namespace BravaRex.HardwareAccess
 
                 if (_platformInfo.ProcessorConstants.IsClient)
                 {
-                    var temperatureMonitorAccess = 
+                    var graphicsTemperatureValid = 
                         _ipfService.GetBoolValue("Platform.SOC.Thermal.GraphicsTemperatureValid", true);
-                    if (temperatureMonitorAccess)
+                    if (graphicsTemperatureValid)
                     {
                         _temperatureSensorBase = 
                              _ipfService.GetTemperatureValue("Platform.SOC.Thermal.TjMax", true);
@@ -185,8 +185,8 @@ namespace BravaRex.HardwareAccess
                 case MonitorId.GfxTemperature:
                     {
                         upmReading = 0;
-                        bool temperatureMonitorAccess = _ipfService.GetBoolValue("Platform.SOC.Thermal.GraphicsTemperatureValid", false);
-                        if (temperatureMonitorAccess)
+                        bool graphicsTemperatureValid = _ipfService.GetBoolValue("Platform.SOC.Thermal.GraphicsTemperatureValid", false);
+                        if (graphicsTemperatureValid)
                         {
                             //Read the TCCOffset Register value
                             decimal tccOffset = _ipfService.GetTemperatureValue("Platform.SOC.Thermal.GraphicsTCCOffset", false);

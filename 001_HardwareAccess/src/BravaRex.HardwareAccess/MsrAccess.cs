@@ -129,20 +129,20 @@ namespace BravaRex.HardwareAccess
             ulong val = data >> offset;
 
             //mask by num bits
-            ulong val2 = 0UL;
+            ulong maskedValue = 0UL;
             if (numBits < 63)
             {
-                val2 = val & ((1UL << numBits) - 1);
+                maskedValue = val & ((1UL << numBits) - 1);
             }
             else if (numBits == 63)
             {
-                val2 = val & 9223372036854775807UL;
+                maskedValue = val & 9223372036854775807UL;
             }
             else
             {
-                val2 = val & 0xFFFFFFFFFFFFFFFF;
+                maskedValue = val & 0xFFFFFFFFFFFFFFFF;
             }
-            return val2;
+            return maskedValue;
         }
 
         public ulong ReadMsr(ulong address)
@@ -326,7 +326,7 @@ namespace BravaRex.HardwareAccess
         public bool IsMsrValidForThisPlatform(MsrFieldId fieldId)
         {
             MsrFieldInfo fieldInfo = GetFieldInfo(fieldId);
-            return ((FieldInfoBase<MsrFieldInfo>)fieldInfo).IsCompatible(procFamily, procModel) && IsMsrValidForThisProcessorCore(fieldId);
+            return fieldInfo.IsCompatible(procFamily, procModel) && IsMsrValidForThisProcessorCore(fieldId);
         }
        
         public MsrCoreReadOutput ReadMultiCoreMsr(uint msr, IEnumerable<int> cores)

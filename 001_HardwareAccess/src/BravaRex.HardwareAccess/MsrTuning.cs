@@ -292,7 +292,7 @@ namespace BravaRex.HardwareAccess
         private List<SupportedValue> GetSupportedValues(uint controlId)
         {
             List<SupportedValue> supportedValues = new List<SupportedValue>();
-            double lastValue = 0;
+            double bitWidth = 0;
 
             switch (controlId)
             {
@@ -301,18 +301,18 @@ namespace BravaRex.HardwareAccess
                 case ControlIdHelper.LOCK_OCKMAILBOX_CONTROLID:
                 case ControlIdHelper.ENABLE_EET_CONTROLID:
                     {
-                        lastValue = 1;
+                        bitWidth = 1;
                         break;
                     }
 
                 case ControlIdHelper.EIST_BOUNDARY_RATIO_CONTROLID:
                     {
-                        lastValue = 8;
+                        bitWidth = 8;
                         break;
                     }
             }
 
-            for (decimal value = 0; value <= (decimal)(Math.Pow(2, lastValue) - 1); value++)
+            for (decimal value = 0; value <= (decimal)(Math.Pow(2, bitWidth) - 1); value++)
             {
                 supportedValues.Add(new SupportedValue { DisplayValue = value, WriteValue = (ulong)value });
             }

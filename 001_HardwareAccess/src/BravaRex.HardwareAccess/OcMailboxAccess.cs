@@ -67,19 +67,19 @@ namespace BravaRex.HardwareAccess
                 switch (domain)
                 {
                     case Common.MailboxDomain.Core:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorMaxRatio) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.ProcessorMaxRatio) > 0;
                         break;
 
                     case Common.MailboxDomain.Ring:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.RingMaxRatio) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.RingMaxRatio) > 0;
                         break;
 
                     case Common.MailboxDomain.SystemAgent:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.SaMaxRatio) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.SaMaxRatio) > 0;
                         break;
 
                     case Common.MailboxDomain.GT:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.GtGfxMaxRatio) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.GtGfxMaxRatio) > 0;
                         break;
                 }
             }
@@ -107,31 +107,31 @@ namespace BravaRex.HardwareAccess
                 switch (domain)
                 {
                     case Common.MailboxDomain.Core:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorPerCoreVoltageLimit) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.ProcessorPerCoreVoltageLimit) > 0;
                         break;
 
                     case Common.MailboxDomain.Ring:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.RingPerCoreVoltageLimit) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.RingPerCoreVoltageLimit) > 0;
                         break;
 
                     case Common.MailboxDomain.SystemAgent:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.SaVoltageOverride) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.SaVoltageOverride) > 0;
                         break;
 
                     case Common.MailboxDomain.IOAnalog:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.VsaIclVoltageOffset) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.VsaIclVoltageOffset) > 0;
                         break;
 
                     case Common.MailboxDomain.GT:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.GtVoltageMode) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.GtVoltageMode) > 0;
                         break;
 
                     case Common.MailboxDomain.Memory:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.MemoryVddqVoltageOverride) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.MemoryVddqVoltageOverride) > 0;
                         break;
 
                     case Common.MailboxDomain.IOLogic:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.D2DVccio1PccVoltageLimitPCU) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.D2DVccio1PccVoltageLimitPCU) > 0;
                         break;
                 }
             }
@@ -159,23 +159,23 @@ namespace BravaRex.HardwareAccess
                 switch (domain)
                 {
                     case Common.MailboxDomain.Core:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorIccMaxControl) == 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.ProcessorIccMaxControl) == 0;
                         break;
 
                     case Common.MailboxDomain.Ring:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.RingIccMaxControl) == 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.RingIccMaxControl) == 0;
                         break;
 
                     case Common.MailboxDomain.GT:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.GtIccMaxControl) == 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.GtIccMaxControl) == 0;
                         break;
 
                     case Common.MailboxDomain.SystemAgent:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.SystemAgentIccMaxControl) == 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.SystemAgentIccMaxControl) == 0;
                         break;
 
                     case Common.MailboxDomain.IOAnalog:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.IccMaxIAControlsDisable) == 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.IccMaxIAControlsDisable) == 0;
                         break;
                 }
             }
@@ -204,35 +204,35 @@ namespace BravaRex.HardwareAccess
                 switch (domain)
                 {
                     case Common.MailboxDomain.Core:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.ProcessorPerCoreThermalLimitTCMax) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.ProcessorPerCoreThermalLimitTCMax) > 0;
                         break;
 
                     case Common.MailboxDomain.Ring:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.RingPerCoreThermalLimitTCMax) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.RingPerCoreThermalLimitTCMax) > 0;
                         break;
 
                     case Common.MailboxDomain.SystemAgent:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.SaVoltageOffsetSupported) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.SaVoltageOffsetSupported) > 0;
                         break;
 
                     case Common.MailboxDomain.IOAnalog:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.VsaIcl1VoltageOffset) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.VsaIcl1VoltageOffset) > 0;
                         break;
 
                     case Common.MailboxDomain.GT:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.GtVfBinAdjustOptIn) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.GtVfBinAdjustOptIn) > 0;
                         break;
 
                     case Common.MailboxDomain.Memory:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.MemoryVddqVccstgOffsetVccstg) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.MemoryVddqVccstgOffsetVccstg) > 0;
                         break;
 
                     case Common.MailboxDomain.Syscomp:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.SyscompVoltageOffsetSupported) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.SyscompVoltageOffsetSupported) > 0;
                         break;
 
                     case Common.MailboxDomain.IOLogic:
-                        isSupported = ReadMailboxValue((uint)MailboxFieldId.IOL1VoltageOffset) > 0;
+                        isSupported = ReadMailboxValue(MailboxFieldId.IOL1VoltageOffset) > 0;
                         break;
                 }
             }
@@ -348,7 +348,7 @@ namespace BravaRex.HardwareAccess
         }
         private IEnumerable<uint> GetCorrespondingPerCoreIdsFromPackageId(uint packageFieldId)
         {
-            if (packageFieldId == (uint)MailboxFieldId.ProcessorRatioLimit &&
+            if (packageFieldId == MailboxFieldId.ProcessorRatioLimit &&
                 this.platformInfo.ProcessorConstants.SupportsPerCoreRatios)
             {
                 return MailboxFieldId.ProcessorCoreRatioLimit;
@@ -358,7 +358,7 @@ namespace BravaRex.HardwareAccess
             {
                 switch (packageFieldId)
                 {
-                    case (uint)MailboxFieldId.ProcessorOverrideOffset:
+                    case MailboxFieldId.ProcessorOverrideOffset:
                         return MailboxFieldId.ProcessorCoreVoltageMode;
                 }
             }
@@ -372,7 +372,7 @@ namespace BravaRex.HardwareAccess
         {
             if (this._doOCMBPerCoreModeRestore)
             {
-                this.WriteMailboxValue((uint)MailboxFieldId.MailboxPerCoreMode, this._OCMBPerCoreModeRestoreValue);
+                this.WriteMailboxValue(MailboxFieldId.MailboxPerCoreMode, this._OCMBPerCoreModeRestoreValue);
             }
         }
 
@@ -385,10 +385,10 @@ namespace BravaRex.HardwareAccess
         {
 
             MailboxCompletionCode result = MailboxCompletionCode.Success;
-            this._OCMBPerCoreModeRestoreValue = this.ReadMailboxValue((uint)MailboxFieldId.MailboxPerCoreMode);
+            this._OCMBPerCoreModeRestoreValue = this.ReadMailboxValue(MailboxFieldId.MailboxPerCoreMode);
             if ((uint)desiredValue != this._OCMBPerCoreModeRestoreValue)
             {
-                result = (MailboxCompletionCode)this.WriteMailboxValue((uint)MailboxFieldId.MailboxPerCoreMode, (uint)desiredValue);
+                result = (MailboxCompletionCode)this.WriteMailboxValue(MailboxFieldId.MailboxPerCoreMode, (uint)desiredValue);
                 if (result == MailboxCompletionCode.Success)
                 {
                     this._doOCMBPerCoreModeRestore = true;
@@ -415,10 +415,11 @@ namespace BravaRex.HardwareAccess
                     Common.Log.LogInformation("Attempted to read ReadMailboxValueForCompletionCode : {0}", completionCode.ToString());
                     switch (completionCode)
                     {
-                        case 1:
-                        case 2:
-                        case 31:
+                        case (uint)MailboxCompletionCode.OverclockingLocked:
+                        case (uint)MailboxCompletionCode.InvalidDomain:
+                        case (uint)MailboxCompletionCode.UnrecognizedCommand:
                             return false;
+
                         default:
                             return true;
                     }
@@ -448,7 +449,7 @@ namespace BravaRex.HardwareAccess
         {
             if (this.IsMailboxValidForThisPlatform(fieldId))
             {
-                if (fieldId == (uint)MailboxFieldId.ProcessorRatioLimit || fieldId == 4u || fieldId == 8u)
+                if (fieldId == MailboxFieldId.ProcessorRatioLimit || fieldId == 4u || fieldId == 8u)
                 {
                     value = this.GetMaxRatioLimit(value);
                 }

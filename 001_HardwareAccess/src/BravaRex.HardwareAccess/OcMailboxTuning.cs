@@ -54,11 +54,11 @@ namespace BravaRex.HardwareAccess
 
         private static List<IccControlSet> _IccMaxControls = new List<IccControlSet>
         {
-            new IccControlSet(103u,                                  64u,                                      444u),
-            new IccControlSet(TuningIds.ProcessorGraphicsMaxCurrent, MailboxFieldId.GraphicsMaxCurrent,        445u),
-            new IccControlSet(105u,                                  66u,                                      446u),
-            new IccControlSet(TuningIds.ProcessorCoreMaxCurrent,     MailboxFieldId.ProcessorCoreMaxCurrent,   443u),
-            new IccControlSet(TuningIds.RingMaxCurrent,              MailboxFieldId.RingMaxCurrent,            447u)
+            new IccControlSet(103u,                                  Constants.IccMaxController.SA_IccMax,      Constants.IccMaxController.SA_IccMaxGT),
+            new IccControlSet(TuningIds.ProcessorGraphicsMaxCurrent, MailboxFieldId.GraphicsMaxCurrent,         Constants.IccMaxController.Gfx_IccMaxGT),
+            new IccControlSet(105u,                                  Constants.IccMaxController.PlatformIccMax, Constants.IccMaxController.PlatformIccMaxGT),
+            new IccControlSet(TuningIds.ProcessorCoreMaxCurrent,     MailboxFieldId.ProcessorCoreMaxCurrent,    Constants.IccMaxController.CPU_IccMaxGT),
+            new IccControlSet(TuningIds.RingMaxCurrent,              MailboxFieldId.RingMaxCurrent,             Constants.IccMaxController.Ring_IccMaxGT)
         };
 
         public static List<IccControlSet> IccMaxControls
@@ -185,7 +185,7 @@ namespace BravaRex.HardwareAccess
         {
             foreach (MailboxDomain mailboxDomain in Enum.GetValues(typeof(MailboxDomain)))
             {
-                GetSupportedDomainControls(mailboxDomain);
+                AddSupportedDomainControls(mailboxDomain);
             }
 
             //Do not add these if the system is locked
@@ -243,7 +243,7 @@ namespace BravaRex.HardwareAccess
         {
             if (platformInfo.ProcessorConstants.SupportsPerPointVoltageOffset && !platformInfo.IsUnderVoltProtectionEnabled)
             {
-                for (int i = 0; i < 15; i++)
+                for (int i = 0; i < MailboxFieldId.VfPoints; i++)
                 {
                     mailboxMap.Add(ControlIdHelper.CoreVFPointVoltageOffset[i], MailboxFieldId.CoreVFPointVoltageOffset[i]);
                     mailboxMap.Add(ControlIdHelper.CacheVFPointVoltageOffset[i], MailboxFieldId.CacheVFPointVoltageOffset[i]);
@@ -283,7 +283,7 @@ namespace BravaRex.HardwareAccess
         /// </summary>
         /// <param name="domain">Mailbox domain to check</param>
         [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "Mailbox map should have been added differently than this")]
-        private void GetSupportedDomainControls(MailboxDomain domain)
+        private void AddSupportedDomainControls(MailboxDomain domain)
         {
             bool ratioSupported = mailboxAccess.RatioSupported(domain);
             bool voltageOverrideSupported = mailboxAccess.VoltageOverrideSupported(domain);
@@ -447,24 +447,24 @@ namespace BravaRex.HardwareAccess
 
             if (platformInfo.ProcessorConstants.SupportsPerCoreVoltage)
             {
-                IEnumerable<uint> fieldIds = new List<uint>();
+                IEnumerable<uint> perCoreControlIds = new List<uint>();
                 switch (controlId)
                 {
                     case TuningIds.CoreVoltageOffset:
-                        fieldIds = ControlIdHelper.ProcessorCoreVoltageOffset;
+                        perCoreControlIds = ControlIdHelper.ProcessorCoreVoltageOffset;
                         break;
                     case TuningIds.ProcessorCoreVoltageOverride:
-                        fieldIds = ControlIdHelper.ProcessorCoreVoltageOverride;
+                        perCoreControlIds = ControlIdHelper.ProcessorCoreVoltageOverride;
                         break;
                     case TuningIds.ProcessorCoreVoltageMode:
                         return new TuningResult(controlId, ((MailboxCompletionCode)mailboxAccess.WriteMailboxValue(MailboxFieldId.ProcessorCoreVoltageMode, (uint)value)).ToTuningErrorCode(platformInfo.ProcessorConstants.IsClient));
                 }
 
-                if (fieldIds.Any())
+                if (perCoreControlIds.Any())
                 {
-                    foreach (var fieldId in fieldIds.Take((int)platformInfo.NumPhysicalPCores))
+                    foreach (var perCoreControlId in perCoreControlIds.Take((int)platformInfo.NumPhysicalPCores))
                     {
-                        var result = CacheWriteValue(fieldId, value);
+                        var result = CacheWriteValue(perCoreControlId, value);
                         if (result.GeneralCode.SelectMostSpecific(TuningErrorCode.NotUpdated) != TuningErrorCode.NotUpdated)
                         {
                             return new TuningResult(controlId, result.GeneralCode);
@@ -530,7 +530,7 @@ namespace BravaRex.HardwareAccess
                             MailboxFieldInfo eInfo = mailboxAccess.GetFieldInfo(iccSet.UnlimitedMailboxId);
                             if (fieldIDValuePair.Value.Equals(Constants.TuningControlUnlimitedValue))
                             {
-                                writeResults[fieldIDValuePair.Key] = (uint)mailboxAccess.WriteMailboxValue(
+                                writeResults[fieldIDValuePair.Key] = mailboxAccess.WriteMailboxValue(
                                     eInfo.WriteCommand, eInfo.ReadCommand, (byte)iccVR, (byte)eInfo.Param2, 
                                     (byte)eInfo.Offset, (byte)eInfo.Length, 1);
                             }
@@ -551,8 +551,7 @@ namespace BravaRex.HardwareAccess
                                         WriteValue = fieldIDValuePair.Value
                                     }
                                 };
-                                var tempResult = mailboxAccess.WriteMultiMailboxValues(fieldValueList);
-                                writeResults[fieldIDValuePair.Key] = tempResult.Values.Max();
+                                writeResults[fieldIDValuePair.Key] = mailboxAccess.WriteMultiMailboxValues(fieldValueList).Values.Max();
                             }
                             break;
                         }
@@ -592,8 +591,7 @@ namespace BravaRex.HardwareAccess
                                 }
                                 else
                                 {
-                                    bool contains = activeValues.Keys.Contains(iccSet.ControlId);
-                                    if (contains)
+                                    if (activeValues.Keys.Contains(iccSet.ControlId))
                                     {
                                         if (!activeValues[iccSet.ControlId].Equals(Constants.TuningControlUnlimitedValue))
                                         {
@@ -678,8 +676,8 @@ namespace BravaRex.HardwareAccess
                 }
             }
 
-            TuningResult returnResult = tuningResults.Aggregate((tr1, tr2) => TuningResult.Merge(tr1, tr2));
-            return returnResult;
+            return tuningResults.Aggregate((tr1, tr2) => TuningResult.Merge(tr1, tr2));
+
         }
 
         private TuningResult CreateErrorTuningResultFromWriteValueCache()
@@ -898,12 +896,12 @@ namespace BravaRex.HardwareAccess
 
                 decimal displayValue = validAcpiValues[i];
 
-                decimal maxMappedValue = mappedMailboxValues.Aggregate((x, y) => Math.Abs(x.DisplayValue - displayValue) < Math.Abs(y.DisplayValue - displayValue) ? x : y).DisplayValue;
+                decimal closestMappedValue = mappedMailboxValues.Aggregate((x, y) => Math.Abs(x.DisplayValue - displayValue) < Math.Abs(y.DisplayValue - displayValue) ? x : y).DisplayValue;
 
                 MailboxValueMapping newMapping = new MailboxValueMapping
                 {
                     DisplayValue = displayValue,
-                    WriteValue = mappedMailboxValues.FirstOrDefault(v => v.DisplayValue.Equals(maxMappedValue)).WriteValue,
+                    WriteValue = mappedMailboxValues.FirstOrDefault(v => v.DisplayValue.Equals(closestMappedValue)).WriteValue,
                     MappedValues = mappedMailboxValues.Select(v => v.WriteValue).ToList(),
                 };
 

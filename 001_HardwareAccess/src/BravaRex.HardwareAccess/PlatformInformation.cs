@@ -456,7 +456,7 @@ namespace BravaRex.HardwareAccess
             List<CpuidInfo> apicList = this.cpuidInfoAccess.ReadAllPerCoreCpuInfo(CpuIdLeaf.ThermalPowerManagement, 0).Values.ToList();
             var archList = this.cpuidInfoAccess.ReadAllPerCoreArchitecture();
 
-            ulong temp = this._ipfService.GetUintValue("Platform.SOC.Overclocking.BiosMailbox.SoftStrap3Low", true);
+            ulong coreDisableMask = this._ipfService.GetUintValue("Platform.SOC.Overclocking.BiosMailbox.SoftStrap3Low", true);
 
             for (int i = 0; i < coreTypeList.Count; i++)
             {
@@ -491,7 +491,7 @@ namespace BravaRex.HardwareAccess
 
             PopulateArchCoreIndices(coreList);
 
-            _cores = new PlatformCores(coreList, temp);
+            _cores = new PlatformCores(coreList, coreDisableMask);
         }
 
         /// <summary>
@@ -694,9 +694,9 @@ namespace BravaRex.HardwareAccess
             {
                 string wmiScope = "root\\Microsoft\\Windows\\DeviceGuard";
                 ManagementScope ms = new ManagementScope(wmiScope);
-                ObjectQuery onj = new ObjectQuery("SELECT * FROM Win32_DeviceGuard");
+                ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_DeviceGuard");
 
-                using (ManagementObjectSearcher results = new ManagementObjectSearcher(ms, onj))
+                using (ManagementObjectSearcher results = new ManagementObjectSearcher(ms, query))
                 {
                     ManagementObjectCollection outputObject = results.Get();
 

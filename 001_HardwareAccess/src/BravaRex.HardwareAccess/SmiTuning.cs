@@ -209,7 +209,7 @@ namespace BravaRex.HardwareAccess
             {
                 // SPECIAL HANDLING: check for RTM Enable/Disable toggle
                 // Its presence marks real time memory as enabled on this platform.
-                if (entry.ControlId == 194U)
+                if (entry.ControlId == (uint)XtuControlIds.RealTimeMemorySystemAgentEnable)
                 {
                     this.platformInfo.IsRealTimeMemoryEnabled = true;
                     Log.LogInformation(

@@ -252,8 +252,8 @@ namespace BravaRex.HardwareAccess
                 maximumValue = 0;
             }
 
-            List<decimal> valueList = new List<decimal>();
-            valueList = listGenerator(minimumValue, maximumValue);
+            List<decimal> valueList = listGenerator(minimumValue, maximumValue);
+
             if (!valueList.Contains(activeValue))
             {
                 if (activeValue.Equals(decimal.Zero))

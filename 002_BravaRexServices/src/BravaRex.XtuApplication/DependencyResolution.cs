@@ -71,7 +71,7 @@ namespace BravaRex.XtuApplication
             TuningControlDataContainers.CoreVoltageOffset.ControlId,
             TuningControlDataContainers.TurboTimeLimitRatio.ControlId,
             TuningControlDataContainers.TurboTimeLimitWindow.ControlId,
-            TuningControlDataContainers.ClockRatiolimit3489660933.ControlId,
+            TuningControlDataContainers.ProcessorCoreRatio.ControlId,
             TuningControlDataContainers.MaximumNonTurboRatio.ControlId
         };
 
@@ -1024,7 +1024,7 @@ namespace BravaRex.XtuApplication
             Justification = "Complex conditional")]
         internal static void ProcessorMaxRatiotuning(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInformation, IOcMailboxAccess mailboxAccess)
         {
-            var softwareMaxRatioControl = tuningState.FirstOrDefault(v => v.ControlId == TuningControlDataContainers.ClockRatiolimit3489660933.ControlId);
+            var softwareMaxRatioControl = tuningState.FirstOrDefault(v => v.ControlId == TuningControlDataContainers.ProcessorCoreRatio.ControlId);
 
             if ((platformInformation.ProcessorFamily < ProcessorFamily.Nehalem) || (null == softwareMaxRatioControl))
             {
@@ -1056,7 +1056,7 @@ namespace BravaRex.XtuApplication
                         softwareMaxRatioControl.Proposed = enabledRatio.Proposed >= maximumsupportedmaxratio ? maximumsupportedmaxratio : minimumsupportedmaxratio;
                     }
                 }
-                else if (proposals.Contains(x => x.ControlId == TuningControlDataContainers.ClockRatiolimit3489660933.ControlId))
+                else if (proposals.Contains(x => x.ControlId == TuningControlDataContainers.ProcessorCoreRatio.ControlId))
                 {
                     // If we are proposing a value for the software max ratio, we need
                     // to move the ratios accordingly.
