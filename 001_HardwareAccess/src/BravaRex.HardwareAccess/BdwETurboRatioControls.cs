@@ -116,7 +116,7 @@ namespace BravaRex.HardwareAccess
 
                 // Read more static/common data for the controls
                 var globalTurboLock = this.msrAccess.ReadMsr(MsrFieldId.TurboLockEnableMsr) != 0;
-                var cmiSetupLocked = this.platformInfo.IsTurboCapable
+                var turboIsEnabled = this.platformInfo.IsTurboCapable
                                      && this.platformInfo.TurboIsEnabled;
                 this.msrTurboRatioLock = globalTurboLock || this.msrAccess.ReadMsr(MsrFieldId.TurboRatioUnlockMsr) == 0;
                 this.pcilock = false;
@@ -135,9 +135,9 @@ namespace BravaRex.HardwareAccess
                 var peciMkMultiPackages = this.mailboxAccess.ReadMailboxValue(MailboxFieldId.PriorityRingTraffic);
                 var mkIndividualPackageRatio = this.mailboxAccess.ReadMailboxValue(MailboxFieldId.TurboBins);
                 var msrRatioLimits = this.MsrReadValues();
-                var graphicsFusedMax = this.mailboxAccess.ReadWholeMailboxValue(MailboxFieldId.TurboRatioGroup1);
-                var graphicsCurMailVal = this.mailboxAccess.ReadWholeMailboxValue(MailboxFieldId.TurboRatioGroup5);
-                var ringPerformanceLimit =
+                var turboRatioGroup1Data = this.mailboxAccess.ReadWholeMailboxValue(MailboxFieldId.TurboRatioGroup1);
+                var turboRatioGroup5Data = this.mailboxAccess.ReadWholeMailboxValue(MailboxFieldId.TurboRatioGroup5);
+                var ringGroup3Data =
                     this.mailboxAccess.ReadWholeMailboxValue(MailboxFieldId.RingGroup3);
                 byte limitMacRatioBios = RuntimeTurboInactive;
                 uint pciDevs1006DWord = 0;
@@ -154,14 +154,14 @@ namespace BravaRex.HardwareAccess
                     limitMacRatioBios = RuntimeTurboInactive;
                 }
 
-                var embargoUnfused =
+                var isSettable =
                     this.platformInfo.IsUnlockedPart
-                    && cmiSetupLocked != false && (!this.msrTurboRatioLock || !this.pcilock);
+                    && turboIsEnabled != false && (!this.msrTurboRatioLock || !this.pcilock);
 
                 var msrDataDictionary = msrSafeValues;
 
                 // set a default value
-                uint resultantRatio = 29;
+                uint controlId = 29;
 
                 // For each core, write out a control
                 for (uint index = 1; index <= msrDataDictionary.Count; index++)
@@ -202,53 +202,53 @@ namespace BravaRex.HardwareAccess
                     switch (index)
                     {
                         case 1:
-                            resultantRatio = 29;
+                            controlId = 29;
                             break;
                         case 2:
-                            resultantRatio = 30;
+                            controlId = 30;
                             break;
                         case 3:
-                            resultantRatio = 31;
+                            controlId = 31;
                             break;
                         case 4:
-                            resultantRatio = 32;
+                            controlId = 32;
                             break;
                         case 5:
-                            resultantRatio = 42;
+                            controlId = 42;
                             break;
                         case 6:
-                            resultantRatio = 43;
+                            controlId = 43;
                             break;
                         case 7:
-                            resultantRatio = 96;
+                            controlId = 96;
                             break;
                         case 8:
-                            resultantRatio = 97;
+                            controlId = 97;
                             break;
                         case 9:
-                            resultantRatio = 107;
+                            controlId = 107;
                             break;
                         case 10:
-                            resultantRatio = 108;
+                            controlId = 108;
                             break;
                     }
 
-                    var ringTrafficMaxAllowedRatio = maxAllowedRuntimeRatioBios;
+                    var activeValue = maxAllowedRuntimeRatioBios;
                     msrDataDictionary.TryGetValue(
                         index,
-                        out ringTrafficMaxAllowedRatio);
+                        out activeValue);
 
                     var archSpecificFusedRatioLimit = (int)this.msrAccess.ReadMsr(MsrFieldId.FusedRatioOffsetMsr);
 
-                    var fusedMax = ringTrafficMaxAllowedRatio;
+                    var fusedMax = activeValue;
 
                     if (this.platformInfo.NumAllowedOCTurboBins != -1)
                     {
                         var localRatioLimit = this.GetFusedMaxMailboxValue(
-                            resultantRatio,
-                            resultantRatio < 42
-                                ? graphicsFusedMax
-                                : resultantRatio < 107 ? graphicsCurMailVal : ringPerformanceLimit);
+                            controlId,
+                            controlId < 42
+                                ? turboRatioGroup1Data
+                                : controlId < 107 ? turboRatioGroup5Data : ringGroup3Data);
 
                         fusedMax = localRatioLimit - (ulong)archSpecificFusedRatioLimit;
                     }
@@ -257,8 +257,8 @@ namespace BravaRex.HardwareAccess
                         (mkIndividualPackageRatio > 0)
                             ? ((archSpecificFusedRatioLimit == 7)
                                 ? peciMkMultiPackages
-                                : this.GetDefaultMailboxValue(resultantRatio) + archSpecificFusedRatioLimit)
-                            : this.GetDefaultMailboxValue(resultantRatio));
+                                : this.GetDefaultMailboxValue(controlId) + archSpecificFusedRatioLimit)
+                            : this.GetDefaultMailboxValue(controlId));
 
                     var minSupported = Math.Min(
                         maxRatioAllowed,
@@ -293,24 +293,24 @@ namespace BravaRex.HardwareAccess
                     }
 
                     this.processorRatioDefault = Math.Min(this.processorRatioDefault, (decimal)fusedMax);
-                    this.processorRatioActive = Math.Min(this.processorRatioActive, (decimal)ringTrafficMaxAllowedRatio);
-                    this.processorRatioAtBoot = Math.Min(this.processorRatioAtBoot, (decimal)ringTrafficMaxAllowedRatio);
+                    this.processorRatioActive = Math.Min(this.processorRatioActive, (decimal)activeValue);
+                    this.processorRatioAtBoot = Math.Min(this.processorRatioAtBoot, (decimal)activeValue);
                     this.processorRatioMaxValue = Math.Min(this.processorRatioMaxValue, maxSupported);
                     this.processorRatioMinValue = Math.Max(this.processorRatioMinValue, minSupported);
 
-                    if (embargoUnfused)
+                    if (isSettable)
                     {
-                        this.processorRatioSettable = embargoUnfused;
+                        this.processorRatioSettable = isSettable;
                     }
 
                     this.tuningControls.Add(
                         new TuningControlData
                         {
-                            ControlId = resultantRatio,
-                            Active = (decimal)ringTrafficMaxAllowedRatio,
+                            ControlId = controlId,
+                            Active = (decimal)activeValue,
                             Default = (decimal)fusedMax,
-                            AtBoot = (decimal)ringTrafficMaxAllowedRatio,
-                            Settable = embargoUnfused,
+                            AtBoot = (decimal)activeValue,
+                            Settable = isSettable,
                             SupportedValues =
                                 GenerateSupportedValueList(8, maxSupported, minSupported)
                         });

@@ -222,17 +222,17 @@ namespace BravaRex.HardwareAccess
                         // Check to see if there is also no SAGV configuration set by BIOS in CFL
                         if (isInit && activeValue == 0 && _platformInfo.ProcessorFamily == ProcessorFamily.CFL)
                         {
-                            bool isWDIforSAGV1 = _biosMailboxAccess.SetActiveFrequencyPoint(1);
+                            bool sagvPoint1Written = _biosMailboxAccess.SetActiveFrequencyPoint(1);
                             activeValue = _biosMailboxAccess.Read(biosMailboxId);
                             activeValue = UpdateFrequencyPointActiveValue(activeValue);
-                            Log.LogImportant("InitializeBiosMailboxControl: Write Frequency Point to SAGV 1 result - {0}", isWDIforSAGV1);
+                            Log.LogImportant("InitializeBiosMailboxControl: Write Frequency Point to SAGV 1 result - {0}", sagvPoint1Written);
                         }
                         else if (isInit && (activeValue == 0 || activeValue == 4) && _platformInfo.ProcessorFamily == ProcessorFamily.ADL_N)
                         {
-                            bool isWDIforGear8 = _biosMailboxAccess.SetActiveFrequencyPoint(3);
+                            bool sagvPoint3Written = _biosMailboxAccess.SetActiveFrequencyPoint(3);
                             activeValue = _biosMailboxAccess.Read(biosMailboxId);
                             activeValue = UpdateFrequencyPointActiveValue(activeValue);
-                            Log.LogImportant("InitializeBiosMailboxControl: Write Frequency Point to SAGV 3 result - {0}", isWDIforGear8);
+                            Log.LogImportant("InitializeBiosMailboxControl: Write Frequency Point to SAGV 3 result - {0}", sagvPoint3Written);
                         }
                         // Check to see if dynamic memory boost is configured
                         // If so, work that around by just returning a disabled control so other controls are not impacted

@@ -91,7 +91,7 @@ namespace BravaRex.HardwareAccess
 				// respectively.  The high order word identifies a BIOS that reports the support flag.
 				var result = this.hardwareService.GetSystemIdentity(SmiPortValue);
 				Log.LogInformation($"System identity result: {result:X}h");
-				if ((result & (uint)0xFFFF0000) >> 16 == (uint)0x5AA5)
+				if ((result & 0xFFFF0000) >> 16 == (uint)0x5AA5)
 				{
 					// flag is set in the low order word of the result if OC is supported
 					return (result & 0xFFFF) == 0x1;

@@ -78,7 +78,7 @@ namespace BravaRex.HardwareAccess
                     ? AutomaticSpeedValue
                     : fanController.ManualDutyCycle;
 
-                var tmp = new TuningControlData
+                var fanControl = new TuningControlData
                 {
                     ControlId = fanController.FanControllerId,
                     RebootRequired = false,
@@ -90,8 +90,8 @@ namespace BravaRex.HardwareAccess
                     Default = activeValue
                 };
 
-                Log.LogInformation("+ Found Fan Controller {0}", ControlIdHelper.ControlIdToString(tmp.ControlId));
-                controlData.Add(tmp);
+                Log.LogInformation("+ Found Fan Controller {0}", ControlIdHelper.ControlIdToString(fanControl.ControlId));
+                controlData.Add(fanControl);
             }
 
             Log.LogImportant("FSC Thermal Control Device Initialized");

@@ -253,17 +253,17 @@ namespace BravaRex.HardwareAccess
                 return new TuningResult(controlId);
             try
             {
-                TuningControlData pcieControl = TuningControls.FirstOrDefault(c => c.ControlId == controlId);
+                TuningControlData graphicsControl = TuningControls.FirstOrDefault(c => c.ControlId == controlId);
 
 
-                if ((pcieControl == null) || !pcieControl.Settable)
+                if ((graphicsControl == null) || !graphicsControl.Settable)
                 {
                     Log.LogWarning("GfxTurboRatioLimitControl -> Write operation failed: "
                         + "control {0} does not exist", ControlIdHelper.ControlIdToString(controlId));
                     return new TuningResult(controlId);
                 }
 
-                if (!pcieControl.SupportedValues.Contains(value))
+                if (!graphicsControl.SupportedValues.Contains(value))
                 {
                     Log.LogWarning("Graphics ratio Limit write value is outside the allowed range of values - "
                         + "Requested: {0}, Min: {1}, Max: {2}", value, this.minimumValue, this.maximumValue);
@@ -272,7 +272,7 @@ namespace BravaRex.HardwareAccess
 
 
                 // From the control data, get the value to be written and what the current (active) value is (it should exist)
-                Decimal oldValue = pcieControl.Active / this.stepMultiplier;
+                Decimal oldValue = graphicsControl.Active / this.stepMultiplier;
                 Decimal newValue = value / this.stepMultiplier;
 
                 TuningResult result = new TuningResult(controlId, TuningErrorCode.Success);
@@ -339,7 +339,7 @@ namespace BravaRex.HardwareAccess
                 }
                 if (result)
                 {
-                    pcieControl.Active = value;
+                    graphicsControl.Active = value;
                 }
 
                 return result;

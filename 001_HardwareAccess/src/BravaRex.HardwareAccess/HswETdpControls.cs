@@ -102,25 +102,25 @@ namespace BravaRex.HardwareAccess
             }
 
             LogImportant("Initializing HSW-E TDP Controls");
-            var powerLimit = msrAccess.ReadMsr(MsrFieldId.MsrDramRaplPowerInfo) != 0;
-            var pl2Enabled = msrAccess.ReadMsr(MsrFieldId.MsrPkgPowerLimitLock) != 0;
+            var tdpProgrammable = msrAccess.ReadMsr(MsrFieldId.MsrDramRaplPowerInfo) != 0;
+            var msrLock = msrAccess.ReadMsr(MsrFieldId.MsrPkgPowerLimitLock) != 0;
 
             ulong pciRegValue = 0;
             var pciLock = true;
             try
             {
                 pciRegValue = this.hardwareService.ReadPciData(PciAddress.TurboRatioLimit);
-                pciLock = ((ulong)pciRegValue & TdpLockMask) != 0;
+                pciLock = (pciRegValue & TdpLockMask) != 0;
             }
             catch (System.Exception ex)
             {
                 LogError(ex + "Exception caught while reading PCI for HSW-E TDP support");
             }
 
-            var settable = powerLimit && (!pl2Enabled || !pciLock);
+            var settable = tdpProgrammable && (!msrLock || !pciLock);
 
-            this.GetPowerLimitControls(pciLock, pl2Enabled, settable, pciRegValue);
-            this.GetTimeWindowControls(pciLock, pl2Enabled, settable, pciRegValue);
+            this.GetPowerLimitControls(pciLock, msrLock, settable, pciRegValue);
+            this.GetTimeWindowControls(pciLock, msrLock, settable, pciRegValue);
 
             LogImportant("HSW-E TDP Controls Initialized");
         }
@@ -256,7 +256,7 @@ namespace BravaRex.HardwareAccess
             this.packagePowerUnit = 1 / Math.Pow(2, powerUnit);
 
             var msrTdpLimit = msrAccess.ReadMsr(MsrFieldId.MsrPkgPowerLimit);
-            var msrTdpEnable = msrAccess.ReadMsr(MsrFieldId.MsrPkgPowerLimitPowerLimitTwo);
+            var msrTdpExtLimit = msrAccess.ReadMsr(MsrFieldId.MsrPkgPowerLimitPowerLimitTwo);
 
             // Get the values from the PCI Register
             var pciTdpEnable = (pciRegValue & TdpShortEnableMask) != 0;
@@ -264,7 +264,7 @@ namespace BravaRex.HardwareAccess
             var pciTdpLimit = (pciRegValue & TdpShortLimitMask) >> TdpShortLimitOffset;
             var pciTdpExtLimit = pciRegValue & TdpExtLimitMask;
 
-            var pl2Value = (decimal)(((pciTdpExtLimit != 0) && pciTdpExtEnable ? Math.Min(pciTdpExtLimit, msrTdpEnable) : msrTdpEnable) * (this.packagePowerUnit));
+            var pl2Value = (decimal)(((pciTdpExtLimit != 0) && pciTdpExtEnable ? Math.Min(pciTdpExtLimit, msrTdpExtLimit) : msrTdpExtLimit) * (this.packagePowerUnit));
             var pl1Value = (decimal)(((pciTdpLimit != 0) && pciTdpEnable ? Math.Min(pciTdpLimit, msrTdpLimit) : msrTdpLimit) * (this.packagePowerUnit));
 
             var supportedMaxValue = pl2Value;
@@ -274,7 +274,7 @@ namespace BravaRex.HardwareAccess
             if (msrLock && !pciLock)
             {
                 maxValue = (decimal)msrTdpLimit;
-                supportedMaxValue = (decimal)msrTdpEnable;
+                supportedMaxValue = (decimal)msrTdpExtLimit;
                 partialLock = true;
 
                 if (pciTdpExtLimit == 0 && pciTdpLimit == 0) // means that they were never set so don't allow any changes

@@ -196,16 +196,16 @@ namespace BravaRex.HardwareAccess
                         ? GetFusedMaxMailboxValue(controlId, mbxLowBandFFMOcMax)
                         : GetFusedMaxMailboxValue(controlId, mbxHighBandFFMOcMax),
                         mbxFusedMaxTurbo);
-                    ulong maxEfficiencyEntry = coreRatioMsrValue;
-                    coreRatioLimitMsrValues.TryGetValue(i, out maxEfficiencyEntry);
-                    ulong resolvedDefault = maxEfficiencyEntry;
+                    ulong activeValue = coreRatioMsrValue;
+                    coreRatioLimitMsrValues.TryGetValue(i, out activeValue);
+                    ulong resolvedDefault = activeValue;
                     if (platformInfo.NumAllowedOCTurboBins != -1)
                     {
                         int numOcBinsAllowed = (int)msrAccess.ReadMsr(MsrFieldId.OverClockingBins);
-                        uint sku3cPeg = GetFusedMaxMailboxValue(
+                        uint fusedRatio = GetFusedMaxMailboxValue(
                             controlId,
                             controlId < 42 ? mbxLowBandFFMOcMax : mbxHighBandFFMOcMax);
-                        resolvedDefault = sku3cPeg - (ulong)numOcBinsAllowed;
+                        resolvedDefault = fusedRatio - (ulong)numOcBinsAllowed;
                     }
 
                     uint tmpMax = resolvedFusedFactoryMax;//no msr value for this one
@@ -226,8 +226,8 @@ namespace BravaRex.HardwareAccess
                     }
 
                     processorRatioDefault = Math.Min(processorRatioDefault, resolvedDefault);
-                    processorRatioActive = Math.Min(processorRatioActive, maxEfficiencyEntry);
-                    processorRatioAtBoot = Math.Min(processorRatioAtBoot, maxEfficiencyEntry);
+                    processorRatioActive = Math.Min(processorRatioActive, activeValue);
+                    processorRatioAtBoot = Math.Min(processorRatioAtBoot, activeValue);
                     processorRatioMaxValue = Math.Min(processorRatioMaxValue, tmpMax);
                     processorRatioMinValue = Math.Max(processorRatioMinValue, tmpMin);
 
@@ -240,9 +240,9 @@ namespace BravaRex.HardwareAccess
                         new TuningControlData
                         {
                             ControlId = controlId,
-                            Active = maxEfficiencyEntry,
+                            Active = activeValue,
                             Default = resolvedDefault,
-                            AtBoot = maxEfficiencyEntry,
+                            AtBoot = activeValue,
                             Settable = initialSettable,
                             SupportedValues =
                                 GenerateSupportedValueList((ushort)(TurboDataWidthInBytes * 8), tmpMax, tmpMin)

@@ -186,12 +186,12 @@ namespace BravaRex.HardwareAccess
         {
             uint mmioTimeWindow = mmioService.ReadMchBarOffset(MchBarOffset.ShortTermPowerLimit, 3);
 
-            uint tempexWindow = (mmioTimeWindow >> TimeWindowDataOffset) & TimeWindowDataMask;
+            uint mmioWindowData = (mmioTimeWindow >> TimeWindowDataOffset) & TimeWindowDataMask;
 
             TdpTimeWindow tdpTimeWindow = new TdpTimeWindow(msrAccess);
 
             //decode it so we can read both MSR and MMIO setings for the Time Window to take one to be the default at boot
-            decimal mmioExtendedWindow = tdpTimeWindow.GetTimeWindowDisplayValue(tempexWindow);
+            decimal mmioExtendedWindow = tdpTimeWindow.GetTimeWindowDisplayValue(mmioWindowData);
 
             ulong msrextendedTimeValue = msrAccess.ReadMsr(MsrFieldId.PACKAGE_RAPL_LIMIT_LO);
 

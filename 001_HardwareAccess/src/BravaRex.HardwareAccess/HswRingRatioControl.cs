@@ -97,7 +97,7 @@ namespace BravaRex.HardwareAccess
                 Log.LogImportant("Haswell ring ratio values - MSR: {0}, Mailbox: {1}", msrValue, mailboxValue);
 
                 // get the fused active overclocking bin
-                var fusedValue = (uint)mailboxAccess.ReadMailboxValue(MailboxFieldId.FusedClrMax);
+                var fusedValue = mailboxAccess.ReadMailboxValue(MailboxFieldId.FusedClrMax);
                 var fusedMinValue = msrAccess.ReadMsr(MsrFieldId.MaxEfficiencyRatio);
                 Contract.Assert(fusedMinValue <= fusedValue, "Maximum efficiency ratio must be less than or equal to fused maximum ratio value");
 

@@ -323,8 +323,8 @@ namespace BravaRex.HardwareAccess
 
             List<FrequencyMapping> frequencyMapping = new List<FrequencyMapping>();
 
-            Decimal minimumIccClockFreq = (Decimal)(clockFrequencies.Min() * FrequencyConversionRatio);
-            Decimal maximumIccClockFreq = (Decimal)(clockFrequencies.Max() * FrequencyConversionRatio);
+            Decimal minimumIccClockFreq = clockFrequencies.Min() * FrequencyConversionRatio;
+            Decimal maximumIccClockFreq = clockFrequencies.Max() * FrequencyConversionRatio;
 
             List<Decimal> supportedFrequencies = keyFrequencies.Where(val => val >= minimumIccClockFreq && val <= maximumIccClockFreq).ToList();
             bool useMap = AverageDelta(supportedFrequencies) > 0.49M;

@@ -124,13 +124,13 @@ namespace BravaRex.HardwareAccess
                         ulong msrValue = this.msrAccess.ReadMsr(MsrFieldId.PkgPL1);
 
                         // MMIO enable flag
-                        bool mailboxLockFlag = (readData & MmioTdpEnableMask) != 0;
+                        bool mmioEnabled = (readData & MmioTdpEnableMask) != 0;
 
                         // [14:0] TDP Limit (Processor_Pl1)
                         uint mmioValue = readData & MmioTdpDataMask;
 
                         // MMIO value needs to be clamped by the MSR value, scaled by power units
-                        if (mmioValue != 0 && mailboxLockFlag)
+                        if (mmioValue != 0 && mmioEnabled)
                         {
                             // Return clamped value
                             tdp = Math.Min(mmioValue, msrValue) * this.powerUnits;
@@ -150,13 +150,13 @@ namespace BravaRex.HardwareAccess
                         ulong msrValue2 = this.msrAccess.ReadMsr(MsrFieldId.PkgPL2);
 
                         // MMIO enable flag
-                        bool mailboxLockFlag2 = (readData2 & MmioTdpEnableMask) != 0;
+                        bool mmioEnabled2 = (readData2 & MmioTdpEnableMask) != 0;
 
                         // [14:0] TDP Limit (Processor_Pl2)
                         uint mmioValue2 = readData2 & MmioTdpDataMask;
 
                         // MMIO value needs to be clamped by the MSR value, scaled by power units
-                        if (mmioValue2 != 0 && mailboxLockFlag2)
+                        if (mmioValue2 != 0 && mmioEnabled2)
                         {
                             // Return clamped value
                             tdp = Math.Min(mmioValue2, msrValue2) * this.powerUnits;

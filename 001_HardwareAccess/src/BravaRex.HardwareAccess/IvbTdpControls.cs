@@ -61,7 +61,7 @@ namespace BravaRex.HardwareAccess
                 // Initialize the Package Power Unit value
                 var pwrUnit = msrAccess.ReadMsr(MsrFieldId.PowerUnit);
                 packagePowerUnit = 1 / Math.Pow(2, pwrUnit);
-                var supportPackageSettings = (msrAccess.ReadMsr(MsrFieldId.TdpLimitLock) > 0) || !platformInfo.TurboIsEnabled;
+                var packageSettingsLocked = (msrAccess.ReadMsr(MsrFieldId.TdpLimitLock) > 0) || !platformInfo.TurboIsEnabled;
                 var package1Msr = msrAccess.ReadMsr(MsrFieldId.TdpPackageLimit);
                 var package1LimitEnable = msrAccess.ReadMsr(MsrFieldId.TdpLimitEnable) != 0;
                 var package2Msr = msrAccess.ReadMsr(MsrFieldId.TdpPackageLimit2);
@@ -75,12 +75,12 @@ namespace BravaRex.HardwareAccess
                 var package2EnableBit = ((ushort)(package2MchBar & ~MchBarDataMask)) > 0;
 
                 decimal package1Value = (decimal)(package1Msr * packagePowerUnit);
-                decimal platformValue = (decimal)(package2Msr * packagePowerUnit);
+                decimal package2Value = (decimal)(package2Msr * packagePowerUnit);
 
                 if (package2EnableBit &&
                     (package2MchBarData < package2Msr))
                 {
-                    platformValue = (decimal)(package2MchBarData * packagePowerUnit);
+                    package2Value = (decimal)(package2MchBarData * packagePowerUnit);
                 }
 
                 if (package1EnableBit &&
@@ -91,9 +91,9 @@ namespace BravaRex.HardwareAccess
 
                 var package1EnableValue = ((package1EnableBit && (package1LimitEnable)) || (package1EnableBit ^ package1LimitEnable) ? EnabledValue : DisabledValue);
 
-                var package1Control = new TuningControlData() { ControlId = (uint)ControlId.PackagePowerLimit1_Control, Active = package1EnableValue, Default = package1EnableValue, AtBoot = package1EnableValue, Settable = !(supportPackageSettings), SupportedValues = new decimal[] { DisabledValue, EnabledValue } };
-                var package1LimitValue = new TuningControlData() { ControlId = (uint)ControlId.PackagePowerLimit1_Value, Active = package1Value, Default = package1Value, AtBoot = package1Value, Settable = !(supportPackageSettings), SupportedValues = GenerateSupportedValueList(EnableOffset - 0, (decimal)packagePowerUnit) };
-                var package2LimitValue = new TuningControlData() { ControlId = (uint)ControlId.PackagePowerLimit2_Value, Active = platformValue, Default = platformValue, AtBoot = platformValue, Settable = !(supportPackageSettings), SupportedValues = GenerateSupportedValueList(EnableOffset - 0, (decimal)packagePowerUnit) };
+                var package1Control = new TuningControlData() { ControlId = (uint)ControlId.PackagePowerLimit1_Control, Active = package1EnableValue, Default = package1EnableValue, AtBoot = package1EnableValue, Settable = !(packageSettingsLocked), SupportedValues = new decimal[] { DisabledValue, EnabledValue } };
+                var package1LimitValue = new TuningControlData() { ControlId = (uint)ControlId.PackagePowerLimit1_Value, Active = package1Value, Default = package1Value, AtBoot = package1Value, Settable = !(packageSettingsLocked), SupportedValues = GenerateSupportedValueList(EnableOffset - 0, (decimal)packagePowerUnit) };
+                var package2LimitValue = new TuningControlData() { ControlId = (uint)ControlId.PackagePowerLimit2_Value, Active = package2Value, Default = package2Value, AtBoot = package2Value, Settable = !(packageSettingsLocked), SupportedValues = GenerateSupportedValueList(EnableOffset - 0, (decimal)packagePowerUnit) };
 
                 tuningControls.Add(package2LimitValue);
                 tuningControls.Add(package1LimitValue);

@@ -184,9 +184,9 @@ namespace BravaRex.HardwareAccess
 
             for (int i = 0; i <= maxValue; i++)
             {
-                long ff = (i & PowerLimitFractionMask) >> 5;
-                long yyyyy = i & ~PowerLimitFractionMask;
-                double lowFractionData = (1 + (ff / 4d)) * (Math.Pow(2, yyyyy));
+                long fraction = (i & PowerLimitFractionMask) >> 5;
+                long exponent = i & ~PowerLimitFractionMask;
+                double lowFractionData = (1 + (fraction / 4d)) * (Math.Pow(2, exponent));
 
                 if ((0 < maxRoundupValue) &&
                     (lowFractionData > maxRoundupValue))

@@ -79,7 +79,7 @@ namespace BravaRex.HardwareAccess
 
 				// read msrLock and mchbarLock states:
 				bool turboConfigDecodeMsrLockActive = (msrAccess.ReadMsr(MsrFieldId.TurboConfigDecodeMSRLock) != 0);
-				bool hardcodedMsrLockActive = (platformInfo.IsTurboCapable && platformInfo.TurboIsEnabled);
+				bool turboIsEnabled = (platformInfo.IsTurboCapable && platformInfo.TurboIsEnabled);
 
 				msrTurboRatioLock = turboConfigDecodeMsrLockActive || (msrAccess.ReadMsr(MsrFieldId.PowerCtlInformation) == 0);
 
@@ -90,9 +90,9 @@ namespace BravaRex.HardwareAccess
 				Dictionary<uint, ulong> msrDictionary = MsrReadValues();
 				ReadMmioValue(ref mmioTRL);
 
-				ulong platformInfoMsrValue;
+				ulong msrRatioValue;
 				msrAccess.ReadMsr(MsrFieldId.ClockModulation);
-				bool IsTurboActiveSettable = (platformInfo.IsUnlockedPart && hardcodedMsrLockActive &&
+				bool IsTurboActiveSettable = (platformInfo.IsUnlockedPart && turboIsEnabled &&
 						(!msrTurboRatioLock || !mmioTurboRatioLock));
 
 				// Iterate over the map so we can operate on the values in the msrMap
@@ -106,10 +106,10 @@ namespace BravaRex.HardwareAccess
 					 * Motivation: Prevent a bad value from appearing in the UI when user does not understand why
 					 * the CPU behaves a certain way.
 					 */
-					if (msrDictionary.TryGetValue(k, out platformInfoMsrValue))
+					if (msrDictionary.TryGetValue(k, out msrRatioValue))
 					{
 						// if MMIO is not 0xFF then it will trump any MSR values but a 0 value MSR will trump MMIO. See "Modify the processor power management..." (see above).
-						msrMap[k] = ((platformInfoMsrValue > mmioTRL) && (mmioTRL != 0)) ? mmioTRL : platformInfoMsrValue;
+						msrMap[k] = ((msrRatioValue > mmioTRL) && (mmioTRL != 0)) ? mmioTRL : msrRatioValue;
 					}
 
 					uint controlId = GetControlId(k);
@@ -134,7 +134,7 @@ namespace BravaRex.HardwareAccess
 					// This control value is overwritten by the min of the MSR and MMIO TRLs, if they're enabled.
 					if (msrTurboRatioLock && !mmioTurboRatioLock)
 					{
-						powerCtlMsrMaxValue = (powerCtlMsrMaxValue < platformInfoMsrValue ? powerCtlMsrMaxValue : platformInfoMsrValue);
+						powerCtlMsrMaxValue = (powerCtlMsrMaxValue < msrRatioValue ? powerCtlMsrMaxValue : msrRatioValue);
 					}
 					else if (!msrTurboRatioLock && mmioTurboRatioLock)
 					{
@@ -325,13 +325,13 @@ namespace BravaRex.HardwareAccess
 			{
 				// If MmioOffset returns 0x00000000 then the MMIO value is not locked. i.e., mask not applied
 				// if MmioOffset returns 0x80000000 then mask is applied to the MMIO token
-				uint mmioOffset = mmioService.ReadMchBarOffset(MchBarOffset.C1M1Ratio, RegDataWidthInBytes);
+				uint mmioRegisterValue = mmioService.ReadMchBarOffset(MchBarOffset.C1M1Ratio, RegDataWidthInBytes);
 
 				// base MMIO offset and the corresponding Lock word - Turbo Lock 0x80000000 & mask for 0x000000FF
-				mmioTurboRatioLock = ((mmioOffset >> 31) != 0);
+				mmioTurboRatioLock = ((mmioRegisterValue >> 31) != 0);
 
 				// The final expected value is 0x00000000000000xx
-				mmioValue = (mmioOffset & MchBarDataMask);
+				mmioValue = (mmioRegisterValue & MchBarDataMask);
 
 				//  0xFF is the Hi limit value. This value is reported to the customer as 0x00.
 				mmioValue = (mmioValue == MchBarDataMask) ? 0 : mmioValue;

@@ -114,9 +114,8 @@ namespace BravaRex.HardwareAccess {
                 return DRAMType.Unknown;
             }
 
-            DRAMType value = typeList.First();
+            return typeList.First();
 
-            return value;
         }
 
         private int SlotIndexToChannel(int slotIndex) {

@@ -133,9 +133,9 @@ namespace BravaRex.HardwareAccess
             ulong maxRingRatio = (apFusedValue > 0) ? Math.Min((ulong)apFusedValue, activeRingRatio) : activeRingRatio;
 
             // Get the value of the unlocked prt
-            ulong unlockedPart = msrAccess.ReadMsr(MsrFieldId.PerformanceLimitDisable);
+            ulong performanceLimitDisable = msrAccess.ReadMsr(MsrFieldId.PerformanceLimitDisable);
 
-            bool settable = (platformInfo.IsUnlockedPart) && (0 == unlockedPart);
+            bool settable = (platformInfo.IsUnlockedPart) && (0 == performanceLimitDisable);
             
             if (isInit)
             {

@@ -210,7 +210,7 @@ namespace BravaRex.HardwareAccess
         /// <returns>Returns True if the power value was written correctly</returns>
         private TuningErrorCode WriteMsrPciValue(ulong writeValue, MsrFieldId msrField, PciAddress pciAddress, ulong dataMask, int dataOffset)
         {
-            bool supputationResult = true;
+            bool pciWriteSucceeded = true;
             try
             {                
                 ulong pciConfigReg = hardwareService.ReadPciData(pciAddress);
@@ -219,7 +219,7 @@ namespace BravaRex.HardwareAccess
             }
             catch (Exception)
             {
-                supputationResult = false;
+                pciWriteSucceeded = false;
             }
 
             msrAccess.WriteMsr(msrField, writeValue);
@@ -227,7 +227,7 @@ namespace BravaRex.HardwareAccess
 
             // for SKX: PCI register is write-ignored, so the suputation result will be false
             // but we just want to ignore it
-            if (false == supputationResult && platformInfo.ProcessorFamily != ProcessorFamily.Skylake)
+            if (false == pciWriteSucceeded && platformInfo.ProcessorFamily != ProcessorFamily.Skylake)
             {
                 writeResult = TuningErrorCode.Write_Error;
             }

@@ -80,14 +80,14 @@ namespace BravaRex.HardwareAccess
                 }
 
                 bool processorRatioCanBeSet = platformInfo.IsUnlockedPart && isTurboOcEnabled && (!msrTurboRatioLock || !pcilock);
-                Dictionary<uint, ulong> applications = turboRatioValues;
-                List<uint> fusedMins = GetFusedMailboxLimits();
+                List<uint> fusedLimits
+ = GetFusedMailboxLimits();
 
-                for (uint currentFreqValue = 1; currentFreqValue <= applications.Count; currentFreqValue++)
+                for (uint currentFreqValue = 1; currentFreqValue <= turboRatioValues.Count; currentFreqValue++)
                 {
                     int index = (int)(currentFreqValue - 1);
                     uint controlId = ControlIdHelper.CoreMaxTurboRatio[index];
-                    applications.TryGetValue(currentFreqValue, out ulong currentValue);
+                    turboRatioValues.TryGetValue(currentFreqValue, out ulong currentValue);
                     if (currentValue < msrMinimum || currentValue > pcilimit)
                     {
                         currentValue = pcilimit;
@@ -97,10 +97,10 @@ namespace BravaRex.HardwareAccess
                     ulong defaultValue = currentValue;
                     if (platformInfo.NumAllowedOCTurboBins != -1)
                     {
-                        defaultValue = (ulong)(GetFusedMaxMailboxValue(controlId, fusedMins[index / 4]) - turboBinMask);
+                        defaultValue = (ulong)(GetFusedMaxMailboxValue(controlId, fusedLimits[index / 4]) - turboBinMask);
                     }
 
-                    uint maxValue = checked((uint)(pcodeFlowMin > 0 ? (turboBinMask == 7 ? pcodeFlowMax : GetFusedMaxMailboxValue(controlId, fusedMins[index / 4]) + turboBinMask) : GetFusedMaxMailboxValue(controlId, fusedMins[index / 4])));
+                    uint maxValue = checked((uint)(pcodeFlowMin > 0 ? (turboBinMask == 7 ? pcodeFlowMax : GetFusedMaxMailboxValue(controlId, fusedLimits[index / 4]) + turboBinMask) : GetFusedMaxMailboxValue(controlId, fusedLimits[index / 4])));
 
                     uint minValue = Math.Min(msrMinimum, msrMaximum);
 

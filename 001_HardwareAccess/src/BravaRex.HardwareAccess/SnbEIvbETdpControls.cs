@@ -86,26 +86,26 @@ namespace BravaRex.HardwareAccess
             Common.Log.LogImportant("Initializing SNB-E/IVB-E TDP Controls");
 
             bool msrSettable = msrAccess.ReadMsr(Common.MsrFieldId.TdpLimitChangable) != 0;
-            bool msrWindowPolicySettable = msrAccess.ReadMsr(Common.MsrFieldId.TdpTimeChangable) != 0;
+            bool msrLock = msrAccess.ReadMsr(Common.MsrFieldId.TdpTimeChangable) != 0;
 
             ulong pciData = 0;
-            bool pciSettable = true;
+            bool pciLock = true;
             try
             {
                 pciData = hardwareService.ReadPciData(HardwareServices.PciAddress.SnbIvbEPowerLimit);
 
-                pciSettable = (pciData & TdpLockMask) > 0;
+                pciLock = (pciData & TdpLockMask) > 0;
             }
             catch (Exception ex)
             {
                 Common.Log.LogError(ex + "Exception caught while reading PCI for SNB-E/IVB-E TDP support");
             }
 
-            bool tdpSettable = msrSettable && (!msrWindowPolicySettable || !pciSettable);
+            bool tdpSettable = msrSettable && (!msrLock || !pciLock);
 
-            GetPowerLimitControls(pciSettable, msrWindowPolicySettable, tdpSettable, pciData);
+            GetPowerLimitControls(pciLock, msrLock, tdpSettable, pciData);
 
-            GetTimeWindowControls(pciSettable, msrWindowPolicySettable, tdpSettable, pciData);
+            GetTimeWindowControls(pciLock, msrLock, tdpSettable, pciData);
 
             Common.Log.LogImportant("SNB-E/IVB-E TDP Controls Initialized");
         }
@@ -170,37 +170,37 @@ namespace BravaRex.HardwareAccess
                                     return HardwareAccessInterfaces.WriteResult.OperationNotSupported;
                                 }
 
-                                var msrValue = shortTimeSupportedValues.FirstOrDefault(v => v.DisplayValue == (decimal)value);
+                                var msrValue = shortTimeSupportedValues.FirstOrDefault(v => v.DisplayValue == value);
 
                                 if (msrValue == null)
                                 {
                                     return HardwareAccessInterfaces.WriteResult.OperationNotSupported;
                                 }
 
-                                var watts = msrValue.WriteValue;
+                                var timeWindowValue = msrValue.WriteValue;
 
-                                newValue = pciValue & 0xFF01FFFFFFFFFFFF | watts << TdpShortTimeOffset;
+                                newValue = pciValue & 0xFF01FFFFFFFFFFFF | timeWindowValue << TdpShortTimeOffset;
 
                                 hardwareService.WritePciData(pciLocation, newValue);
-                                msrAccess.WriteMsr(Common.MsrFieldId.TdpShortPowerLimitTime, watts);
+                                msrAccess.WriteMsr(Common.MsrFieldId.TdpShortPowerLimitTime, timeWindowValue);
 
                                 return HardwareAccessInterfaces.WriteResult.WriteComplete;
                             }
                         case (uint)Common.ControlId.SnbIvbEtdpExtLimitTime:
                             {
-                                var msrValue = extTimeSupportedValues.FirstOrDefault(v => v.DisplayValue == (decimal)value);
+                                var msrValue = extTimeSupportedValues.FirstOrDefault(v => v.DisplayValue == value);
 
                                 if (msrValue == null)
                                 {
                                     return HardwareAccessInterfaces.WriteResult.OperationNotSupported;
                                 }
 
-                                var watts = msrValue.WriteValue;
+                                var timeWindowValue = msrValue.WriteValue;
 
-                                newValue = pciValue & 0xFFFFFFFFFF01FFFF | watts << TdpExtTimeOffset;
+                                newValue = pciValue & 0xFFFFFFFFFF01FFFF | timeWindowValue << TdpExtTimeOffset;
 
                                 hardwareService.WritePciData(pciLocation, newValue);
-                                msrAccess.WriteMsr(Common.MsrFieldId.TdpExtendedPowerLimitTime, watts);
+                                msrAccess.WriteMsr(Common.MsrFieldId.TdpExtendedPowerLimitTime, timeWindowValue);
 
                                 return HardwareAccessInterfaces.WriteResult.WriteComplete;
                             }

@@ -77,10 +77,10 @@ namespace BravaRex.HardwareAccess
         /// <returns>Decimal value of the time Window value.</returns>
         public decimal GetTimeWindowDisplayValue(ulong dataValue)
         {
-            ulong raplPowerUnit = msrAccess.ReadMsr(MsrFieldId.MSR_RAPL_TIME_UNIT);
+            ulong raplTimeUnit = msrAccess.ReadMsr(MsrFieldId.MSR_RAPL_TIME_UNIT);
 
             // e.g., if Time_Unit is 0101b, then time_unit_time_multiplier = 0.03125.
-            double timeUniteTimeMultiplier = 1 / (Math.Pow(2, raplPowerUnit));
+            double timeUniteTimeMultiplier = 1 / (Math.Pow(2, raplTimeUnit));
 
             // Extract Fraction part
             ulong fraction = (dataValue & TimeWindowFractionMask) >> 5;
