@@ -53,13 +53,13 @@ namespace BravaRex.Platform
         {
             lock (platform)
             {
-                var word = ((byte)(command - 1), param1, param2);
+                var readKey = ((byte)(command - 1), param1, param2);
                 return Listed(cores).Select(core =>
                 {
-                    uint code = platform.MailboxCompletionCodes.TryGetValue((command, param1, param2), out uint writeCode) ? writeCode : CompletionCode(word, core);
+                    uint code = platform.MailboxCompletionCodes.TryGetValue((command, param1, param2), out uint writeCode) ? writeCode : CompletionCode(readKey, core);
                     if (code == (uint)MailboxCompletionCode.Success)
                     {
-                        uint[] words = platform.MailboxWords[word];
+                        uint[] words = platform.MailboxWords[readKey];
                         words[words.Length == 1 ? 0 : core] = data;
                     }
 

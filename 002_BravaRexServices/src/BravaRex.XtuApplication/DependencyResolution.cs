@@ -757,7 +757,7 @@ namespace BravaRex.XtuApplication
                                     where turboCoreRatios.Contains(v.ControlId)
                                     select v.ControlId;
 
-            var mntr = tuningState.FirstOrDefault(v => v.ControlId == TuningControlDataContainers.MinimumClockRatioOverride.ControlId);
+            var minClockRatioOverride = tuningState.FirstOrDefault(v => v.ControlId == TuningControlDataContainers.MinimumClockRatioOverride.ControlId);
             var turboRatio = tuningState.FirstOrDefault(v => v.ControlId == TuningControlDataContainers.Core0Ratio.ControlId);
             var modified = false;
 
@@ -779,7 +779,7 @@ namespace BravaRex.XtuApplication
             uint highestIndex = (lowestIndex == 0) ? (uint)1 : 0;
 
             // determine if a request to read an array value from the proposal list stradles any locked ratios
-            if (((null != mntr && ratioArray.Length > 1) && ((ratioArray[lowestIndex] < mntr.Proposed) || (ratioArray[highestIndex] < mntr.Proposed))) || !platformInformation.OverclockingIsEnabled)
+            if (((null != minClockRatioOverride && ratioArray.Length > 1) && ((ratioArray[lowestIndex] < minClockRatioOverride.Proposed) || (ratioArray[highestIndex] < minClockRatioOverride.Proposed))) || !platformInformation.OverclockingIsEnabled)
             {
                 // stradling locked ratio, force every entry in the array to the same value based on the lowest it can be without violating the locked parameter
                 for (int i = 0; i < ratioArray.Count(); i++)
@@ -823,20 +823,20 @@ namespace BravaRex.XtuApplication
                 }
             }
 
-            if (null != mntr && mntr.Settable)
+            if (null != minClockRatioOverride && minClockRatioOverride.Settable)
             {
-                if (turboRatio.Proposed < mntr.Proposed)
+                if (turboRatio.Proposed < minClockRatioOverride.Proposed)
                 {
                     if (changedCoreRatios.Any())
                     {
                         // User is proposing a turbo ratio limited by a min ratio limit. set the max value based on min limit
-                        mntr.Proposed = mntr.SupportedValues.Where(v => v <= turboRatio.Proposed).Max();
+                        minClockRatioOverride.Proposed = minClockRatioOverride.SupportedValues.Where(v => v <= turboRatio.Proposed).Max();
                     }
                     else
                     {
                         // No turbo ratio was proposed, so raise the turbo ratios to a value greater than or
                         // equal to the mrt setting.
-                        turboRatio.Proposed = turboRatio.SupportedValues.FirstOrDefault(v => v >= mntr.Proposed);
+                        turboRatio.Proposed = turboRatio.SupportedValues.FirstOrDefault(v => v >= minClockRatioOverride.Proposed);
                         for (int i = 0; i < ratioArray.Count(); i++)
                         {
                             ratioArray[i] = turboRatio.Proposed;
@@ -997,13 +997,13 @@ namespace BravaRex.XtuApplication
             {
                 if (iccMaxValue.Contains(proposal.ControlId))
                 {
-                    var propsedVal = currentDictionary.FirstOrDefault(v => v.Key == proposal.ControlId).Value;
+                    var proposalCurrentVal = currentDictionary.FirstOrDefault(v => v.Key == proposal.ControlId).Value;
 
                     foreach (var control in iccMaxValue)
                     {
                         uint currentVal = currentDictionary.FirstOrDefault(u => u.Key == control).Value;
                         var item = tuningState.FirstOrDefault(v => v.ControlId == control);
-                        if ((item != null) && (proposal.ControlId != control) && (currentVal == propsedVal) && platformInformation.OverclockingIsEnabled)
+                        if ((item != null) && (proposal.ControlId != control) && (currentVal == proposalCurrentVal) && platformInformation.OverclockingIsEnabled)
                         {
                             item.Proposed = proposal.ProposedValue;
                         }
@@ -1040,31 +1040,31 @@ namespace BravaRex.XtuApplication
             try
             {
                 var ratioArray = turboCoreRatios.Where(x => null != tuningState.FirstOrDefault(v => v.ControlId == x)).Select(x => tuningState.FirstOrDefault(v => v.ControlId == x)).ToList();
-                var enabledRatio = ratioArray.Last();
-                var disabledRatio = ratioArray.First();
+                var lastRatio = ratioArray.Last();
+                var firstRatio = ratioArray.First();
                 var proposals = tuningProposal as TuningProposal[] ?? tuningProposal.ToArray();
                 var isProposedValue = tuningProposal != null && proposals.Contains(x => ratioArray.FirstOrDefault(c => c.ControlId == x.ControlId) != null && ratioArray.FirstOrDefault(c => c.ControlId == x.ControlId).Proposed != 0);
                 if (isProposedValue)
                 {
-                    if (enabledRatio.Proposed <= maximumsupportedmaxratio && enabledRatio.Proposed >= minimumsupportedmaxratio)
+                    if (lastRatio.Proposed <= maximumsupportedmaxratio && lastRatio.Proposed >= minimumsupportedmaxratio)
                     {
-                        softwareMaxRatioControl.Proposed = enabledRatio.Proposed;
+                        softwareMaxRatioControl.Proposed = lastRatio.Proposed;
                     }
                     else
                     {
                         // Not within supported ranges so adjust clipping as necessary
-                        softwareMaxRatioControl.Proposed = enabledRatio.Proposed >= maximumsupportedmaxratio ? maximumsupportedmaxratio : minimumsupportedmaxratio;
+                        softwareMaxRatioControl.Proposed = lastRatio.Proposed >= maximumsupportedmaxratio ? maximumsupportedmaxratio : minimumsupportedmaxratio;
                     }
                 }
                 else if (proposals.Contains(x => x.ControlId == TuningControlDataContainers.ProcessorCoreRatio.ControlId))
                 {
                     // If we are proposing a value for the software max ratio, we need
                     // to move the ratios accordingly.
-                    if (softwareMaxRatioControl.Proposed < enabledRatio.Proposed)
+                    if (softwareMaxRatioControl.Proposed < lastRatio.Proposed)
                     {
                         // Need to lower proposed core ratios
                         var lastItem = 1; // need to ignore instances where duplicate proposed values
-                        var lastProposedValue = disabledRatio.Proposed;
+                        var lastProposedValue = firstRatio.Proposed;
                         foreach (var ctl in ratioArray)
                         {
                             if (lastProposedValue != ctl.Proposed)
@@ -1083,7 +1083,7 @@ namespace BravaRex.XtuApplication
                         // If there are less than 8 ratios (for the number of cores), set the LFM to the proposed software max
                         if (lastItem < 8)
                         {
-                            enabledRatio.Proposed = softwareMaxRatioControl.Proposed;
+                            lastRatio.Proposed = softwareMaxRatioControl.Proposed;
                         }
                     }
                     else
@@ -1100,7 +1100,7 @@ namespace BravaRex.XtuApplication
 
                     if (platformInformation.ProcessorFamily == ProcessorFamily.CoffeeLake || platformInformation.ProcessorFamily == ProcessorFamily.Skylake)
                     {
-                        if (disabledRatio.Active != disabledRatio.Proposed)
+                        if (firstRatio.Active != firstRatio.Proposed)
                         {
                             foreach (uint control in perCoreRatios)
                             {
@@ -1173,11 +1173,11 @@ namespace BravaRex.XtuApplication
         /// <param name="mailboxAccess">Interface to the MSR's settings</param>
         internal static void AvxControls(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> proposal, IPlatformInformation platformInformation, IOcMailboxAccess mailboxAccess)
         {
-            var isAlderLake = platformInformation.ProcessorFamily == ProcessorFamily.Skylake ||
+            var isSkylakeFamily = platformInformation.ProcessorFamily == ProcessorFamily.Skylake ||
                  platformInformation.ProcessorFamily == ProcessorFamily.CometLake ||
                  platformInformation.ProcessorFamily == ProcessorFamily.CoffeeLake;
 
-            if (!isAlderLake)
+            if (!isSkylakeFamily)
             {
                 return;
             }
@@ -1878,9 +1878,9 @@ namespace BravaRex.XtuApplication
                 TuningControlDataContainers.TurboTimeLimitWindow.ControlId,
             };
 
-            var iccTdcOverride = tuningState.FirstOrDefault(v => v.ControlId == TuningControlDataContainers.TurboTimeLimitRatio.ControlId);
+            var turboTimeLimitRatio = tuningState.FirstOrDefault(v => v.ControlId == TuningControlDataContainers.TurboTimeLimitRatio.ControlId);
 
-            if (null != iccTdcOverride && iccTdcOverride.Proposed == DisabledValue)
+            if (null != turboTimeLimitRatio && turboTimeLimitRatio.Proposed == DisabledValue)
             {
                 SetDisabledDefault(tuningState, eruntimeDependent);
             }

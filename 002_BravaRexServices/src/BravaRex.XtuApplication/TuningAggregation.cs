@@ -101,13 +101,13 @@ namespace BravaRex.XtuApplication
         {
             var Items = this.hardwareAccessDevices.ToList();
 
-            var mailboxtuning = Items.Where(items => items.ToString() == "BravaRex.HardwareAccess.OcMailboxTuning").FirstOrDefault();
-            if (mailboxtuning?.TuningControls.Contains(t => t.ControlId == controlID) != true)
+            var tuningDevice = Items.Where(items => items.ToString() == "BravaRex.HardwareAccess.OcMailboxTuning").FirstOrDefault();
+            if (tuningDevice?.TuningControls.Contains(t => t.ControlId == controlID) != true)
             {
-                mailboxtuning = Items.FirstOrDefault(items => items.TuningControls.Contains(t => t.ControlId == controlID)) ?? mailboxtuning;
+                tuningDevice = Items.FirstOrDefault(items => items.TuningControls.Contains(t => t.ControlId == controlID)) ?? tuningDevice;
             }
 
-            return mailboxtuning.GetTuningControlByID(controlID);
+            return tuningDevice.GetTuningControlByID(controlID);
         }
 
         /// <summary>

@@ -393,9 +393,8 @@ namespace BravaRex.XtuApplication
             // Disable Ratio(s) if Lock is present
             if (diff.Contains(item => item.ControlId == (uint)XtuControlIds.AvailableRunTimeTurboOverride))
             {
-                List<ProposableTuningControl> temp = diff.Where(
+                diff = diff.Where(
                         item => item.ControlId == (uint)XtuControlIds.AvailableRunTimeTurboOverride).ToList();
-                diff = temp;
                 turboRatioLock = true;
             }
 
@@ -407,9 +406,9 @@ namespace BravaRex.XtuApplication
 
             IEnumerable<ProposableTuningControl> ordered = this.activationOrdering.OrderActivation(diff);
 
-            bool currentIsNotReboot = forceReboot ? true : requiresReboot;
+            bool currentRequiresReboot = forceReboot ? true : requiresReboot;
 
-            if (!currentIsNotReboot)
+            if (!currentRequiresReboot)
             {
                 this.watchdogAccess.StartWatchdogTimer();
             }
@@ -431,19 +430,19 @@ namespace BravaRex.XtuApplication
                 this.tuningAggregator.Write((uint) XtuControlIds.EnergyPerfBias, (decimal)XtuHardwareConstants.EnergyEfficiencyDiable, false);
             }
 
-            Log.LogImportant("Proposal changes {0} control(s), and {1} a reboot", diff.Count(), currentIsNotReboot ? "requires" : "does not require");
+            Log.LogImportant("Proposal changes {0} control(s), and {1} a reboot", diff.Count(), currentRequiresReboot ? "requires" : "does not require");
             bool writeSucceeded = true;
             foreach (ProposableTuningControl pv in ordered)
             {
                 Log.LogImportant("- {0} -> {1}", ControlIdHelper.ControlIdToString(pv.ControlId), pv.Proposed);
-                bool singleSucceeded = this.tuningAggregator.Write(pv.ControlId, pv.Proposed, currentIsNotReboot);
+                bool singleSucceeded = this.tuningAggregator.Write(pv.ControlId, pv.Proposed, currentRequiresReboot);
                 // Added delay to the control setting so that platform can finish all the write operation to control(s) before 
                 // setting the change to the control.
                 Thread.Sleep(tuningDelay);
                 if (!singleSucceeded)
                 {
                     Log.LogError("- Write Failed for {0}", ControlIdHelper.ControlIdToString(pv.ControlId));
-                    this.tuningAggregator.Write(pv.ControlId, pv.Active, currentIsNotReboot);
+                    this.tuningAggregator.Write(pv.ControlId, pv.Active, currentRequiresReboot);
 
                     IList<TuningProposalResult> discardedChanging;
                     this.DiscardChanges(out discardedChanging);
@@ -675,9 +674,8 @@ namespace BravaRex.XtuApplication
             };
             DisableRSRSequence.Add(RSR);
 
-            IEnumerable<ProposableTuningControl> diff = DisableRSRSequence;
+            IEnumerable<ProposableTuningControl> ordered = this.activationOrdering.OrderActivation(DisableRSRSequence);
 
-            IEnumerable<ProposableTuningControl> ordered = this.activationOrdering.OrderActivation(diff);
 
             try
             {
