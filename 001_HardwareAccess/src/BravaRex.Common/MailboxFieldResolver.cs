@@ -212,11 +212,12 @@ namespace BravaRex.Common
 
             // IccMax and its "unlimited" bit: IA 67/443, system agent 64/444, graphics 65/445,
             // platform 66/446, ring 68/447.
-            AddIccMax(MailboxFieldId.ProcessorCoreMaxCurrent, 443, IaVr);
-            AddIccMax(64, 444, SaVr);
-            AddIccMax(MailboxFieldId.GraphicsMaxCurrent, 445, GtVr);
-            AddIccMax(66, 446, PlatformVr);
-            AddIccMax(MailboxFieldId.RingMaxCurrent, 447, RingVr);
+            AddIccMax(MailboxFieldId.ProcessorCoreMaxCurrent, Constants.IccMaxController.CPU_IccMaxGT, IaVr);
+            AddIccMax(Constants.IccMaxController.SA_IccMax, Constants.IccMaxController.SA_IccMaxGT, SaVr);
+            AddIccMax(MailboxFieldId.GraphicsMaxCurrent, Constants.IccMaxController.Gfx_IccMaxGT, GtVr);
+            AddIccMax(Constants.IccMaxController.PlatformIccMax, Constants.IccMaxController.PlatformIccMaxGT, PlatformVr);
+            AddIccMax(MailboxFieldId.RingMaxCurrent, Constants.IccMaxController.Ring_IccMaxGT, RingVr);
+
 
             // 13: ring-to-core ratio offset disabled.
             Add(13, ReadTurbo, WriteTurbo, 0, 0, 1, 1, Bit);
